@@ -1,0 +1,6 @@
+namespace Ralmeto
+{
+    internal class zpravyzdispecinku
+    {
+    }
+}
