@@ -196,9 +196,7 @@ internal class Program
                 // Zapsání pokud se změnila data
                 if (updateNeeded)
                 {
-                    // Written with the default UTF-8 encoding even though the file is read as
-                    // Windows-1250.
-                    File.WriteAllLines(optionsCfgPath, lines);
+                    File.WriteAllLines(optionsCfgPath, lines, Encoding.GetEncoding(1250));
                     Console.WriteLine($"options.cfg přepsáno, st_aktiv změněno na");
                 }
             }
@@ -219,7 +217,7 @@ internal class Program
 
     /// <summary>
     /// Only the first line starting with "key=" is replaced; if no such line exists, one is
-    /// appended at the end of the file.
+    /// inserted before the first section, where the section rewrites do not remove it.
     /// </summary>
     static void UpdateConfigValue(List<string> lines, string key, string value)
     {
@@ -232,7 +230,8 @@ internal class Program
             }
         }
 
-        lines.Add(key + "=" + value); // fallback
+        int firstSection = lines.FindIndex(line => line.TrimStart().StartsWith("["));
+        lines.Insert(firstSection < 0 ? lines.Count : firstSection, key + "=" + value); // fallback
     }
 
     /// <summary>
