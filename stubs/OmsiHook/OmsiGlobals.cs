@@ -2,7 +2,7 @@
 // memory at the addresses the callers hard-code.
 namespace OmsiHook;
 
-public class OmsiGlobals : OmsiObject
+public partial class OmsiGlobals : OmsiObject
 {
     public OmsiGlobals()
     {
@@ -33,7 +33,7 @@ public class OmsiGlobals : OmsiObject
     }
 }
 
-public class OmsiTime : OmsiObject
+public partial class OmsiTime : OmsiObject
 {
     public byte Hour => Read<byte>(0);
 

@@ -2,7 +2,7 @@
 // OMSIHOOK_STATE, which plays the running game; the file is loaded again when it changes.
 namespace OmsiHook;
 
-public class OmsiHook : IDisposable
+public partial class OmsiHook : IDisposable
 {
     private readonly Memory memory = new();
     private readonly SimulatedState state;

@@ -2,7 +2,7 @@
 // its address; typed members read and write there.
 namespace OmsiHook;
 
-public class OmsiObject
+public partial class OmsiObject
 {
     public OmsiObject()
     {
@@ -33,15 +33,15 @@ public class OmsiObject
     }
 }
 
-public class OmsiMapObjInst : OmsiObject
+public partial class OmsiMapObjInst : OmsiObject
 {
 }
 
-public class OmsiPhysObjInst : OmsiMapObjInst
+public partial class OmsiPhysObjInst : OmsiMapObjInst
 {
 }
 
-public class OmsiComplMapObjInst : OmsiPhysObjInst
+public partial class OmsiComplMapObjInst : OmsiPhysObjInst
 {
     public uint IDCode => Read<uint>(Layout.VehicleIdCode);
 
@@ -64,14 +64,14 @@ public class OmsiComplMapObjInst : OmsiPhysObjInst
     }
 }
 
-public class OmsiMovingMapObjInst : OmsiComplMapObjInst
+public partial class OmsiMovingMapObjInst : OmsiComplMapObjInst
 {
 }
 
-public class OmsiVehicleInst : OmsiMovingMapObjInst
+public partial class OmsiVehicleInst : OmsiMovingMapObjInst
 {
 }
 
-public class OmsiRoadVehicleInst : OmsiVehicleInst
+public partial class OmsiRoadVehicleInst : OmsiVehicleInst
 {
 }

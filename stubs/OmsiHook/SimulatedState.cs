@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace OmsiHook;
 
-internal sealed class SimulatedState
+internal sealed partial class SimulatedState
 {
     private readonly Memory memory;
     private readonly object sync = new();
