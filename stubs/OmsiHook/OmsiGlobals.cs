@@ -17,20 +17,19 @@ public partial class OmsiGlobals : OmsiObject
         get
         {
             int index = Memory.ReadMemory<int>(Layout.PlayerVehicleIndex);
-            int list = ListOf(Layout.RoadVehicleListOwner);
-            if (list == 0 || index < 0 || index >= Memory.ReadMemory<int>(list + Layout.ListCount)) return null;
-            return At<OmsiRoadVehicleInst>(Memory, Memory.ReadMemory<int>(Memory.ReadMemory<int>(list + Layout.ListItems) + index * 4));
+            OmsiRoadVehicleInst[] vehicles = RoadVehicles.FList.WrappedArray;
+            return index >= 0 && index < vehicles.Length ? vehicles[index] : null;
         }
     }
 
+    public OmsiMyOmsiList<OmsiRoadVehicleInst> RoadVehicles => ListAt(Layout.RoadVehicleListOwner);
+
+    public OmsiMyOmsiList<OmsiRoadVehicleInst> AiRoadVehicles => ListAt(Layout.AiRoadVehicleListOwner);
+
     public OmsiTime Time => At<OmsiTime>(Memory, Layout.Hour)!;
 
-    /// <summary>The FList of the list whose owner pointer stands at <paramref name="ownerPointer"/>.</summary>
-    private int ListOf(int ownerPointer)
-    {
-        int owner = Memory.ReadMemory<int>(ownerPointer);
-        return owner == 0 ? 0 : Memory.ReadMemory<int>(owner + Layout.ListOwnerFList);
-    }
+    private OmsiMyOmsiList<OmsiRoadVehicleInst> ListAt(int ownerPointer) =>
+        At<OmsiMyOmsiList<OmsiRoadVehicleInst>>(Memory, Memory.ReadMemory<int>(ownerPointer))!;
 }
 
 public partial class OmsiTime : OmsiObject

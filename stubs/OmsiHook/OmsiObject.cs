@@ -45,23 +45,47 @@ public partial class OmsiComplMapObjInst : OmsiPhysObjInst
 {
     public uint IDCode => Read<uint>(Layout.VehicleIdCode);
 
-    public float GetVariable(string varName) =>
-        Memory.ReadMemory<float>(Read<int>(Layout.PublicVarsPointer) + VarIndex(Layout.ComplMapObjVarNames, varName) * 4);
+    public OmsiComplMapObj ComplMapObj => At<OmsiComplMapObj>(Memory, Read<int>(Layout.ComplMapObjPointer))!;
 
-    public string GetStringVariable(string varName) =>
-        Memory.ReadString(Memory.ReadMemory<int>(Read<int>(Layout.StringVarsPointer) + VarIndex(Layout.ComplMapObjStringVarNames, varName) * 4));
+    public float GetVariable(string varName) => Memory.ReadMemory<float>(VarAddress(varName));
 
-    /// <summary>The names stand in the object's ComplMapObj, as one array of string pointers.</summary>
-    private int VarIndex(int namesOffset, string varName)
+    public string GetStringVariable(string varName) => Memory.ReadString(Memory.ReadMemory<int>(StringVarAddress(varName)));
+
+    public void SetVariable(string varName, float value)
     {
-        int names = Memory.ReadMemory<int>(Read<int>(Layout.ComplMapObjPointer) + namesOffset);
-        int count = names == 0 ? 0 : Memory.ReadMemory<int>(names - 4);
-        for (int i = 0; i < count; i++)
-        {
-            if (Memory.ReadString(Memory.ReadMemory<int>(names + i * 4)) == varName) return i;
-        }
-        throw new KeyNotFoundException($"Variable '{varName}' not found in object.");
+        Memory.Poke(VarAddress(varName), value);
+        Trace.Write($"SetVariable {Describe()} {varName} = {Trace.Format(value)}");
     }
+
+    public void SetStringVariable(string varName, string value)
+    {
+        Memory.Poke(StringVarAddress(varName), Memory.AllocString(value));
+        Trace.Write($"SetStringVariable {Describe()} {varName} = {value}");
+    }
+
+    internal string Describe() => $"{GetType().Name} 0x{Address:X} (idCode {IDCode})";
+
+    /// <summary>The names stand in the object's ComplMapObj; the values in the object's own arrays.</summary>
+    private int VarAddress(string varName) => Read<int>(Layout.PublicVarsPointer) + VarIndex(ComplMapObj.VarStrings, varName) * 4;
+
+    private int StringVarAddress(string varName) => Read<int>(Layout.StringVarsPointer) + VarIndex(ComplMapObj.SVarStrings, varName) * 4;
+
+    private static int VarIndex(MemArrayStringDict names, string varName)
+    {
+        int index = names[varName];
+        return index >= 0 ? index : throw new KeyNotFoundException($"Variable '{varName}' not found in object.");
+    }
+}
+
+public partial class OmsiPhysObj : OmsiObject
+{
+}
+
+public partial class OmsiComplMapObj : OmsiPhysObj
+{
+    public MemArrayStringDict VarStrings => At<MemArrayStringDict>(Memory, Read<int>(Layout.ComplMapObjVarNames))!;
+
+    public MemArrayStringDict SVarStrings => At<MemArrayStringDict>(Memory, Read<int>(Layout.ComplMapObjStringVarNames))!;
 }
 
 public partial class OmsiMovingMapObjInst : OmsiComplMapObjInst

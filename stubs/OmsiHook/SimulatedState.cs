@@ -83,7 +83,11 @@ internal sealed partial class SimulatedState
         WriteClock(clockStart);
 
         memory.Poke(Layout.PlayerVehicleIndex, root.Int("playerVehicle", -1));
-        LayVehicleList(Layout.RoadVehicleListOwner, root.Prop("roadVehicles"), 0);
+        // As in OMSI, the road-vehicle list holds every vehicle; the AI list holds the AI ones again.
+        var vehicles = root.Prop("roadVehicles").Items().Concat(root.Prop("aiRoadVehicles").Items()).ToList();
+        var addresses = vehicles.Select((vehicle, slot) => LayVehicle(Layout.Objects + slot * Layout.ObjectSpacing, vehicle)).ToList();
+        LayList(Layout.RoadVehicleListOwner, addresses);
+        LayList(Layout.AiRoadVehicleListOwner, addresses.Skip(root.Prop("roadVehicles").Items().Count()));
     }
 
     private void WriteClock(DateTime now)
@@ -97,30 +101,21 @@ internal sealed partial class SimulatedState
     }
 
     /// <summary>
-    /// Lays out one vehicle list: owner pointer → list owner, whose FList (+0x28) holds the
-    /// pointer array (+0x04) and the count (+0x08). Vehicles take object slots from
-    /// <paramref name="firstSlot"/> on; returns the next free slot.
+    /// Lays out one object list: owner pointer → list owner, whose FList (+0x28) holds the
+    /// pointer array (+0x04) and the count (+0x08).
     /// </summary>
-    private int LayVehicleList(int ownerPointer, JsonElement vehicles, int firstSlot)
+    private void LayList(int ownerPointer, IEnumerable<int> addresses)
     {
-        var addresses = new List<int>();
-        int slot = firstSlot;
-        foreach (JsonElement vehicle in vehicles.Items())
-        {
-            int address = Layout.Objects + slot++ * Layout.ObjectSpacing;
-            LayVehicle(address, vehicle);
-            addresses.Add(address);
-        }
+        int[] items = addresses.ToArray();
         int owner = AllocArray(0x30);
         int list = AllocArray(0x10);
         memory.Poke(ownerPointer, owner);
         memory.Poke(owner + Layout.ListOwnerFList, list);
-        memory.Poke(list + Layout.ListItems, IntArray(addresses));
-        memory.Poke(list + Layout.ListCount, addresses.Count);
-        return slot;
+        memory.Poke(list + Layout.ListItems, IntArray(items));
+        memory.Poke(list + Layout.ListCount, items.Length);
     }
 
-    private void LayVehicle(int address, JsonElement vehicle)
+    private int LayVehicle(int address, JsonElement vehicle)
     {
         memory.Poke(address + Layout.VehicleIdCode, (uint)vehicle.Int("idCode"));
         memory.Poke(address + Layout.VehicleMarkedForKilling, vehicle.Bool("markedForKilling"));
@@ -133,6 +128,7 @@ internal sealed partial class SimulatedState
         memory.Poke(complMapObj + Layout.ComplMapObjStringVarNames, IntArray(stringVars.Select(v => memory.AllocString(v.Name))));
         memory.Poke(address + Layout.PublicVarsPointer, FloatArray(vars.Select(v => (float)v.Value.GetDouble())));
         memory.Poke(address + Layout.StringVarsPointer, IntArray(stringVars.Select(v => memory.AllocString(v.Value.GetString() ?? ""))));
+        return address;
     }
 
     /// <summary>A Delphi-style array: the length as int just before the items the pointer names.</summary>
