@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Numerics;
 using System.Runtime.CompilerServices;
@@ -39,13 +40,13 @@ public interface IOmsiIniCommandCustomSerializer {
 		// A count larger than the buffer means the line did not fit in 256 chars, so longer values
 		// are rejected rather than cut short.
 		if (read > line.Length) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
 		}
 		line = line[..read];
 		// Any text is accepted here, including an empty line, so the counter always moves once the
 		// line has been read.
 		lineNumber++;
-		return new string(line);
+		return line.ToString();
 	}
 
 	internal static int ReadInt(IniFileReader reader, ref int lineNumber) {
@@ -55,13 +56,13 @@ public interface IOmsiIniCommandCustomSerializer {
 			throw new OmsiIniSerializationException("Reached the end of the file unexpectedly!", null, null, lineNumber);
 		}
 		if (read > line.Length) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
 		}
 		line = line[..read];
 		// lineNumber is advanced only after a successful parse, so the exception reports the
 		// number of the line that failed. Surrounding whitespace and a leading sign are accepted.
-		if (!int.TryParse(line, out int dOut)) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as an int!", null, null, lineNumber);
+		if (!int.TryParse(line, NumberStyles.Integer, CultureInfo.InvariantCulture, out int dOut)) {
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as an int!", null, null, lineNumber);
 		}
 		lineNumber++;
 		return dOut;
@@ -74,12 +75,12 @@ public interface IOmsiIniCommandCustomSerializer {
 			throw new OmsiIniSerializationException("Reached the end of the file unexpectedly!", null, null, lineNumber);
 		}
 		if (read > line.Length) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
 		}
 		line = line[..read];
 		// Negative values fail to parse and throw.
-		if (!uint.TryParse(line, out uint dOut)) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as a uint!", null, null, lineNumber);
+		if (!uint.TryParse(line, NumberStyles.Integer, CultureInfo.InvariantCulture, out uint dOut)) {
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as a uint!", null, null, lineNumber);
 		}
 		lineNumber++;
 		return dOut;
@@ -92,12 +93,12 @@ public interface IOmsiIniCommandCustomSerializer {
 			throw new OmsiIniSerializationException("Reached the end of the file unexpectedly!", null, null, lineNumber);
 		}
 		if (read > line.Length) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
 		}
 		line = line[..read];
 		// Values outside 0 to 255 fail to parse and throw.
-		if (!byte.TryParse(line, out byte dOut)) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as a byte!", null, null, lineNumber);
+		if (!byte.TryParse(line, NumberStyles.Integer, CultureInfo.InvariantCulture, out byte dOut)) {
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as a byte!", null, null, lineNumber);
 		}
 		lineNumber++;
 		return dOut;
@@ -110,13 +111,12 @@ public interface IOmsiIniCommandCustomSerializer {
 			throw new OmsiIniSerializationException("Reached the end of the file unexpectedly!", null, null, lineNumber);
 		}
 		if (read > line.Length) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
 		}
 		line = line[..read];
-		// With no format provider, parsing follows the current culture, so the decimal separator
-		// accepted depends on the machine's settings.
-		if (!float.TryParse(line, out float fOut)) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as a float!", null, null, lineNumber);
+		// The files write numbers with a dot whatever the machine's culture.
+		if (!float.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out float fOut)) {
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as a float!", null, null, lineNumber);
 		}
 		lineNumber++;
 		return fOut;
@@ -129,7 +129,7 @@ public interface IOmsiIniCommandCustomSerializer {
 			throw new OmsiIniSerializationException("Reached the end of the file unexpectedly!", null, null, lineNumber);
 		}
 		if (read > line.Length) {
-			throw new OmsiIniSerializationException($"Value of '{line}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
+			throw new OmsiIniSerializationException($"Value of '{line.ToString()}' couldn't be parsed as a string! Line was too long to be parsed.", null, null, lineNumber);
 		}
 		line = line[..read];
 		lineNumber++;

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace OmsiPerfLab;
 
-internal sealed class PerfLabControlPanel : Form
+internal sealed partial class PerfLabControlPanel : Form
 {
     private const uint GA_ROOT = 2;
 
@@ -239,6 +239,9 @@ internal sealed class PerfLabControlPanel : Form
     private void RefreshList()
     {
         var targets = ProtectedProcessRegistry.Snapshot();
+        // The timer rebuilds the list every 900 ms; the selected target stays selected, so Odebrat
+        // still finds it.
+        var selected = protectedList.SelectedItems.Count > 0 ? protectedList.SelectedItems[0].Tag : null;
         protectedList.BeginUpdate();
         protectedList.Items.Clear();
 
@@ -250,6 +253,7 @@ internal sealed class PerfLabControlPanel : Form
             var item = new ListViewItem(target.ProcessName)
             {
                 Tag = target,
+                Selected = target.Equals(selected),
                 ForeColor = running ? Color.FromArgb(28, 92, 56) : Color.FromArgb(120, 120, 120),
             };
             item.SubItems.Add(running ? "běží" : "neběží");

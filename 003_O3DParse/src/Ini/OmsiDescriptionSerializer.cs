@@ -31,6 +31,7 @@ public class OmsiDescriptionSerializer : IOmsiIniCommandCustomSerializer
                 sb.Append(lineBuffer);
                 continue;
             }
+            lineNumber++;
 
             Span<char> line = lineBuffer.Slice(0, length);
 
