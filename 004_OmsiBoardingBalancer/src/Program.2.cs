@@ -567,8 +567,8 @@ internal static partial class Program {
 
         private void ApplyWarningSpeedWrites(
             IReadOnlyList<PassengerSpeedWrite> pendingWrites,
-            IReadOnlySet<PassengerSpeedIdentity> activeStagedIdentities,
-            IReadOnlySet<PassengerSpeedIdentity> ordinaryPassengerIdentities) {
+            ISet<PassengerSpeedIdentity> activeStagedIdentities,
+            ISet<PassengerSpeedIdentity> ordinaryPassengerIdentities) {
             foreach (PassengerSpeedWrite pendingWrite in pendingWrites) {
                 // A write for a passenger with no remembered memory entry is skipped. It counts as
                 // neither a write nor an error.

@@ -24,7 +24,7 @@ internal static partial class Program
             StagedPassengerOwnership session,
             VehicleTarget frontTarget,
             VehicleTarget rearTarget,
-            IReadOnlySet<string> downstreamStops)
+            ISet<string> downstreamStops)
         {
             var candidate = session.Candidate;
             if (!session.DoorTargetCommitted
@@ -106,7 +106,7 @@ internal static partial class Program
             StagedPassengerOwnership session,
             VehicleTarget frontTarget,
             VehicleTarget rearTarget,
-            IReadOnlySet<string> downstreamStops,
+            ISet<string> downstreamStops,
             out bool assignedDoorPrepared)
         {
             assignedDoorPrepared = false;

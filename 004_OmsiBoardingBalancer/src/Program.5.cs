@@ -142,7 +142,7 @@ internal static partial class Program
         }
 
         private Dictionary<DoorKey, int> BuildDoorLoads(
-            IReadOnlySet<int> activeAddresses)
+            ISet<int> activeAddresses)
         {
             Dictionary<DoorKey, int> loads = new();
             foreach (int address in activeAddresses)

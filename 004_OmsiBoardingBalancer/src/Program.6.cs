@@ -271,7 +271,7 @@ internal static partial class Program
 
         private sealed class OrdinaryPassengerSpeedScope
         {
-            public IReadOnlySet<PassengerSpeedIdentity> ordinaryPassengerIdentities = default!;
+            public ISet<PassengerSpeedIdentity> ordinaryPassengerIdentities = default!;
         }
 
         private sealed class PassengerSpeedWriteGate

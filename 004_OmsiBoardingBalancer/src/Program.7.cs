@@ -7,6 +7,7 @@ internal static partial class Program
 {
     private sealed partial record HumanCandidate
     {
+#if false // Repeats positional members of HumanCandidate (Program.6.cs) and would drop their constructor values.
         public int MyBusIndex { get; init; }
         public uint MyBusCode { get; init; }
         public int Station { get; init; }
@@ -22,6 +23,7 @@ internal static partial class Program
         public bool FrontMatch { get; init; }
         public bool RearMatch { get; init; }
         public bool StationMatch { get; init; }
+#endif
         public bool RouteEligible { get; init; }
     }
 

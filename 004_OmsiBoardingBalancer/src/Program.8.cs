@@ -6,6 +6,7 @@ namespace OmsiBoardingBalancer;
 
 internal static partial class Program
 {
+#if false // Repeat of the compiler-made members of ScheduledPassengerRouteKey (Program.7.cs), left out of the build.
     private readonly partial struct ScheduledPassengerRouteKey : IEquatable<ScheduledPassengerRouteKey>
     {
         public static bool operator ==(ScheduledPassengerRouteKey left, ScheduledPassengerRouteKey right) => left.Equals(right);
@@ -53,6 +54,7 @@ internal static partial class Program
             StationCode = this.StationCode;
         }
     }
+#endif
 
     /// <summary>
     /// Record struct equality covers both members, so the same matrix address under a different
@@ -92,7 +94,7 @@ internal static partial class Program
         StagingSnapshot Snapshot,
         Vector3 StopLocalAxis,
         float TargetOffset,
-        float AxisAlignment);
+        float AxisSourceAlignment);
 
     /// <summary>
     /// Snapshot is never replaced, so the passenger's original state stays available for restore
@@ -196,7 +198,7 @@ internal static partial class Program
         }
     }
 
-    private readonly partial struct TargetAssignment : IEquatable<TargetAssignment>
+    private readonly partial record struct TargetAssignment : IEquatable<TargetAssignment>
     {
         public TargetAssignment(bool UseRear, int TargetEntry)
         {
@@ -205,5 +207,6 @@ internal static partial class Program
         }
 
         public bool UseRear { get; init; }
+        public int TargetEntry { get; init; }
     }
 }

@@ -243,7 +243,8 @@ internal static partial class Program
             }
 
             return value
-                .Split(new[] { ',', ';', '|', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Split(new[] { ',', ';', '|', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(item => item.Trim())
                 .Select(item => int.TryParse(item, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)
                     ? number - 1
                     : throw new InvalidOperationException("Neplatne cislo dveri: " + item))

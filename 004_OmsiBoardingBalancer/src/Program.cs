@@ -27,7 +27,7 @@ internal static partial class Program
         private long lastCabinLinkWriteMs = -3000;
         private long lastMapNameReadMs = -5000;
         private string lastRedirectSummary = "";
-        private IReadOnlySet<string> scheduledDownstreamStops = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private ISet<string> scheduledDownstreamStops = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private string omsiRoot = string.Empty;
         private Dictionary<string, int> antiBugCarClusterStreaks = new();
         private string antiBugCarFilterSummary = "-";
@@ -291,7 +291,7 @@ internal static partial class Program
                     candidates = RefreshCachedCandidateCohort(front, rearTarget);
                 }
 
-                IReadOnlySet<string> scheduledDownstreamStops =
+                ISet<string> scheduledDownstreamStops =
                     GetScheduledDownstreamStopNames(omsi, front);
                 candidates = FilterCandidatesForScheduledTrip(
                     candidates,
@@ -342,7 +342,7 @@ internal static partial class Program
                     writes += ApplyCoupledPassengerCabins(
                         front,
                         rearTarget,
-                        hotPath: true,
+                        enableLink: true,
                         PlayerVehicleCurrent,
                         VehiclesCurrent);
                     lastCabinLinkWriteMs = nowMs;
@@ -377,7 +377,7 @@ internal static partial class Program
                         // Passengers already being released to the bus get no decision write,
                         // leaving the release to staging.
                         if (!stagedPassengers.TryGetValue(decision.Candidate.Address, out StagedPassengerOwnership? staged)
-                            || staged.Phase != TransferPhase.ReleasingToBus)
+                            || staged.Phase != StagingOwnershipPhase.ReleasingToBus)
                         {
                             if (!PlayerVehicleCurrent())
                             {

@@ -620,7 +620,7 @@ static partial class Program
             Dictionary<AmpelGroupKey, ActiveSignalTarget> desiredTargets = [];
             // Green groups are collected before any red is written. Both red passes and the green
             // pass receive this set.
-            HashSet<AmpelGroupKey> greenTargetGroups = CollectTargetGroups(selectedRequests, onlyGreen: true);
+            HashSet<AmpelGroupKey> greenTargetGroups = CollectTargetGroups(selectedRequests, green: true);
 
             // The order of passes is automatic conflict reds, then configured reds, then greens.
             foreach (ActivePreferenceRequest request in selectedRequests)

@@ -21,6 +21,7 @@ internal static partial class Program
             SignalAspect Aspect,
             string TargetKey);
 
+#if false // Repeat of GroupTimeCandidate (Program.6.cs), left out of the build.
         private readonly partial struct GroupTimeCandidate : IEquatable<GroupTimeCandidate>
         {
             public override bool Equals(object? obj)
@@ -46,6 +47,7 @@ internal static partial class Program
                 Priority = this.Priority;
             }
         }
+#endif
 
         private readonly record struct PhaseInfo(int Index, SignalAspect Aspect, float Duration);
 
@@ -216,7 +218,7 @@ internal static partial class Program
 
         public string? ActiveBoxKey { get; set; }
 
-        public Movement? ActiveMovement { get; set; }
+        public Movement ActiveMovement { get; set; }
 
         public string? LastIntersectionId { get; set; }
 
@@ -255,6 +257,7 @@ internal static partial class Program
         public double ClosestBoxDistance { get; set; } = double.NaN;
     }
 
+#if false // Other version of PreferenceBox (Program.8.cs), left out of the build.
     /// <summary>
     /// Record equality compares the HashSet members by reference, not by their contents.
     /// </summary>
@@ -281,4 +284,5 @@ internal static partial class Program
         float Status,
         BoxOutputVariables OutputVariables,
         BoxSignalRules SignalRules);
+#endif
 }

@@ -5,6 +5,7 @@ namespace OmsiSmartPreference;
 
 internal static partial class Program
 {
+#if false // Repeat of BoxSignalRules (Program.8.cs), left out of the build.
     /// <summary>
     /// Holds a separate green list and red list for each of the three movements.
     /// </summary>
@@ -15,6 +16,7 @@ internal static partial class Program
         IReadOnlyList<string> StraightRed,
         IReadOnlyList<string> LeftRed,
         IReadOnlyList<string> RightRed);
+#endif
 
     /// <summary>
     /// Source defaults to Bus and both queue fields to zero, so a request built without queue data
@@ -55,7 +57,7 @@ internal static partial class Program
         float SpeedKmh,
         VehicleSource Source);
 
-    private sealed record QueueStats(
+    private sealed partial record QueueStats(
         PreferenceBox Box,
         int VehicleCount,
         double LengthMeters,

@@ -11,6 +11,7 @@ public partial class OmsiHook : IDisposable
     {
         state = new SimulatedState(memory);
         memory.BeforeRead = state.Refresh;
+        state.D3DContextChanged += RaiseD3DContext;
         Globals = new OmsiGlobals(memory, Layout.Globals);
     }
 

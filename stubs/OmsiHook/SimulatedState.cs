@@ -57,6 +57,7 @@ internal sealed partial class SimulatedState
             try
             {
                 if (clockAdvances) WriteClock(clockStart + sinceLoad.Elapsed);
+                RunAmpelGroups();
             }
             finally
             {
@@ -86,8 +87,12 @@ internal sealed partial class SimulatedState
         // As in OMSI, the road-vehicle list holds every vehicle; the AI list holds the AI ones again.
         var vehicles = root.Prop("roadVehicles").Items().Concat(root.Prop("aiRoadVehicles").Items()).ToList();
         var addresses = vehicles.Select((vehicle, slot) => LayVehicle(Layout.Objects + slot * Layout.ObjectSpacing, vehicle)).ToList();
-        LayList(Layout.RoadVehicleListOwner, addresses);
+        // An AI vehicle with "inRoadList": false stands only in the AI list.
+        LayList(Layout.RoadVehicleListOwner, addresses.Where((_, slot) => vehicles[slot].Prop("inRoadList").ValueKind != JsonValueKind.False));
         LayList(Layout.AiRoadVehicleListOwner, addresses.Skip(root.Prop("roadVehicles").Items().Count()));
+        LayWorld(root, vehicles, addresses);
+        LayBoarding(root, vehicles, addresses);
+        LoadD3DContext(root);
     }
 
     private void WriteClock(DateTime now)
@@ -119,6 +124,7 @@ internal sealed partial class SimulatedState
     {
         memory.Poke(address + Layout.VehicleIdCode, (uint)vehicle.Int("idCode"));
         memory.Poke(address + Layout.VehicleMarkedForKilling, vehicle.Bool("markedForKilling"));
+        LayVehicleTextures(address, vehicle);
 
         int complMapObj = address + Layout.ObjectSpacing - 0x100;
         memory.Poke(address + Layout.ComplMapObjPointer, complMapObj);

@@ -15,5 +15,9 @@ internal static class Trace
         lock (Sync) File.AppendAllText(path, line + Environment.NewLine);
     }
 
-    public static string Format(object? value) => Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
+    /// <summary>A struct with fields is shown field by field, e.g. {x=1, y=0, z=2}.</summary>
+    public static string Format(object? value) =>
+        value is { } v && v.GetType() is { IsValueType: true, IsPrimitive: false, IsEnum: false } type && type.GetFields().Length > 0
+            ? "{" + string.Join(", ", type.GetFields().Select(field => field.Name + "=" + Format(field.GetValue(v)))) + "}"
+            : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
 }

@@ -1,0 +1,26 @@
+using System.Diagnostics;
+
+namespace OmsiBoardingBalancer;
+
+/// <summary>
+/// Members that .NET Framework 4.8 lacks and the part calls: float/double IsFinite and
+/// Environment.TickCount64 (milliseconds of the monotonic clock, the one the state-event publisher
+/// stamps its snapshots with).
+/// </summary>
+internal static class NetCompat
+{
+    extension(float)
+    {
+        public static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
+    }
+
+    extension(double)
+    {
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+
+    extension(Environment)
+    {
+        public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
+    }
+}
