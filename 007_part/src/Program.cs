@@ -30,7 +30,8 @@ internal class Program
         while (true)
         {
             var input = await Console.In.ReadLineAsync();
-            if (input == null) continue;
+            // End of input stops the radio and ends the program; reading on would only give null.
+            if (input == null) { StopRadio(); return; }
 
             // Empty entries are dropped, so repeated spaces between words still give the command
             // and its argument.
@@ -117,6 +118,7 @@ internal class Program
 
             audioStream = null;
             outputDevice = null;
+            volumeProvider = null;
             isPlaying = false;
             Console.WriteLine("⏹ Rádio zastaveno.");
         }
