@@ -1,11 +1,9 @@
 using System.Diagnostics;
 
-namespace OmsiBoardingBalancer;
-
 /// <summary>
-/// Members that .NET Framework 4.8 lacks and the part calls: float/double IsFinite and
+/// Members that .NET Framework 4.8 lacks and the parts call: float/double IsFinite and
 /// Environment.TickCount64 (milliseconds of the monotonic clock, the one the state-event publisher
-/// stamps its snapshots with).
+/// stamps its snapshots with). 001, 004 and 006 compile this one file.
 /// </summary>
 internal static class NetCompat
 {

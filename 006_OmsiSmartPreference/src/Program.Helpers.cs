@@ -192,17 +192,3 @@ internal static partial class Program
         }
     }
 }
-
-/// <summary>double.IsFinite and float.IsFinite, which net48 lacks.</summary>
-internal static class FiniteNumberExtensions
-{
-    extension(double)
-    {
-        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
-    }
-
-    extension(float)
-    {
-        public static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
-    }
-}

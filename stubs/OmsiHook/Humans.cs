@@ -73,7 +73,7 @@ internal sealed partial class SimulatedState
         int[] stops = root.Prop("stops").Items().Select(stop => LayMatrix(stop)).ToArray();
         var humans = root.Prop("humans").Items().ToList();
         int[] humanAddresses = humans.Select((human, slot) => LayHuman(Layout.Humans + slot * Layout.ObjectSpacing, human, stops, addresses)).ToArray();
-        int humanArray = IntArray(humanAddresses);
+        int humanArray = DelphiArray(humanAddresses);
         memory.Poke(Layout.Globals + Layout.GlobalsHumans, humanArray);
 
         JsonElement map = root.Prop("map");

@@ -384,7 +384,7 @@ internal sealed partial class SimulatedState
         memory.Poke(Layout.Globals + Layout.GlobalsMap, address);
         memory.Poke(address + Layout.MapName, memory.AllocString(StateText(map, "name")));
         var tiles = map.Prop("tiles").Items().ToList();
-        memory.Poke(address + Layout.MapKacheln, IntArray(tiles.Select(tile => tile.Prop("loaded").ValueKind == JsonValueKind.False ? 0 : LayTile(tile))));
+        memory.Poke(address + Layout.MapKacheln, DelphiArray(tiles.Select(tile => tile.Prop("loaded").ValueKind == JsonValueKind.False ? 0 : LayTile(tile))));
         memory.Poke(address + Layout.MapKachelInfos, LayStructArray(tiles, 8, (at, tile) =>
         {
             memory.Poke(at, tile.Int("x"));
@@ -395,17 +395,17 @@ internal sealed partial class SimulatedState
     private int LayTile(JsonElement tile)
     {
         int address = AllocMapObject(0x100);
-        memory.Poke(address + Layout.KachelComplObj, IntArray(tile.Prop("objects").Items().Select(LayTileObject)));
+        memory.Poke(address + Layout.KachelComplObj, DelphiArray(tile.Prop("objects").Items().Select(LayTileObject)));
         int groups = LayStructArray(tile.Prop("ampelGroups").Items().ToList(), Layout.AmpelGroupStride, LayAmpelGroup);
         memory.Poke(address + Layout.KachelAmpelGroups, groups);
-        memory.Poke(address + Layout.KachelPathGroups, IntArray(tile.Prop("pathGroups").Items().Select(group =>
+        memory.Poke(address + Layout.KachelPathGroups, DelphiArray(tile.Prop("pathGroups").Items().Select(group =>
         {
             int at = AllocMapObject(0x10);
             memory.Poke(at + OmsiPathGroup.AmpelOffset, group.Int("ampel", -1));
             memory.Poke(at + OmsiPathGroup.PlatzTestOffset, (byte)group.Int("platzTest"));
             return at;
         })));
-        memory.Poke(address + Layout.KachelPathSegments, IntArray(tile.Prop("pathSegments").Items().Select(segment => LaySegment(segment, groups))));
+        memory.Poke(address + Layout.KachelPathSegments, DelphiArray(tile.Prop("pathSegments").Items().Select(segment => LaySegment(segment, groups))));
         return address;
     }
 

@@ -116,7 +116,7 @@ internal sealed partial class SimulatedState
         int list = AllocArray(0x10);
         memory.Poke(ownerPointer, owner);
         memory.Poke(owner + Layout.ListOwnerFList, list);
-        memory.Poke(list + Layout.ListItems, IntArray(items));
+        memory.Poke(list + Layout.ListItems, DelphiArray(items));
         memory.Poke(list + Layout.ListCount, items.Length);
     }
 
@@ -130,27 +130,18 @@ internal sealed partial class SimulatedState
         memory.Poke(address + Layout.ComplMapObjPointer, complMapObj);
         var vars = vehicle.Prop("vars").Members().ToList();
         var stringVars = vehicle.Prop("stringVars").Members().ToList();
-        memory.Poke(complMapObj + Layout.ComplMapObjVarNames, IntArray(vars.Select(v => memory.AllocString(v.Name))));
-        memory.Poke(complMapObj + Layout.ComplMapObjStringVarNames, IntArray(stringVars.Select(v => memory.AllocString(v.Name))));
-        memory.Poke(address + Layout.PublicVarsPointer, FloatArray(vars.Select(v => (float)v.Value.GetDouble())));
-        memory.Poke(address + Layout.StringVarsPointer, IntArray(stringVars.Select(v => memory.AllocString(v.Value.GetString() ?? ""))));
+        memory.Poke(complMapObj + Layout.ComplMapObjVarNames, DelphiArray(vars.Select(v => memory.AllocString(v.Name))));
+        memory.Poke(complMapObj + Layout.ComplMapObjStringVarNames, DelphiArray(stringVars.Select(v => memory.AllocString(v.Name))));
+        memory.Poke(address + Layout.PublicVarsPointer, DelphiArray(vars.Select(v => (float)v.Value.GetDouble())));
+        memory.Poke(address + Layout.StringVarsPointer, DelphiArray(stringVars.Select(v => memory.AllocString(v.Value.GetString() ?? ""))));
         return address;
     }
 
     /// <summary>A Delphi-style array: the length as int just before the items the pointer names.</summary>
-    private int IntArray(IEnumerable<int> values)
+    private unsafe int DelphiArray<T>(IEnumerable<T> values) where T : unmanaged
     {
-        int[] items = values.ToArray();
-        int address = AllocArray(4 + items.Length * 4) + 4;
-        memory.Poke(address - 4, items.Length);
-        memory.PokeArray(address, items);
-        return address;
-    }
-
-    private int FloatArray(IEnumerable<float> values)
-    {
-        float[] items = values.ToArray();
-        int address = AllocArray(4 + items.Length * 4) + 4;
+        T[] items = values.ToArray();
+        int address = AllocArray(4 + items.Length * sizeof(T)) + 4;
         memory.Poke(address - 4, items.Length);
         memory.PokeArray(address, items);
         return address;

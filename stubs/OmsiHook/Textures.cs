@@ -134,7 +134,7 @@ internal sealed partial class SimulatedState
         int parent = vehicle.Int("scriptParent", -1);
         memory.Poke(address + Layout.VehicleScriptParent, parent >= 0 ? Layout.Objects + parent * Layout.ObjectSpacing : 0);
         memory.Poke(address + Layout.VehicleScriptTextures,
-            IntArray(vehicle.Prop("scriptTextures").Items().Select(pointer => unchecked((int)(uint)pointer.GetDouble()))));
+            DelphiArray(vehicle.Prop("scriptTextures").Items().Select(pointer => unchecked((int)(uint)pointer.GetDouble()))));
     }
 
     private void LoadD3DContext(JsonElement root)

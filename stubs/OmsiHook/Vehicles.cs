@@ -89,7 +89,7 @@ internal sealed partial class SimulatedState
         memory.Poke(address + Layout.VehicleLocalVelocityZ, (float)(vehicle.Num("speed") / 3.6));
         memory.Poke(address + Layout.VehiclePassCabinNext, vehicle.Bool("cabinNext"));
         memory.Poke(address + Layout.VehiclePassCabinPrev, vehicle.Bool("cabinPrev"));
-        memory.Poke(address + Layout.VehicleEntriesReq, FloatArray(vehicle.Prop("entries").Items().Select(v => (float)v.GetDouble())));
+        memory.Poke(address + Layout.VehicleEntriesReq, DelphiArray(vehicle.Prop("entries").Items().Select(v => (float)v.GetDouble())));
         JsonElement schedule = vehicle.Prop("schedule");
         memory.Poke(address + Layout.VehicleScheduledNextBusstopDist, (float)schedule.Num("AI_Scheduled_NextBusstopDist", -1));
         memory.Poke(address + Layout.VehicleScheduledNextBusstopIndex, schedule.Int("AI_Scheduled_NextBusstopIndex", -1));
