@@ -3,7 +3,7 @@
 // this stand-in's own choice.
 namespace OmsiHook;
 
-internal static class Layout
+internal static partial class Layout
 {
     // Hard-coded by the callers (Globals is the stand-in's choice).
     public const int RoadVehicleListOwner = 0x0086_1508;

@@ -21,10 +21,8 @@ using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Globalization;
 using System.Threading.Channels;
-using O3DParse;
 using DiscordRPC;
 using RalmeTo.Services;
-using AudioAnnouncementService = RalmeTo.Services.AudioService;
 
 namespace RalmeTo
 {

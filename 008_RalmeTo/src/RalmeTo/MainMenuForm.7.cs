@@ -9,7 +9,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Windows.Forms;
-using RalmeTo.UiStyles;
 
 namespace RalmeTo
 {

@@ -13,7 +13,7 @@ namespace RalmeTo
     /// Wraps the single OmsiHook instance created in the constructor and reads game state through
     /// it.
     /// </summary>
-    public class OmsiHookHandler
+    public partial class OmsiHookHandler
     {
         private OmsiHook.OmsiHook omsi;
 
@@ -226,6 +226,7 @@ namespace RalmeTo
 
 
 
+#if false // Repeat of CustomMessageBox.cs.
     public class CustomMessageBox : Form
     {
         private Label lblMessage;
@@ -289,4 +290,5 @@ namespace RalmeTo
             box.ShowDialog();
         }
     }
+#endif
 }

@@ -4,8 +4,9 @@ using RestSharp;
 
 namespace Ralmeto
 {
-    internal class Updater
+    internal partial class Updater
     {
+#if false // Repeats of updater.cs.
         public class ProductVersion
         {
             public int id { get; set; }
@@ -34,17 +35,20 @@ namespace Ralmeto
             public string? version_string { get; set; }
         }
 
+#endif
         public Updater()
         {
             System.Diagnostics.Debug.WriteLine(getAppVersion().ToString());
         }
 
+#if false // Repeat of updater.cs.
         public Version getAppVersion()
         {
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
             var version = assembly.GetName().Version;
             return version ?? new Version(0, 0, 0);
         }
+#endif
 
         private async Task<ProductVersion?> GetAppLatestVersion()
         {

@@ -7,7 +7,7 @@ using RestSharp;
 
 namespace Ralmeto
 {
-    internal class Updater
+    internal partial class Updater
     {
         public Version getAppVersion()
         {

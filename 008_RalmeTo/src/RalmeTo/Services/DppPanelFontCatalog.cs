@@ -197,13 +197,15 @@ internal sealed partial class DppPanelFontCatalog
         };
     }
 
-    [GeneratedRegex(@"^FONT\s+")]
-    private static partial Regex FontStartRegex();
+    // net48 has no regex source generator.
+    private static readonly Regex fontStartRegex = new(@"^FONT\s+");
+    private static Regex FontStartRegex() => fontStartRegex;
 
     /// <summary>
     /// Bit data must be lowercase hex, the code exactly four hex digits, and only the offset may be
     /// negative.
     /// </summary>
-    [GeneratedRegex(@"^(?<code>[0-9a-fA-F]{4})\s+\[(?<width>\d+),(?<height>\d+),(?<offset>-?\d+)\],b'(?<bits>[0-9a-f]*)'$")]
-    private static partial Regex GlyphRegex();
+    // net48 has no regex source generator.
+    private static readonly Regex glyphRegex = new(@"^(?<code>[0-9a-fA-F]{4})\s+\[(?<width>\d+),(?<height>\d+),(?<offset>-?\d+)\],b'(?<bits>[0-9a-f]*)'$");
+    private static Regex GlyphRegex() => glyphRegex;
 }

@@ -481,6 +481,7 @@ internal static partial class GpsHofStopMapper
         return output.ToString();
     }
 
-    [GeneratedRegex("<[^>]*>", RegexOptions.CultureInvariant)]
-    private static partial Regex AngleTagRegex();
+    // net48 has no regex source generator.
+    private static readonly Regex angleTagRegex = new("<[^>]*>", RegexOptions.CultureInvariant);
+    private static Regex AngleTagRegex() => angleTagRegex;
 }

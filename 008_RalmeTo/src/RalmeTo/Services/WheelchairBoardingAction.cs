@@ -1,4 +1,3 @@
-using RalmeTo.ModelClasses;
 
 namespace RalmeTo.Services;
 

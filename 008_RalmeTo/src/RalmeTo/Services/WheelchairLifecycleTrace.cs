@@ -1,4 +1,3 @@
-using RalmeTo.Models;
 
 namespace RalmeTo.Services;
 internal static class WheelchairLifecycleTrace

@@ -1,5 +1,4 @@
 using System.Numerics;
-using RalmeTo.Models;
 
 namespace RalmeTo.Services;
 

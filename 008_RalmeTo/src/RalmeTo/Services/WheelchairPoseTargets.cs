@@ -1,7 +1,6 @@
 using System.Numerics;
 using System.Text.Json;
 using OmsiHook;
-using RalmeTo_C_.Models;
 
 namespace RalmeTo.Services;
 

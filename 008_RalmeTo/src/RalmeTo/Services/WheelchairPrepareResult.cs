@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Numerics;
 using System.Text.Json;
 using OmsiHook;
-using RalmeTo_C_.Models;
 
 namespace RalmeTo.Services;
 

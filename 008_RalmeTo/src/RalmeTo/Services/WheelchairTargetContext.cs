@@ -1,8 +1,6 @@
 using System.Net.Http;
 using System.Windows.Forms;
 using OmsiHook;
-using RalmeTo.Objects;
-using RalmeTo.Utilities;
 
 namespace RalmeTo.Services
 {
