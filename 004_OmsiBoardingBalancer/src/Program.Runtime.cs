@@ -638,13 +638,36 @@ internal static partial class Program
         }
 
         /// <summary>
-        /// The stops still ahead on the bus's trip. OmsiHook gives this part no stop list of the
-        /// trip, so the set stays empty and no trip filter applies.
+        /// The stops still ahead on the bus's trip: those after its next stop in the timetable's
+        /// stop list of the trip it runs. Without a valid schedule the set stays empty and no trip
+        /// filter applies. The set is kept while the key stays the same.
         /// </summary>
         private ISet<string> GetScheduledDownstreamStopNames(OmsiHook.OmsiHook omsi, VehicleTarget frontTarget)
         {
-            scheduledPassengerRouteKey = new ScheduledPassengerRouteKey(
-                mapName, frontTarget.IdCode, -1, frontTarget.NextStationIndex, frontTarget.NextStationCode);
+            bool scheduled = SafeRead(() => frontTarget.Vehicle.AI_Scheduled_Info_Valid, false);
+            int tripIndex = scheduled ? SafeRead(() => frontTarget.Vehicle.AI_Scheduled_Trip, -1) : -1;
+            int tripStopIndex = scheduled ? SafeRead(() => frontTarget.Vehicle.AI_Scheduled_NextBusstop, -1) : -1;
+            ScheduledPassengerRouteKey key = new(
+                mapName, frontTarget.IdCode, tripIndex, tripStopIndex, frontTarget.NextStationCode);
+            if (scheduledPassengerRouteKey == key)
+            {
+                return scheduledDownstreamStops;
+            }
+
+            scheduledPassengerRouteKey = key;
+            scheduledDownstreamStops = EmptyRouteStopSet;
+            OmsiTTTrip[] trips = tripIndex >= 0 && tripStopIndex >= 0
+                ? SafeRead(() => omsi.Globals.TimeTableManager.Trips, Array.Empty<OmsiTTTrip>())
+                : Array.Empty<OmsiTTTrip>();
+            if (tripIndex >= 0 && tripIndex < trips.Length && trips[tripIndex].busstops is { } busstops)
+            {
+                scheduledDownstreamStops = new HashSet<string>(
+                    busstops.Skip(tripStopIndex + 1)
+                        .Select(busstop => PassengerDoorStagingLifecyclePolicy.NormalizeRouteStopName(busstop.name))
+                        .Where(name => name.Length > 0),
+                    StringComparer.OrdinalIgnoreCase);
+            }
+
             return scheduledDownstreamStops;
         }
 

@@ -2,9 +2,11 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Ralmeto;
@@ -67,11 +69,11 @@ public static class UserSession
     /// True only when the service answers with a success status; a null response or any error
     /// status gives false.
     /// </summary>
-    public static async Task<bool> validateLogin()
+    public static async Task<bool> validateLogin(CancellationToken cancellationToken = default)
     {
         var requestHandler = new RequestsHandler("https://api.example:84/api/");
         // The server expects the "Token " prefix before the token value.
-        var response = await requestHandler.getRestData("getLastValidRole/", RestSharp.Method.Get, null, new Dictionary<string, string> { { "Authorization", "Token " + Token } });
+        var response = await requestHandler.getRestData("getLastValidRole/", RestSharp.Method.Get, null, new Dictionary<string, string> { { "Authorization", "Token " + Token } }, cancellationToken);
 
         if (response != null)
         {
@@ -83,6 +85,54 @@ public static class UserSession
         }
         return false;
     }
+
+    /// <summary>
+    /// When the roles came from the server; null for a session restored from the file, whose roles
+    /// are only what was saved.
+    /// </summary>
+    private static DateTime? roleClaimsReceivedUtc;
+
+    /// <summary>
+    /// Takes over a fresh sign-in. With persist the session is written to session.json for the
+    /// next start; otherwise a saved file is removed.
+    /// </summary>
+    public static void EstablishAuthenticatedSession(string token, string username, IEnumerable<string>? roles, bool persist)
+    {
+        Token = token;
+        LoggedInUsername = username;
+        UserRole = roles?.ToList() ?? new List<string>();
+        IsUserLoggedIn = true;
+        stay_logged_in = persist;
+        roleClaimsReceivedUtc = DateTime.UtcNow;
+        if (persist)
+            SaveSession();
+        else if (File.Exists(session_path))
+            File.Delete(session_path);
+    }
+
+    /// <summary>
+    /// Marks the session LoadSession read as logged in once validateLogin accepted its token.
+    /// </summary>
+    public static void ActivateValidatedRestoredSession()
+    {
+        IsUserLoggedIn = true;
+        roleClaimsReceivedUtc = null;
+    }
+
+    public static void Clear(bool deleteSavedSession)
+    {
+        IsUserLoggedIn = false;
+        LoggedInUsername = null;
+        UserRole = new List<string>();
+        Token = null;
+        stay_logged_in = false;
+        roleClaimsReceivedUtc = null;
+        if (deleteSavedSession && File.Exists(session_path))
+            File.Delete(session_path);
+    }
+
+    public static bool AreRoleClaimsFresh(TimeSpan maximumAge) =>
+        roleClaimsReceivedUtc is { } received && DateTime.UtcNow - received <= maximumAge;
 
 }
 

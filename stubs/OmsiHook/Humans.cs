@@ -16,12 +16,15 @@ namespace OmsiHook;
 
 public enum OmsiHumanAIMode : byte
 {
+    amAwaitCommands = 0,
     Neutral = 1,
     EnterVehicle = 2,
+    Passenger = 3,
 }
 
 public enum OmsiHumanAIModeEX : byte
 {
+    amebAwaitCommands = 0,
     PassengerStaging = 1,
     OmsiHumanAIModeNormal = PassengerStaging,
     OmsiHumanAIModeFixExit2 = 2,

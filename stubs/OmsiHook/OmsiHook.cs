@@ -12,6 +12,9 @@ public partial class OmsiHook : IDisposable
         state = new SimulatedState(memory);
         memory.BeforeRead = state.Refresh;
         state.D3DContextChanged += RaiseD3DContext;
+        RemoteMethods.Game = state;
+        state.Loaded += RaiseStateEvents;
+        state.Exited += RaiseExited;
         Globals = new OmsiGlobals(memory, Layout.Globals);
     }
 

@@ -66,6 +66,7 @@ internal sealed partial class SimulatedState
             DateTime now = DateTime.UtcNow;
             if ((now - lastCheck).TotalMilliseconds < 250) return;
             lastCheck = now;
+            if (GameExited()) return;
             string? path = StatePath;
             if (path != null && File.Exists(path) && File.GetLastWriteTimeUtc(path) != loadedWriteTime) TryLoad();
         }
@@ -73,6 +74,7 @@ internal sealed partial class SimulatedState
 
     private void Load(JsonElement root)
     {
+        var wheelchairScene = CaptureWheelchairScene();
         memory.Clear();
         nextArray = Layout.Arrays;
 
@@ -92,7 +94,10 @@ internal sealed partial class SimulatedState
         LayList(Layout.AiRoadVehicleListOwner, addresses.Skip(root.Prop("roadVehicles").Items().Count()));
         LayWorld(root, vehicles, addresses);
         LayBoarding(root, vehicles, addresses);
+        LayWheelchairScene(root, addresses, wheelchairScene);
         LoadD3DContext(root);
+        LayTelemetry(root, vehicles, addresses);
+        LayHofTrips(vehicles, addresses);
     }
 
     private void WriteClock(DateTime now)

@@ -35,5 +35,6 @@ internal sealed partial class SimulatedState
         int address = AllocArray(0x10);
         memory.Poke(Layout.Globals + Layout.GlobalsTimeTableManager, address);
         memory.Poke(address + Layout.TimeTableLines, DelphiArray(timetable.Prop("lines").Items().Select(line => memory.AllocString(line.GetString() ?? ""))));
+        LayTrips(address, timetable);
     }
 }

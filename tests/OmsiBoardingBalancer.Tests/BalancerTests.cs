@@ -110,6 +110,26 @@ public class BalancerTests
         Assert.Equal(2, run.Trace.Count(line => line.EndsWith("6C4 = 769")));
     }
 
+    [Theory]
+    [InlineData(true, new[] { "0x20106C4" })]
+    [InlineData(false, new[] { "0x20106C4", "0x20146C4" })]
+    public void Stage_waiting_skips_passengers_whose_target_is_not_ahead_on_the_trip(bool scheduled, string[] staged)
+    {
+        Run run = Start(state =>
+        {
+            NoWheelchair(state);
+            Human(state, 4)["targetStation"] = "Ahead";
+            state["humans"]!.AsArray().Add(JsonNode.Parse(Human(state, 4).ToJsonString().Replace("5005", "5006").Replace("[3,0,1]", "[3,0,-2]").Replace("Ahead", "Elsewhere")));
+            JsonNode schedule = state["roadVehicles"]![0]!["schedule"]!;
+            schedule["AI_Scheduled_Info_Valid"] = scheduled;
+            schedule["AI_Scheduled_Trip"] = 0;
+            schedule["AI_Scheduled_NextBusstop"] = 1;
+            state["timetable"] = JsonNode.Parse("""{"trips":[{"name":"177_1.ttp","busstops":["Start","Here","Ahead","Further"]}]}""");
+        }, "--stage-waiting").Tick(0);
+
+        Assert.Equal(staged, run.Trace.Where(line => line.EndsWith("6C4 = 257")).Select(line => line.Substring(12, 9)).OrderBy(address => address));
+    }
+
     [Fact]
     public void A_staged_passenger_still_held_is_restored_on_shutdown()
     {

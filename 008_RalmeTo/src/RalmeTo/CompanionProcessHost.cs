@@ -45,7 +45,7 @@ internal static class CompanionProcessHost
         // With "--", only what follows it is passed on. For example, "--companion-host balancer x
         // -- a b" passes ["a","b"] and drops x. Without "--", everything after the id is passed.
         var separator = Array.FindIndex(arguments, 2, value => value == "--");
-        var childArguments = separator >= 0 ? arguments[(separator + 1)..] : arguments[2..];
+        var childArguments = arguments.Skip(separator >= 0 ? separator + 1 : 2).ToArray();
         exitCode = Run(arguments[1], childArguments, probeOnly: false);
         return true;
     }

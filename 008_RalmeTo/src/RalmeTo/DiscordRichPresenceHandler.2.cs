@@ -83,10 +83,10 @@ namespace RalmeTo
                 },
 
 
-                Buttons = new Button[]
+                Buttons = new DiscordRPC.Button[]
                 {
-                    new Button { Label = "Download mapy", Url = "https://downloads.example/map" },
-                    new Button { Label = "Discord Server", Url = "https://community.example/invite" }
+                    new DiscordRPC.Button { Label = "Download mapy", Url = "https://downloads.example/map" },
+                    new DiscordRPC.Button { Label = "Discord Server", Url = "https://community.example/invite" }
                 }
             };
 

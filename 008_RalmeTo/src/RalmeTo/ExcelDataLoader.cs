@@ -50,6 +50,8 @@ namespace RalmeTo
 
                 using (var package = new ExcelPackage(new FileInfo(filePath)))
                 {
+                    // EPPlus 4 counts worksheets from 1 unless told otherwise.
+                    package.Compatibility.IsWorksheets1Based = false;
                     var worksheet = package.Workbook.Worksheets[0];
                     int dimRows = worksheet.Dimension.Rows;
 

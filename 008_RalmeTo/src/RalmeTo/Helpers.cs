@@ -79,7 +79,7 @@ namespace Ralmeto
     /// Connects the live connection to the simulator. Every 5 seconds it sends the player's bus
     /// state, and it forwards incoming map data to the local map server.
     /// </summary>
-    internal class MessagesFromOmsiSender
+    internal class MessagesFromOmsiSender : IAsyncDisposable
     {
         private WebsocketHandler Wsh;
         OmsiHookHandler OmsiHandler;
@@ -152,6 +152,14 @@ namespace Ralmeto
             Debug.WriteLine("started");
             sendUpdate.Start();
             await Wsh.startWs();
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            sendUpdate.Stop();
+            sendUpdate.Dispose();
+            Wsh.MessageReceived -= messageReceiver;
+            await Wsh.stopWs();
         }
 
         private async void messageReceiver(string message) {

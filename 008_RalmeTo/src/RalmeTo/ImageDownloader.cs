@@ -31,9 +31,6 @@ namespace RalmeTo
         public ImageDownloader()
         {
             
-            // EPPlus refuses to open any package until LicenseContext is set, so this has to run
-            // before GetValueFromExcel is first called.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             httpClient = new HttpClient();
             LoadMappingFromTxt();
         }

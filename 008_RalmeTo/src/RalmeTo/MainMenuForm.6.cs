@@ -115,7 +115,7 @@ public partial class MainMenuForm : BaseForm
         // newer one.
         if (
             legacyTerminalStopGuardGeneration
-            == System.Threading.Volatile.Read(in playerVehicleGeneration)
+            == System.Threading.Volatile.Read(ref playerVehicleGeneration)
         )
         {
             // Every write passes the vehicle, its IDCode and the hook's active-vehicle generation,
@@ -134,7 +134,7 @@ public partial class MainMenuForm : BaseForm
         if (
             gpsOwnershipCaptured
             && gpsOwnershipGeneration
-                == System.Threading.Volatile.Read(in playerVehicleGeneration)
+                == System.Threading.Volatile.Read(ref playerVehicleGeneration)
         )
         {
             // This writes the same stop-correction variable as the legacy branch. When both

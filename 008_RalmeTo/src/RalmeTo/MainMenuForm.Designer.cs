@@ -2,6 +2,15 @@ namespace RalmeTo
 {
     partial class MainMenuForm
     {
+        private System.ComponentModel.IContainer components = null;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                components?.Dispose();
+            base.Dispose(disposing);
+        }
+
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MainMenuForm));
@@ -321,9 +330,11 @@ namespace RalmeTo
             // 
             // overviewLayout
             // 
-            overviewLayout.ColumnCount = 1;
+            overviewLayout.ColumnCount = 2;
             overviewLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            overviewLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 164F));
             overviewLayout.Controls.Add(lblHeroTitle, 0, 0);
+            overviewLayout.Controls.Add(heroReadyPill, 1, 0);
             overviewLayout.Dock = System.Windows.Forms.DockStyle.Fill;
             overviewLayout.Location = new System.Drawing.Point(0, 0);
             overviewLayout.Margin = new System.Windows.Forms.Padding(0);
@@ -539,5 +550,45 @@ namespace RalmeTo
             statusGrid.ResumeLayout(false);
             ResumeLayout(false);
         }
+
+        private System.Windows.Forms.TableLayoutPanel rootLayout;
+        private System.Windows.Forms.Panel headerPanel;
+        private System.Windows.Forms.TableLayoutPanel headerLayout;
+        private System.Windows.Forms.TableLayoutPanel brandLayout;
+        private System.Windows.Forms.Label lblTitle;
+        private System.Windows.Forms.Label lblHeaderSubtitle;
+        private RalmeTo.UI.StatusPill headerBadge;
+        private System.Windows.Forms.Label txtLoggedInUser;
+        private System.Windows.Forms.TableLayoutPanel bodyLayout;
+        private System.Windows.Forms.Panel sidebarPanel;
+        private System.Windows.Forms.TableLayoutPanel sidebarLayout;
+        private System.Windows.Forms.Label lblNavigation;
+        private RalmeTo.UI.ModernButton btnMultiplayer;
+        private RalmeTo.UI.ModernButton button1;
+        private RalmeTo.UI.ModernButton btnAssistantCenter;
+        private RalmeTo.UI.ModernButton btnGpsService;
+        private System.Windows.Forms.Label sidebarNote;
+        private System.Windows.Forms.TableLayoutPanel contentLayout;
+        private System.Windows.Forms.TableLayoutPanel overviewLayout;
+        private System.Windows.Forms.Label lblHeroTitle;
+        private RalmeTo.UI.StatusPill heroReadyPill;
+        private System.Windows.Forms.Label lblActions;
+        private System.Windows.Forms.TableLayoutPanel actionGrid;
+        private RalmeTo.UI.ModernButton btnUpdate;
+        private RalmeTo.UI.ModernButton btnDriverProfile;
+        private RalmeTo.UI.ModernButton btnReadme;
+        private RalmeTo.UI.ModernButton btnHlaseniHof;
+        private System.Windows.Forms.Label lblSystems;
+        private System.Windows.Forms.Panel statusPanel;
+        private System.Windows.Forms.TableLayoutPanel statusGrid;
+        private RalmeTo.UI.StatusPill lblOmsiStatus;
+        private RalmeTo.UI.StatusPill lblServerStatus;
+        private RalmeTo.UI.StatusPill lblRadioStatus;
+        private RalmeTo.UI.StatusPill lblPerfLabStatus;
+        private RalmeTo.UI.StatusPill lblPreferenceStatus;
+        private RalmeTo.UI.StatusPill lblBalancerStatus;
+        private RalmeTo.UI.StatusPill lblCitelnaPrahaStatus;
+        private RalmeTo.UI.StatusPill lblReflectionStatus;
+        private RalmeTo.UI.StatusPill lblMapStatus;
     }
 }

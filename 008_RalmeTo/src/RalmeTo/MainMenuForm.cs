@@ -166,7 +166,8 @@ namespace RalmeTo
                 position.Delay,
                 position.StopTimes);
 
-            Task mapaPidTask = MessagesFromOmsiSender.SendMapaPidData(
+            // The live link exists only while btnMultiplayer's connection runs.
+            Task mapaPidTask = MessagesFromOmsiSender?.SendMapaPidData(
                 (double)latitude,
                 (double)longitude,
                 position.Rotation,
@@ -183,7 +184,7 @@ namespace RalmeTo
                 position.Eco,
                 position.Usb,
                 position.Delay,
-                position.StopTimes);
+                position.StopTimes) ?? Task.CompletedTask;
 
             // WhenAll waits for both requests even if one of them fails, and then faults with that
             // failure.

@@ -23,6 +23,7 @@ namespace RalmeTo
         {
             Debug.WriteLine("Nová instance OmsiHookHandler vytvořena.");
             omsi = new OmsiHook.OmsiHook();
+            SubscribeOmsiEvents();
         }
 
 

@@ -165,7 +165,7 @@ namespace RalmeTo
 			}
 			// The generation is read once. It is then used both to confirm the vehicle and as part
 			// of the grace key, so a vehicle change during this call restarts the window.
-			int expectedGeneration = Volatile.Read(in activeVehicleGeneration);
+			int expectedGeneration = Volatile.Read(ref activeVehicleGeneration);
 			if (!IsExpectedActiveVehicle(vehicle, stalePlan.VehicleIdCode, expectedGeneration))
 			{
 				return WheelchairRidePlanLookupResult.Invalid;
@@ -393,7 +393,7 @@ namespace RalmeTo
 
 		private bool IsExpectedActiveVehicle(OmsiHook.OmsiRoadVehicleInst expectedVehicle, uint expectedVehicleIdCode, int expectedGeneration)
 		{
-			if (expectedGeneration == Volatile.Read(in activeVehicleGeneration))
+			if (expectedGeneration == Volatile.Read(ref activeVehicleGeneration))
 			{
 				return IsCurrentPlayerVehicleInstance(expectedVehicle, expectedVehicleIdCode);
 			}

@@ -30,11 +30,25 @@ internal static class Program
             return exitCode;
 
         AppPaths.EnsureCreated();
-        ApplicationConfiguration.Initialize();
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         // The using keeps the mutex owned until Main returns. The Local\ prefix limits it to the
         // current session.
         using var mutex = new Mutex(true,
             @"Local\RalmeTo.SingleInstance", out var created);
+        // Under Mono a named mutex is seen only inside its own process, so a lock on a file in the
+        // data folder also tells a second start that a copy runs.
+        using var instanceLock = new FileStream(Path.Combine(AppPaths.DataDirectory, "instance.lock"),
+            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try
+        {
+            instanceLock.Lock(0, 1);
+        }
+        catch (IOException)
+        {
+            created = false;
+        }
+
         if (!created)
         {
             System.Windows.Forms.MessageBox.Show(

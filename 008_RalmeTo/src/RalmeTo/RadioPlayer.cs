@@ -220,6 +220,9 @@ namespace RalmeTo
             }
             catch
             {
+                // A failed open is over; left pending, the next call would count it again.
+                if (pendingOpenTask is { IsFaulted: true })
+                    pendingOpenTask = null;
                 RegisterFailure();
             }
             finally

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http;
 using System.Net.Security;
 using Newtonsoft.Json;
 using RestSharp;
@@ -12,6 +13,7 @@ namespace Ralmeto
         RestClient client;
         public RequestsHandler(string serverUrl = "https://updates.example:84/api/")
         {
+            serverUrl = ServerDefs.Resolve(serverUrl);
             _serverUrl = serverUrl;
             if (serverUrl.StartsWith("https://localhost"))
             {
@@ -36,7 +38,18 @@ namespace Ralmeto
         }
 
 
-        public async Task<RestResponse> getRestData(string path, Method method = Method.Get, Dictionary<string, string>? formData = null,Dictionary<string, string>? headers = null)
+        public async Task<RestResponse> SendLoginAsync(Dictionary<string, string> credentials, CancellationToken cancellationToken)
+        {
+            var request = new RestRequest("login/", Method.Post);
+            foreach (var kvp in credentials)
+            {
+                request.AddParameter(kvp.Key, kvp.Value, ParameterType.GetOrPost);
+            }
+
+            return await client.ExecuteAsync(request, cancellationToken);
+        }
+
+        public async Task<RestResponse> getRestData(string path, Method method = Method.Get, Dictionary<string, string>? formData = null,Dictionary<string, string>? headers = null, CancellationToken cancellationToken = default)
         {
             var request = new RestRequest(path, Method.Get);
             if (formData != null)
@@ -52,7 +65,7 @@ namespace Ralmeto
                 request.AddHeaders(headers!);
             }
 
-            var response = await client.ExecuteAsync(request,method);
+            var response = await client.ExecuteAsync(request,method, cancellationToken);
             if (!(response.StatusCode == HttpStatusCode.OK))
             {
                 System.Diagnostics.Debug.WriteLine("Došlo k chybe" + response.Content);

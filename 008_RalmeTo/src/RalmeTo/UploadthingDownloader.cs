@@ -66,7 +66,7 @@ namespace Ralmeto
 
             if (_version.is_public)
             {
-                url = "https://APP_ID.ufs.sh/f/" + _version.uploadthing_file_id;
+                url = ServerDefs.Resolve("https://APP_ID.ufs.sh/f/" + _version.uploadthing_file_id);
             }
             else
             {

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http;
 using System.Net.Security;
 using System.Net.WebSockets;
@@ -64,7 +65,10 @@ namespace Ralmeto
                 if (serverUri.ToString().StartsWith("wss://localhost"))
                 {
                     Debug.WriteLine("IGNORING ALL WSS CERTS!!!");
-                    ws.Options.RemoteCertificateValidationCallback = (sender, cert, chain, errors) => errors == SslPolicyErrors.None || serverUri.IsLoopback;
+                    // net48's ClientWebSocket has no callback of its own; the process-wide one lets
+                    // through only requests to loopback hosts.
+                    ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) =>
+                        errors == SslPolicyErrors.None || (sender is WebRequest request && request.RequestUri.IsLoopback);
                 }
                 // Připojení k serveru
                 await ws.ConnectAsync(serverUri, CancellationToken.None);
@@ -78,6 +82,14 @@ namespace Ralmeto
 
                 // Čekání, dokud se vše nedokončí
                 await Task.WhenAll(receiveTask);
+            }
+        }
+
+        public async Task stopWs()
+        {
+            if (ws != null && ws.State == WebSocketState.Open)
+            {
+                await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Closing", CancellationToken.None);
             }
         }
 
@@ -147,7 +159,7 @@ namespace Ralmeto
             var rate = rates[type];
             var RateLimits = rateDefs[type];
             sanitizeTime(rate);
-            if (rate.actual_rate > RateLimits.ratePerMinute)
+            if (rate.actual_rate >= RateLimits.ratePerMinute)
             {
                 return false;
             }

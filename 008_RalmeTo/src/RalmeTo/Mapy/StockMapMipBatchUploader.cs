@@ -196,7 +196,7 @@ namespace RalmeTo.Mapy
                     // awaited.
                     if (queued != 0) await Task.WhenAll(pending.AsMemory(0, queued).ToArray()).ConfigureAwait(false);
                 }
-                finally { Array.Clear(pending); }
+                finally { Array.Clear(pending, 0, pending.Length); }
                 throw;
             }
 
@@ -212,7 +212,7 @@ namespace RalmeTo.Mapy
                     for (int slot = 0; slot < pending.Length; slot++) validate(slot, pending[slot]);
                 }
             }
-            finally { Array.Clear(pending); }
+            finally { Array.Clear(pending, 0, pending.Length); }
         }
 
         public void Dispose()

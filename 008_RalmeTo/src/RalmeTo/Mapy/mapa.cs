@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using OmsiHook;
 using System.Collections.Generic;
+using RalmeTo.Services;
 
 namespace RalmeTo.Mapy
 {
@@ -55,8 +56,8 @@ namespace RalmeTo.Mapy
   <meta charset='utf-8' />
   <title>Mapa MHD trasa</title>
   <style>html, body, #map { height:100%; margin:0; }</style>
-  <link rel='stylesheet' href='https://unpkg.com/leaflet/dist/leaflet.css' />
-  <script src='https://unpkg.com/leaflet/dist/leaflet.js'></script>
+  <style>{{LEAFLET_CSS}}</style>
+  <script>{{LEAFLET_JS}}</script>
 </head>
 <body>
 <div id='map'></div>
@@ -219,7 +220,7 @@ namespace RalmeTo.Mapy
                 // The icon is embedded as a data URI, so the page needs no file access to show it.
                 string ikonaBase64 = "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(ikonaPath));
                 webView.CoreWebView2.NavigateToString(
-                    HtmlTemplate.Replace("{{BASE64}}", ikonaBase64)
+                    LeafletAssets.InlineInto(HtmlTemplate.Replace("{{BASE64}}", ikonaBase64))
                 );
                 // The handler is attached after NavigateToString; this relies on navigation
                 // completing asynchronously after the call returns.
@@ -588,6 +589,33 @@ namespace RalmeTo.Mapy
             textureManager.UpdateTexture(buffer);
             textureManager1.UpdateTexture(buffer1);
         }
+        private readonly TaskCompletionSource<bool> shutdown = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        /// <summary>
+        /// Completes once the closed form has stopped its timers and the bus has its own textures
+        /// back.
+        /// </summary>
+        public Task ShutdownCompletion => shutdown.Task;
+
+        protected override async void OnFormClosed(FormClosedEventArgs e)
+        {
+            base.OnFormClosed(e);
+            try
+            {
+                gpsTimer?.Stop();
+                gpsTimer?.Dispose();
+                updateTimer?.Dispose();
+                await textureManager.ReleaseAsync();
+                await textureManager1.ReleaseAsync();
+                _lcdForm.Dispose();
+                omsi.Dispose();
+            }
+            finally
+            {
+                shutdown.TrySetResult(true);
+            }
+        }
+
         private void InitializeComponent()
         {
             // Tato metoda zůstane prázdná, protože její obsah je již vybudován v konstruktoru.

@@ -1,8 +1,24 @@
+using System.Collections.Immutable;
+using OmsiHook;
+
 namespace RalmeTo.Services;
 
-// SHELL (issue 18): the parts DriverWalkBusProfile validates.
-internal sealed record DriverWalkCollisionPartProfile;
+/// <summary>
+/// One rigid part of a bus the driver can walk in: the interior box (across, along and the floor
+/// height, in the part's own coordinates), the solids the driver collides with and the door
+/// openings he may pass.
+/// </summary>
+internal sealed record DriverWalkCollisionPartProfile(
+    float InteriorMinX,
+    float InteriorMaxX,
+    float InteriorMinLongitudinal,
+    float InteriorMaxLongitudinal,
+    float InteriorFloorHeight,
+    ImmutableArray<DriverWalkLocalAabb> CollisionSolids,
+    ImmutableArray<DriverWalkDoorPortalProfile> DoorPortals);
 
-internal readonly record struct DriverWalkLocalAabb;
+/// <summary>An axis-aligned box in the part's own coordinates.</summary>
+internal readonly record struct DriverWalkLocalAabb(D3DVector Min, D3DVector Max);
 
-internal readonly record struct DriverWalkDoorPortalProfile;
+/// <summary>A door opening, as a box in the part's own coordinates.</summary>
+internal readonly record struct DriverWalkDoorPortalProfile(DriverWalkLocalAabb Opening);

@@ -343,7 +343,7 @@ internal static partial class GpsHofStopMapper
     private static int[] CreateUnmappedArray(int length)
     {
         var result = new int[length];
-        Array.Fill(result, -1);
+        result.AsSpan().Fill(-1);
         return result;
     }
 

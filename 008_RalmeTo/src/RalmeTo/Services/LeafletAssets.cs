@@ -35,9 +35,10 @@ internal static class LeafletAssets
             throw new InvalidDataException("The map template is missing its local Leaflet placeholders.");
         }
 
+        // The two-argument Replace compares ordinally.
         return htmlTemplate
-            .Replace("{{LEAFLET_CSS}}", Css.Value, StringComparison.Ordinal)
-            .Replace("{{LEAFLET_JS}}", JavaScript.Value, StringComparison.Ordinal);
+            .Replace("{{LEAFLET_CSS}}", Css.Value)
+            .Replace("{{LEAFLET_JS}}", JavaScript.Value);
     }
 
     private static string ReadVerifiedResource(string resourceSuffix, string expectedSha256)

@@ -22,6 +22,7 @@ internal static class NativePluginPayloadManifest
     /// KiB beyond ValidationBufferSize.
     /// </summary>
     private const int MaximumMarkerByteLength = 4 * 1024;
+    private const int Sha256HashSizeInBytes = 32;
 
     internal const string InvokerRelativePath = "Native\\OmsiHookInvoker.reset-safe-v2.dll";
     internal const string InvokerTargetFileName = "OmsiHookInvoker.dll";
@@ -254,7 +255,7 @@ internal static class NativePluginPayloadManifest
             }
 
             // Rejects a hex string that parses but is not exactly 32 bytes.
-            if (expectedHash.Length != SHA256.HashSizeInBytes)
+            if (expectedHash.Length != Sha256HashSizeInBytes)
             {
                 return false;
             }
@@ -307,10 +308,9 @@ internal static class NativePluginPayloadManifest
                     return false;
                 }
 
-                ReadOnlySpan<byte> newBytes = buffer.AsSpan(bytesInBuffer, bytesRead);
                 // Hashes only the newly read bytes. The carried overlap was already hashed, so
                 // each file byte enters the hash once.
-                hash.AppendData(newBytes);
+                hash.AppendData(buffer, bytesInBuffer, bytesRead);
                 var searchable = bytesInBuffer + bytesRead;
                 var searchableBytes = ((ReadOnlySpan<byte>)buffer).Slice(0, searchable);
 

@@ -28,7 +28,7 @@ internal sealed class OmsiMatrixTextureEncoder
         }
 
         // Only lit dots are written below, so the previous frame must be wiped first.
-        Array.Clear(pixels);
+        Array.Clear(pixels, 0, pixels.Length);
         if (!frame.Powered)
         {
             return pixels;
