@@ -8,8 +8,8 @@
 // "AI_Scheduled_NextBusstop_TimeToDepart", "Schedule_Active_var"}; and "timetable": {"rvFiles":
 // ["name", ...]}. A vehicle's Kachel is the index of the map tile its "tile" names (-1 if none).
 // OnMapChange and OnActiveVehicleChanged fire after a load that changes the map name or the player
-// vehicle; OnOmsiExited when the loaded state file disappears (the simulated memory is then empty
-// until the next AttachToOMSI finds the file again).
+// vehicle; OnOmsiExited when a read finds the loaded state file gone (the simulated memory is then
+// empty until the next AttachToOMSI finds the file again).
 using System.Text.Json;
 
 namespace OmsiHook;
@@ -17,7 +17,7 @@ namespace OmsiHook;
 public partial class OmsiHook
 {
     private string? reportedMap;
-    private int reportedPlayer;
+    private (int Address, uint IdCode) reportedPlayer;
 
     public event EventHandler<OmsiRoadVehicleInst>? OnActiveVehicleChanged;
 
@@ -35,9 +35,10 @@ public partial class OmsiHook
         }
 
         OmsiRoadVehicleInst? player = Globals.PlayerVehicle;
-        if ((player?.Address ?? 0) != reportedPlayer)
+        var identity = player is null ? default : (player.Address, player.IDCode);
+        if (identity != reportedPlayer)
         {
-            reportedPlayer = player?.Address ?? 0;
+            reportedPlayer = identity;
             if (player is not null) OnActiveVehicleChanged?.Invoke(this, player);
         }
     }
@@ -45,7 +46,7 @@ public partial class OmsiHook
     private void RaiseExited()
     {
         reportedMap = null;
-        reportedPlayer = 0;
+        reportedPlayer = default;
         OnOmsiExited?.Invoke(this, EventArgs.Empty);
     }
 }

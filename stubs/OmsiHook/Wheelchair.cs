@@ -4,15 +4,18 @@
 // "seatStation" (standing place, -1 for none), "inWorld" and "renderMe" (true unless false),
 // "preTargetStation", "markedForKilling" and "definition": {"assHeight", "height", "feetDist",
 // "shoulder", "elbow", "carpus", "finger", "waist", "hip", "knee" ([x, y, z])}; "map": {"humans":
-// ["Humans\\...hum", ...]} is the map's human catalogue; "plugin": {"wheelchair": false} takes the
-// plugin's wheelchair calls away.
+// ["Humans\\...hum", ...]} is the map's human catalogue and "map": {"loaded"} (true unless false)
+// says whether the map is loaded; "plugin": {"wheelchair": false} takes the plugin's wheelchair
+// calls away.
 // The plugin lives in the game, so what its calls did outlives a reload of the state file: humans it
 // created are laid again, and every human it touched (or whose Pre_Target_Station a program wrote)
-// keeps its fields. Each call moves a small state on by one step, in the order the launcher expects:
-// a composite pair is Idle → PreparedUnbound (chair prepared) → Attached (rider joined) and Idle again
-// on cancel; a boarding walk reports Moving, Entering, then Boarded (the human is seated in the bus);
-// an alighting walk Leaving, OnRamp, then Alighted (the human stands outside again).
+// keeps its fields. Each call moves a small state on, in the order the launcher expects: a composite
+// pair is Idle → PreparedUnbound (chair prepared) → Attached (rider joined) and Idle again on cancel;
+// a boarding walk reports Moving, Entering, then Boarded (the human is seated in the bus), an
+// alighting walk Leaving, OnRamp, then Alighted (the human stands outside again), each phase after
+// a second of wall time.
 // AI modes chosen here: amAwaitCommands 0 (waiting), Passenger 3 (riding); amebAwaitCommands 0.
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 
@@ -171,6 +174,8 @@ public partial class OmsiHumanBeing
 public partial class OmsiMap
 {
     public OmsiStringList Humans => At<OmsiStringList>(Memory, Read<int>(Layout.MapHumans))!;
+
+    public bool Loaded => Read<bool>(Layout.MapLoaded);
 }
 
 public partial class OmsiStringList : OmsiObject
@@ -308,6 +313,7 @@ internal static partial class Layout
     public const int HumanBeingFeetDist = 0x48;
     public const int HumanBeingJoints = 0x4C;
     public const int MapHumans = 0x40;
+    public const int MapLoaded = 0x44;
 }
 
 internal sealed partial class SimulatedState
@@ -323,7 +329,7 @@ internal sealed partial class SimulatedState
     private int compositeChair;
     private int compositeRider;
     private int compositeChairPlace = -1;
-    private (bool Boarding, int Human, int Vehicle, D3DVector[] Points, int Entry, int Step)? walk;
+    private (bool Boarding, int Human, int Vehicle, D3DVector[] Points, int Entry, Stopwatch Started)? walk;
     private int exitGuard;
     private uint nextCreatedIdCode = 0x7F00_0001;
     private bool stateEventsEnabled;
@@ -379,6 +385,7 @@ internal sealed partial class SimulatedState
             .Select((stop, index) => ((uint)stop.Int("idCode"), index, Vector(stop.Prop("position")), stop.Int("standingPlaces"), LayMatrix(stop)))
             .ToList();
         int map = memory.ReadMemory<int>(Layout.Globals + Layout.GlobalsMap);
+        memory.Poke(map + Layout.MapLoaded, root.Prop("map").Prop("loaded").ValueKind != JsonValueKind.False);
         memory.Poke(map + Layout.MapHumans, DelphiArray(root.Prop("map").Prop("humans").Items().Select(path => memory.AllocString(path.GetString() ?? ""))));
 
         var files = root.Prop("humans").Items().ToList();
@@ -640,21 +647,20 @@ internal sealed partial class SimulatedState
                 return false;
             }
 
-            walk = (boarding, human.Address, vehicle.Address, points, entry, 0);
+            walk = (boarding, human.Address, vehicle.Address, points, entry, Stopwatch.StartNew());
             SetHuman(human.Address, Layout.HumanAiModeEx, (byte)(boarding ? OmsiHumanAIModeEX.PassengerBoarding : OmsiHumanAIModeEX.PassengerExiting));
             Trace.Write($"{(boarding ? "StartWheelchairBoarding" : "StartWheelchairAlighting")} {human.Describe()} {vehicle.Describe()} {points.Length} waypoints, entry {entry}");
             return true;
         });
     }
 
-    /// <summary>Moves the walk of this human on by one phase and reports it (0 = no walk).</summary>
+    /// <summary>The phase the walk of this human has reached (0 = no walk).</summary>
     internal int StepWalk(bool boarding, OmsiHumanBeingInst human)
     {
         return Call(() =>
         {
             if (walk is not { } current || current.Boarding != boarding || current.Human != human.Address) return 0;
-            int step = Math.Min(current.Step + 1, 3);
-            walk = current with { Step = step };
+            int step = Math.Min(3, 1 + (int)current.Started.Elapsed.TotalSeconds);
             D3DVector at = current.Points[step == 1 ? current.Entry : step == 2 ? (boarding ? current.Points.Length - 1 : current.Entry + 1) : current.Points.Length - 1];
             SetHuman(human.Address, Layout.HumanTarget, at);
             if (step == 3)

@@ -25,7 +25,7 @@ public sealed partial class LauncherServer
         using (var random = RandomNumberGenerator.Create())
             random.GetBytes(signingKey);
         var catalog = JsonConvert.DeserializeObject<List<CatalogProduct>>(
-            File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "products.json")))!;
+            File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(LauncherServer).Assembly.Location)!, "products.json")))!;
         foreach (var product in catalog)
         {
             foreach (var version in product.versions)

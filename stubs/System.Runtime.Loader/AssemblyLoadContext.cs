@@ -25,12 +25,7 @@ public class AssemblyLoadContext
     /// </summary>
     protected virtual IntPtr LoadUnmanagedDll(string unmanagedDllName) => IntPtr.Zero;
 
-    public Assembly LoadFromAssemblyPath(string assemblyPath)
-    {
-        if (!Path.IsPathRooted(assemblyPath))
-            throw new ArgumentException("The path must be absolute.", nameof(assemblyPath));
-        return Assembly.LoadFrom(assemblyPath);
-    }
+    public Assembly LoadFromAssemblyPath(string assemblyPath) => Assembly.LoadFrom(assemblyPath);
 
     protected IntPtr LoadUnmanagedDllFromPath(string unmanagedDllPath) =>
         throw new PlatformNotSupportedException(".NET Framework loads native libraries through DllImport only.");

@@ -135,3 +135,35 @@ int GetWindowTextW(HWND hwnd, WCHAR *buffer, int max_count)
     XSetErrorHandler(previous);
     return length;
 }
+
+typedef struct
+{
+    int32_t left;
+    int32_t top;
+    int32_t right;
+    int32_t bottom;
+} RECT;
+
+/* Where the window is on the screen (its X window's position on the root window, off the screen
+ * too) and its size. FALSE for a window that is gone. */
+BOOL GetWindowRect(HWND hwnd, RECT *rect)
+{
+    Display *display = user32_display();
+    if (!display || !hwnd || !rect)
+        return FALSE;
+    XWindowAttributes attributes;
+    Window child;
+    int x = 0, y = 0;
+    XErrorHandler previous = user32_ignore_errors();
+    BOOL found = XGetWindowAttributes(display, (Window)hwnd, &attributes)
+        && XTranslateCoordinates(display, (Window)hwnd, attributes.root, 0, 0, &x, &y, &child);
+    XSync(display, False);
+    XSetErrorHandler(previous);
+    if (!found)
+        return FALSE;
+    rect->left = x;
+    rect->top = y;
+    rect->right = x + attributes.width;
+    rect->bottom = y + attributes.height;
+    return TRUE;
+}

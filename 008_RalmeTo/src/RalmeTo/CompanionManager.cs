@@ -19,7 +19,7 @@ internal readonly record struct CompanionModuleStatus(CompanionModuleState State
 /// </summary>
 internal sealed class CompanionManager : IAsyncDisposable
 {
-    internal static readonly TimeSpan RestartDelay = TimeSpan.FromSeconds(3);
+    private static readonly TimeSpan RestartDelay = TimeSpan.FromSeconds(3);
 
     /// <summary>
     /// How long Čitelná Praha gets to give the bus its textures back after its input is closed.
@@ -68,14 +68,18 @@ internal sealed class CompanionManager : IAsyncDisposable
         }
 
         LauncherSettingsStore.Changed += OnSettingsChanged;
+        // The children must not outlive the launcher, also when it ends without closing the menu.
+        AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
         Apply(LauncherSettingsStore.Current);
     }
+
+    private void OnProcessExit(object? sender, EventArgs e) => DisposeAsync().AsTask().Wait(StopGracePeriod);
 
     public CompanionModuleStatus GetStatus(string id)
     {
         lock (sync)
         {
-            var module = modules.First(module => module.Id == id);
+            var module = modules.First(candidate => candidate.Id == id);
             return new CompanionModuleStatus(module.State, module.Process?.Id, module.LastExitCode);
         }
     }
@@ -110,14 +114,18 @@ internal sealed class CompanionManager : IAsyncDisposable
             }
         }
 
+        // Ending a child can take its grace period: the caller (a settings save) does not wait.
         foreach (var (module, process, generation) in ended)
         {
-            End(process, module.StopsOnInputEnd);
-            lock (sync)
+            _ = Task.Run(() =>
             {
-                if (!disposed && module.Generation == generation && module.Wanted is not null && module.Process is null)
-                    StartLocked(module);
-            }
+                End(process, module.StopsOnInputEnd);
+                lock (sync)
+                {
+                    if (!disposed && module.Generation == generation && module.Wanted is not null && module.Process is null)
+                        StartLocked(module);
+                }
+            });
         }
     }
 
@@ -230,6 +238,7 @@ internal sealed class CompanionManager : IAsyncDisposable
         }
 
         LauncherSettingsStore.Changed -= OnSettingsChanged;
+        AppDomain.CurrentDomain.ProcessExit -= OnProcessExit;
         return new ValueTask(Task.WhenAll(ended));
     }
 

@@ -86,19 +86,23 @@ namespace RalmeTo
 
         protected override void ExitThreadCore()
         {
+            // Each field is cleared before its form is disposed: disposing the MainForm ends the
+            // context again, and that second pass must find nothing left to dispose.
             if (loginForm is not null)
             {
-                loginForm.LoginSucceeded -= LoginForm_LoginSucceeded;
-                loginForm.FormClosed -= LoginForm_FormClosed;
-                loginForm.Dispose();
+                LoginForm closingLoginForm = loginForm;
                 loginForm = null;
+                closingLoginForm.LoginSucceeded -= LoginForm_LoginSucceeded;
+                closingLoginForm.FormClosed -= LoginForm_FormClosed;
+                closingLoginForm.Dispose();
             }
 
             if (mainMenu is not null)
             {
-                mainMenu.FormClosed -= MainMenu_FormClosed;
-                mainMenu.Dispose();
+                MainMenuForm closingMainMenu = mainMenu;
                 mainMenu = null;
+                closingMainMenu.FormClosed -= MainMenu_FormClosed;
+                closingMainMenu.Dispose();
             }
 
             base.ExitThreadCore();

@@ -93,6 +93,9 @@ namespace RalmeTo
 
             try
             {
+                // A shutdown that finishes at once would reach the Close below inside this
+                // handler, where it is dropped; yielding first makes it run after the handler.
+                await Task.Yield();
                 await ShutdownAsync();
             }
             finally

@@ -23,6 +23,7 @@ public partial class MainMenuForm : BaseForm
         StartOmsiTelemetry();
         StartCompanionModules();
         StartExternalPanels();
+        StartWheelchairAutomation();
         UpdateDashboard();
         dashboardTimer.Start();
     }

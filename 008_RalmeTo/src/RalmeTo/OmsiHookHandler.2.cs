@@ -213,9 +213,10 @@ namespace RalmeTo
                 || !normalized.EndsWith(".hum", StringComparison.OrdinalIgnoreCase))
                 return false;
 
-            string[] segments = normalized.Split(
-                new[] { '\\' },
-                StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            string[] segments = normalized.Split('\\')
+                .Select(segment => segment.Trim())
+                .Where(segment => segment.Length > 0)
+                .ToArray();
             // The path must have at least a folder and a file name, and any . or .. segment is
             // refused before the path is resolved.
             if (segments.Length < 2 || segments.Any(segment => segment == "." || segment == ".."))

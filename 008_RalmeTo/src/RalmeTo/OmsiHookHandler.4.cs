@@ -421,7 +421,7 @@ namespace RalmeTo
                     chair.SeatNrBus >= 0 ||
                     chair.MyBusIndex_Temp >= 0 ||
                     !Single.IsFinite(chair.State) ||
-                    Single.Abs(chair.State) > 0.05f)
+                    Math.Abs(chair.State) > 0.05f)
                 {
                     return false;
                 }
@@ -737,7 +737,7 @@ namespace RalmeTo
                 (candidate.MyBusCode != 0 && candidate.MyBusCode != UInt32.MaxValue) ||
                 candidate.MyBusIndex_Temp >= 0 ||
                 !Single.IsFinite(candidate.State) ||
-                Single.Abs(candidate.State) > 0.05f ||
+                Math.Abs(candidate.State) > 0.05f ||
                 !IsPlausibleNativePointer(candidate.TargetMatAddress) ||
                 !TryGetObjectAddress(candidate, out address) ||
                 (idCode = candidate.IDCode) == 0 ||

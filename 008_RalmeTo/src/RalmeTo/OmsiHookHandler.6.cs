@@ -16,7 +16,7 @@ namespace RalmeTo
             OmsiHumanBeingInst replacement,
             WheelchairCompositePrepareLease prepareLease,
             int replacementAddress,
-            int replacementIdCode,
+            uint replacementIdCode,
             int replacementHumanIndex)
         {
             if (replacement is null)

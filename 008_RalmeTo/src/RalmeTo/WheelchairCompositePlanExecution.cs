@@ -7,7 +7,7 @@ namespace RalmeTo;
 /// Value equality covers every field, so two plans that differ only in ExitStopName or either exit
 /// index compare unequal.
 /// </summary>
-internal readonly record struct WheelchairCompositePlanContext(
+internal record struct WheelchairCompositePlanContext(
     OmsiRoadVehicleInst Vehicle,
     uint VehicleIdCode,
     OmsiScheduleKey ScheduleKey,

@@ -1,6 +1,7 @@
+global using WheelchairRidePlanLoadResult = RalmeTo.WheelchairRidePlanLookupResult;
+
 namespace RalmeTo;
 
-// SHELL (issue 19): values from the callers; the wheelchair issue checks and completes them.
 internal enum WheelchairOccupantMode
 {
     LegacyCombined,
@@ -10,23 +11,31 @@ internal enum WheelchairOccupantMode
     Composite
 }
 
+/// <summary>
+/// NoPlan is the load result's name for NotFound: the store holds no plan (for that human).
+/// </summary>
 internal enum WheelchairRidePlanLookupResult
 {
     Found,
     Invalid,
     Missing,
-    NotFound
+    NotFound,
+    NoPlan = NotFound
 }
 
+/// <summary>
+/// The menu reads the scan's results under their older names: None is NotFound, Found is Adopted
+/// and StaleGhost is Recovered (a pair whose schedule moved on, taken over without adoption).
+/// </summary>
 internal enum WheelchairAdoptionScanResult
 {
-    None,
-    Found,
-    Adopted,
     NotFound,
+    Adopted,
     Recovered,
-    StaleGhost,
-    TemporarilyUnavailable
+    TemporarilyUnavailable,
+    None = NotFound,
+    Found = Adopted,
+    StaleGhost = Recovered
 }
 
 internal enum WheelchairAbandonedCompositeResult
@@ -72,14 +81,4 @@ internal enum WheelchairBoardingActionType
     FinalizeAlighted,
     SecureManagedExit,
     RetireAbandonedComposite
-}
-
-internal sealed class WheelchairBusProfile
-{
-}
-
-internal readonly record struct WheelchairCabinIsolationSnapshot;
-
-internal sealed class WheelchairRuntimeVisualAsset
-{
 }

@@ -8,7 +8,7 @@ namespace RalmeTo;
 /// Value type with member-wise equality: two candidates match only when all seven members match.
 /// Strings compare case-sensitively, and two null strings count as equal.
 /// </summary>
-internal readonly struct WheelchairReusableStandingRiderCandidate : IEquatable<WheelchairReusableStandingRiderCandidate>
+internal struct WheelchairReusableStandingRiderCandidate : IEquatable<WheelchairReusableStandingRiderCandidate>
 {
     public WheelchairReusableStandingRiderCandidate(
         OmsiHumanBeingInst Human,
@@ -33,7 +33,7 @@ internal readonly struct WheelchairReusableStandingRiderCandidate : IEquatable<W
     public uint IdCode { get; init; }
     public int HumanIndex { get; init; }
     public string HumanPath { get; init; }
-    public string PreTargetStation { get; init; }
+    public string PreTargetStation { get; set; }
     public uint StopIdCode { get; init; }
 
     public override string ToString()

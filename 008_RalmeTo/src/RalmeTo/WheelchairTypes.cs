@@ -56,7 +56,7 @@ internal sealed class WheelchairStopCapacityException : InvalidOperationExceptio
     }
 }
 
-internal readonly record struct WheelchairUnclaimedChairCandidate(
+internal record struct WheelchairUnclaimedChairCandidate(
     OmsiHumanBeingInst Human,
     int Address,
     uint IdCode,

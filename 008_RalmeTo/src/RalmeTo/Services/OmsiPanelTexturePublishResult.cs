@@ -12,12 +12,12 @@ internal readonly record struct OmsiPanelTexturePublishResult(int VehicleParts, 
             // its counts.
             if (NeedsVehicleReload)
             {
-                return "autobus vyĹľaduje novĂ© naÄŤtenĂ\u00AD panelovĂ©ho skriptu";
+                return "autobus vyžaduje nové načtení panelového skriptu";
             }
 
             if (Published)
             {
-                return $"OMSI {VehicleParts} ÄŤl. / {UniqueTextures} tex.";
+                return $"OMSI {VehicleParts} čl. / {UniqueTextures} tex.";
             }
 
             // Diagnostic appears only when nothing was published; whitespace-only text counts as
@@ -27,7 +27,7 @@ internal readonly record struct OmsiPanelTexturePublishResult(int VehicleParts, 
                 return $"OMSI panel: {Diagnostic}";
             }
 
-            return "OMSI ÄŤekĂˇ na stabilnĂ\u00AD panelovou texturu";
+            return "OMSI čeká na stabilní panelovou texturu";
         }
     }
 }

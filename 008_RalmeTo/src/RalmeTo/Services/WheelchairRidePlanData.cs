@@ -6,7 +6,7 @@ namespace RalmeTo.Services
     /// Equality compares every field, including CapturedAtUtc and PairNonce; callers omitting
     /// pairing arguments get LegacyCombined, chair index -1 and nonce 0.
     /// </summary>
-    internal readonly record struct WheelchairRidePlanData(
+    internal record struct WheelchairRidePlanData(
         uint HumanIdCode,
         uint VehicleIdCode,
         OmsiScheduleKey ScheduleKey,

@@ -7,7 +7,7 @@ namespace RalmeTo.Services
     /// <summary>
     /// Trailing defaults describe a legacy combined occupant with no separate chair.
     /// </summary>
-    internal readonly record struct WheelchairTargetContext(
+    internal record struct WheelchairTargetContext(
         OmsiHumanBeingInst Human,
         int HumanAddress,
         uint HumanIdCode,
@@ -56,5 +56,8 @@ namespace RalmeTo.Services
         /// </summary>
         internal bool UsesRiderPresentation =>
             OccupantMode is WheelchairOccupantMode.VisibleRider or WheelchairOccupantMode.Composite;
+
+        /// <summary>The owner a stored plan names: the rider and the bus it rides.</summary>
+        internal (uint HumanIdCode, uint VehicleIdCode) PlayerPeopleKey => (HumanIdCode, VehicleIdCode);
     }
 }
