@@ -9,6 +9,9 @@ public class Memory
     private const int PageSize = 4096;
     private readonly Dictionary<int, byte[]> pages = new();
     private readonly object sync = new();
+
+    /// <summary>Held by a state load, so no read sees the memory half laid out.</summary>
+    internal object Sync => sync;
     private int nextRemote = Layout.RemoteHeap;
     private int nextString = Layout.StringHeap;
 

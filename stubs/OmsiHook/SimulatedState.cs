@@ -32,7 +32,7 @@ internal sealed partial class SimulatedState
             {
                 DateTime writeTime = File.GetLastWriteTimeUtc(path);
                 using var document = JsonDocument.Parse(File.ReadAllText(path));
-                Load(document.RootElement);
+                lock (memory.Sync) Load(document.RootElement);
                 loadedWriteTime = writeTime;
                 return true;
             }

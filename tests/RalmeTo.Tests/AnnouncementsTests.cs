@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using NAudio.Wave;
@@ -19,19 +17,6 @@ public class AnnouncementsTests : IDisposable
     private readonly string folder = Path.Combine(Path.GetTempPath(), "ralmeto-announcements-" + Guid.NewGuid().ToString("N"));
     private readonly JsonNode state = JsonNode.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(AnnouncementsTests).Assembly.Location)!, "announcements", "state.json")))!;
 
-    /// <summary>The launcher keeps its OMSI path and settings in the data folder; the tests use one of their own.</summary>
-    [ModuleInitializer]
-    internal static void UseOwnDataFolder()
-    {
-        string data = Path.Combine(Path.GetTempPath(), "ralmeto-tests-data-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
-        {
-            if (Directory.Exists(data))
-                Directory.Delete(data, true);
-        };
-    }
-
     public AnnouncementsTests()
     {
         Directory.CreateDirectory(Omsi);
@@ -43,17 +28,12 @@ public class AnnouncementsTests : IDisposable
     }
 
     /// <summary>Only the radio and the menu's own pieces: no companions, panels or map windows.</summary>
-    private static void SaveSettings(int radioVolumePercent) =>
-        LauncherSettingsStore.Save(new LauncherSettings
-        {
-            PerfLabEnabled = false,
-            SmartPreferenceEnabled = false,
-            BoardingBalancerEnabled = false,
-            CitelnaPrahaEnabled = false,
-            ExternalPanelsEnabled = false,
-            InBusMapEnabled = false,
-            RadioVolumePercent = radioVolumePercent
-        });
+    private static void SaveSettings(int radioVolumePercent)
+    {
+        var settings = MenuOnlySettings(radio: true);
+        settings.RadioVolumePercent = radioVolumePercent;
+        LauncherSettingsStore.Save(settings);
+    }
 
     public void Dispose()
     {
@@ -83,13 +63,6 @@ public class AnnouncementsTests : IDisposable
     private string Trace() => File.Exists(TracePath) ? File.ReadAllText(TracePath) : "";
 
     private static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
-
-    private static void WaitFor(Func<bool> condition, string what, int seconds = 15)
-    {
-        for (int i = 0; i < seconds * 20 && !condition(); i++)
-            Thread.Sleep(50);
-        Assert.True(condition(), "timed out waiting for " + what);
-    }
 
     /// <summary>
     /// A piece of an announcement: one click at its start, then silence, each piece its own
@@ -127,43 +100,12 @@ public class AnnouncementsTests : IDisposable
         return starts.Zip(starts.Skip(1), (start, end) => (end - start) * 1000 / 44100).ToArray();
     }
 
-    /// <summary>The main menu, shown on the tests' UI thread as the launcher shows it after sign-in.</summary>
-    private sealed class Menu : IDisposable
+    /// <summary>The main menu with its radio's state.</summary>
+    private sealed class RadioMenu : Menu
     {
-        private readonly MainMenuForm form;
-        private readonly ManualResetEventSlim closed = new();
+        public string RadioPill => OnUi(() => Field<Control>("lblRadioStatus").Text);
 
-        public Menu()
-        {
-            using var shown = new ManualResetEventSlim();
-            form = UiThread.Invoke(() =>
-            {
-                var menu = new MainMenuForm();
-                menu.Shown += (_, _) => shown.Set();
-                menu.FormClosed += (_, _) => closed.Set();
-                menu.Show();
-                return menu;
-            });
-            Assert.True(shown.Wait(TimeSpan.FromSeconds(20)), "the menu did not open");
-        }
-
-        private object Field(string name) =>
-            typeof(MainMenuForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
-
-        public string RadioPill => UiThread.Invoke(() => ((Control)Field("lblRadioStatus")).Text);
-
-        public RadioPlaybackState Radio => ((RadioPlayer)Field("player")).GetState();
-
-        public void Dispose()
-        {
-            UiThread.Invoke(() =>
-            {
-                form.Close();
-                return true;
-            });
-            Assert.True(closed.Wait(TimeSpan.FromSeconds(20)), "the menu did not close");
-            closed.Dispose();
-        }
+        public RadioPlaybackState Radio => Field<RadioPlayer>("player").GetState();
     }
 
     /// <summary>Station hosts answer from this machine: a port per host, no port refuses.</summary>
@@ -184,14 +126,6 @@ public class AnnouncementsTests : IDisposable
             int port = Ports.TryGetValue(uri.Host, out int served) ? served : ClosedPort();
             return WebRequest.Create($"http://127.0.0.1:{port}{uri.PathAndQuery}");
         }
-    }
-
-    private static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        listener.Stop();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     /// <summary>Answers every request with about 1 s of silent MP3 (128 kbit/s, 44.1 kHz frames), then ends.</summary>
@@ -269,7 +203,7 @@ public class AnnouncementsTests : IDisposable
 
         // Arrival at a stop with transfers to metro A, whose recording is missing: intro and stop.
         Assert.Equal([10, 40], Step(() => Vars["st_aktiv"] = 1));
-        Assert.Contains("vyhlaseno = 1", Trace());
+        WaitFor(() => Trace().Contains("vyhlaseno = 1"), "the stop marked as announced");
         // Departure: the next stop.
         Assert.Equal([20, 50], Step(() => (Vars["st_aktiv"], Vars["IBIS_busstop"], Strings["act_busstop"]) = (0, 2, "Kbely <B>")));
         // Arrival at a stop the HOF has its own recording of: only that plays.
@@ -289,7 +223,7 @@ public class AnnouncementsTests : IDisposable
         (Vars["SndExt_Radio1"], Vars["play"], Vars["am_vol"], Vars["f1"]) = (4, 1, 4, 1);
         Save();
 
-        using var menu = new Menu();
+        using var menu = new RadioMenu();
         WaitFor(() => menu.RadioPill == "Rádio: Rádio Impuls", "station 4 to play");
         Assert.Equal(0.4f, menu.Radio.Volume, 3);
         WaitFor(() => new FileInfo(output).Length > 44100, "the stream to play");

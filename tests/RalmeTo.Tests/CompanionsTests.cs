@@ -17,11 +17,6 @@ public class CompanionsTests
     private static readonly string LauncherDirectory = Path.GetDirectoryName(typeof(CompanionProcessHost).Assembly.Location)!;
     private static readonly string ExampleState = Path.Combine(Path.GetDirectoryName(typeof(CompanionsTests).Assembly.Location)!, "companions", "example-state.json");
 
-    /// <summary>
-    /// The launcher finds its companions beside its assemblies, as in the launcher's own process.
-    /// </summary>
-    static CompanionsTests() => AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", LauncherDirectory + Path.DirectorySeparatorChar);
-
     private static string Temp(string name)
     {
         var path = Path.Combine(Path.GetTempPath(), "companions-" + Guid.NewGuid().ToString("N"), name);
@@ -58,18 +53,6 @@ public class CompanionsTests
         return (process.ExitCode, output.Result);
     }
 
-    private static bool WaitFor(Func<bool> condition, int seconds = 20)
-    {
-        for (var i = 0; i < seconds * 10; i++)
-        {
-            if (condition())
-                return true;
-            Thread.Sleep(100);
-        }
-
-        return false;
-    }
-
     private static string Read(string path)
     {
         try { return File.ReadAllText(path); } catch (IOException) { return ""; }
@@ -87,9 +70,6 @@ public class CompanionsTests
             return false;
         }
     }
-
-    private static T Field<T>(object owner, string name) =>
-        (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
 
     /// <summary>
     /// The main menu's jobs happen behind the sign-in check: the test opens the menu itself.
@@ -111,16 +91,16 @@ public class CompanionsTests
         var menu = new MainMenuForm();
         try
         {
-            bool Pump(Func<bool> condition) => WaitFor(() =>
+            void Pump(Func<bool> condition, string what) => WaitFor(() =>
             {
                 Application.DoEvents();
                 return condition();
-            });
+            }, what, 20);
             string Pill(string name) => Field<StatusPill>(menu, name).Text;
             var manager = Field<CompanionManager>(menu, "companionManager");
 
             menu.Show();
-            Assert.True(Pump(() => Pill("lblPreferenceStatus") == "Preference semaforů: běží" && Pill("lblPerfLabStatus") == "PerfLab: běží"), "modules started");
+            Pump(() => Pill("lblPreferenceStatus") == "Preference semaforů: běží" && Pill("lblPerfLabStatus") == "PerfLab: běží", "modules started");
             Assert.Equal(["BoardBalancer: vypnuto", "Čitelná Praha: vypnuto", "Dveřní kamery: vypnuto"],
                 new[] { Pill("lblBalancerStatus"), Pill("lblCitelnaPrahaStatus"), Pill("lblReflectionStatus") });
             var preference = manager.GetStatus("preference").ProcessId!.Value;
@@ -129,16 +109,16 @@ public class CompanionsTests
 
             settings.PerfLabEnabled = false;
             LauncherSettingsStore.Save(settings);
-            Assert.True(Pump(() => !Runs(perfLab) && Pill("lblPerfLabStatus") == "PerfLab: vypnuto"), "PerfLab ended");
+            Pump(() => !Runs(perfLab) && Pill("lblPerfLabStatus") == "PerfLab: vypnuto", "PerfLab ended");
             Assert.True(Runs(preference));
 
             Process.GetProcessById(preference).Kill();
-            Assert.True(Pump(() => manager.GetStatus("preference").ProcessId is { } restarted && restarted != preference), "preference restarted");
+            Pump(() => manager.GetStatus("preference").ProcessId is { } restarted && restarted != preference, "preference restarted");
             preference = manager.GetStatus("preference").ProcessId!.Value;
             Assert.True(Runs(preference));
 
             menu.Close();
-            Assert.True(Pump(() => menu.IsDisposed), "menu closed");
+            Pump(() => menu.IsDisposed, "menu closed");
             Assert.False(Runs(preference));
         }
         finally
@@ -188,7 +168,7 @@ public class CompanionsTests
         using var process = StartLauncher("--companion-host balancer", state, trace);
         try
         {
-            Assert.True(WaitFor(() => Read(trace).Contains("(idCode 1001) Pass_Cabin_useAlsoNextVeh = True")));
+            WaitFor(() => Read(trace).Contains("(idCode 1001) Pass_Cabin_useAlsoNextVeh = True"), "the balancer's write", 20);
         }
         finally
         {
@@ -210,7 +190,7 @@ public class CompanionsTests
         var output = process.StandardOutput.ReadToEndAsync();
         try
         {
-            Assert.True(WaitFor(() => Read(trace).Contains("SetScriptTexture OmsiRoadVehicleInst 0x1000000 (idCode 1001) [3] = 0x3")));
+            WaitFor(() => Read(trace).Contains("SetScriptTexture OmsiRoadVehicleInst 0x1000000 (idCode 1001) [3] = 0x3"), "the script texture", 20);
             process.StandardInput.WriteLine("stop");
             Assert.True(process.WaitForExit(20_000));
         }
@@ -384,7 +364,7 @@ public class CompanionsTests
         using var game = Process.Start(omsi, "30")!;
         try
         {
-            Assert.True(WaitFor(NativePluginDeploymentService.IsOmsiRunning, 5));
+            WaitFor(NativePluginDeploymentService.IsOmsiRunning, "the process named Omsi", 5);
             Assert.Equal(NativePluginDeploymentResult.OmsiRunning, folders.Service().TryApplyWhenOmsiStopped(restoreOnCrash: true));
             Assert.Equal(["OmsiHookInvoker.dll"], folders.PluginFiles());
             Assert.True(Directory.Exists(pending));

@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
@@ -31,16 +29,7 @@ public class LiveLinkTests : IDisposable
         File.Delete(versionsFile);
         Environment.SetEnvironmentVariable("OMSIHOOK_STATE", StatePath);
         Environment.SetEnvironmentVariable("OMSIHOOK_TRACE", TracePath);
-        // Only the menu's own pieces: no companions, panels or map windows.
-        LauncherSettingsStore.Save(new LauncherSettings
-        {
-            PerfLabEnabled = false,
-            SmartPreferenceEnabled = false,
-            BoardingBalancerEnabled = false,
-            CitelnaPrahaEnabled = false,
-            ExternalPanelsEnabled = false,
-            InBusMapEnabled = false
-        });
+        LauncherSettingsStore.Save(MenuOnlySettings(radio: true));
         Save();
     }
 
@@ -67,13 +56,6 @@ public class LiveLinkTests : IDisposable
         File.SetLastWriteTimeUtc(StatePath, DateTime.UtcNow.AddSeconds(1));
     }
 
-    private static LauncherServer StartServer()
-    {
-        var server = new LauncherServer().Start();
-        Environment.SetEnvironmentVariable("RALMETO_SERVER", server.BaseAddress.ToString());
-        return server;
-    }
-
     /// <summary>The server's own sign-in, for an account the test registers as subscribed.</summary>
     private static async Task SignInAsync(LauncherServer server)
     {
@@ -85,47 +67,18 @@ public class LiveLinkTests : IDisposable
         UserSession.EstablishAuthenticatedSession(token, "ridic", null, false);
     }
 
-    private static T Field<T>(object owner, string name) =>
-        (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
-
-    /// <summary>Runs the body on the tests' UI thread (UiThread) and waits for it to end.</summary>
-    private static void RunLoop(Func<Task> body, int seconds = 40)
-    {
-        Task run = UiThread.Invoke(body);
-        Assert.True(Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(seconds))).Result == run, "the test did not end");
-        run.GetAwaiter().GetResult();
-    }
-
-    private static async Task<bool> WaitFor(Func<bool> condition, int seconds = 10)
-    {
-        for (var waited = 0; waited < seconds * 1000 && !condition(); waited += 50)
-            await Task.Delay(50);
-        return condition();
-    }
-
-    /// <summary>Waits for a message box, closes it and gives its text.</summary>
-    private static async Task<string> AnswerMessageBox()
-    {
-        Form? box = null;
-        Assert.True(await WaitFor(() =>
-            (box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "MessageBoxForm")) is not null));
-        var text = Field<string>(box!, "msgbox_text");
-        box!.DialogResult = DialogResult.OK;
-        return text;
-    }
-
     private static async Task<MainMenuForm> OpenMenuAsync()
     {
         var menu = new MainMenuForm();
         menu.Show();
-        Assert.True(await WaitFor(() => menu.IsOmsiAttached));
+        Assert.True(await WaitForAsync(() => menu.IsOmsiAttached));
         return menu;
     }
 
     private static async Task CloseMenuAsync(MainMenuForm menu)
     {
         menu.Close();
-        Assert.True(await WaitFor(() => menu.IsDisposed));
+        Assert.True(await WaitForAsync(() => menu.IsDisposed));
     }
 
     /// <summary>btnMultiplayer is hidden in the menu, so its handler is called as its Click would.</summary>
@@ -133,33 +86,25 @@ public class LiveLinkTests : IDisposable
         typeof(MainMenuForm).GetMethod("btnMultiplayer_Click", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(menu, [null, EventArgs.Empty]);
 
-    private static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        listener.Stop();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
     [Fact]
     public void Live_link_opens_with_the_token_and_sends_the_bus_state_every_5_s()
     {
         using var server = StartServer();
         SignInAsync(server).GetAwaiter().GetResult();
-        RunLoop(async () =>
+        RunOnUi(async () =>
         {
             var menu = await OpenMenuAsync();
             ClickMultiplayer(menu);
-            Assert.True(await WaitFor(() => server.LiveLinkUsers.Contains("ridic")));
+            Assert.True(await WaitForAsync(() => server.LiveLinkUsers.Contains("ridic")));
             var opened = DateTime.UtcNow;
 
-            Assert.True(await WaitFor(() => server.LiveLinkMessages.Any(message => message.Type == "stateSend")));
+            Assert.True(await WaitForAsync(() => server.LiveLinkMessages.Any(message => message.Type == "stateSend")));
             Assert.InRange((DateTime.UtcNow - opened).TotalSeconds, 4, 6.5);
             var data = server.LiveLinkMessages.First(message => message.Type == "stateSend").Message["omsiData"]!;
             Assert.Equal(("Hloubětín", "3303", "177", "5", "+1:30"),
                 ((string?)data["zastavka"], (string?)data["evidencni_cislo"], (string?)data["linka"], (string?)data["poradi"], (string?)data["odchylka"]));
             await CloseMenuAsync(menu);
-            Assert.True(await WaitFor(() => server.LiveLinkUsers.Count == 0));
+            Assert.True(await WaitForAsync(() => server.LiveLinkUsers.Count == 0));
         });
     }
 
@@ -169,15 +114,15 @@ public class LiveLinkTests : IDisposable
         using var server = StartServer();
         using var map = new MapServer();
         SignInAsync(server).GetAwaiter().GetResult();
-        RunLoop(async () =>
+        RunOnUi(async () =>
         {
             var menu = await OpenMenuAsync();
             ClickMultiplayer(menu);
-            Assert.True(await WaitFor(() => server.LiveLinkUsers.Contains("ridic")));
+            Assert.True(await WaitForAsync(() => server.LiveLinkUsers.Contains("ridic")));
 
             await server.SendDispatcherMessage("Vůz 3303: objížďka přes Kbely");
             string texture = Path.Combine(Omsi, "Vehicles", "ADUrbanway-Fam", "Texture", "dispecink");
-            Assert.True(await WaitFor(() => Regex.IsMatch(File.Exists(TracePath) ? File.ReadAllText(TracePath) : "", @"dispecink_zprava = \d+")));
+            Assert.True(await WaitForAsync(() => Regex.IsMatch(File.Exists(TracePath) ? File.ReadAllText(TracePath) : "", @"dispecink_zprava = \d+")));
             string number = Regex.Match(File.ReadAllText(TracePath), @"dispecink_zprava = (\d+)").Groups[1].Value;
             using (var image = new Bitmap(Path.Combine(texture, $"zprava{number}.png")))
             {
@@ -193,7 +138,7 @@ public class LiveLinkTests : IDisposable
                   { "userHelper__user__username": "jana", "lat": 50.07, "lon": 14.5, "rotace1": 180, "nizkopodlazni": false,
                     "mapapiddelay": -30 } ]
                 """));
-            Assert.True(await WaitFor(() => map.Positions.Count == 2));
+            Assert.True(await WaitForAsync(() => map.Positions.Count == 2));
             Assert.Equal("user=petr lat=50.1 lon=14.45 bear=90 link=1771 stops=Hloubětín|Kbely posledni=3 pristi=Kbely typ=SOR NB 18 " +
                          "dopravce=DP Praha vuzobeh=#1001 na 177/1 nizkopodlazni=1 kartou=0 klimatizovano=1 eco=0 usb=1 delay=60 casy=Z1: 08:00:00",
                 string.Join(" ", map.Positions[0].Select(pair => pair.Key + "=" + pair.Value)));
@@ -209,18 +154,18 @@ public class LiveLinkTests : IDisposable
     {
         var server = StartServer();
         SignInAsync(server).GetAwaiter().GetResult();
-        RunLoop(async () =>
+        RunOnUi(async () =>
         {
             var menu = await OpenMenuAsync();
             ClickMultiplayer(menu);
-            Assert.True(await WaitFor(() => server.LiveLinkUsers.Count == 1));
+            Assert.True(await WaitForAsync(() => server.LiveLinkUsers.Count == 1));
 
             server.Dispose();
-            Assert.True(await WaitFor(() => Field<object?>(menu, "MessagesFromOmsiSender") is null));
+            Assert.True(await WaitForAsync(() => Field<object?>(menu, "MessagesFromOmsiSender") is null));
             var failure = AnswerMessageBox();
             ClickMultiplayer(menu);
             Assert.StartsWith("Spojení se serverem se nepodařilo: ", await failure);
-            Assert.True(await WaitFor(() => Field<object?>(menu, "MessagesFromOmsiSender") is null));
+            Assert.True(await WaitForAsync(() => Field<object?>(menu, "MessagesFromOmsiSender") is null));
             await CloseMenuAsync(menu);
         });
     }
@@ -237,7 +182,7 @@ public class LiveLinkTests : IDisposable
             (2631, 10579, 104.31182, 270.2805),
             (2632, 10579, 2.31182, 270.2805)
         ];
-        RunLoop(async () =>
+        RunOnUi(async () =>
         {
             var menu = await OpenMenuAsync();
             for (int step = 0; step < route.Length; step++)
@@ -246,7 +191,7 @@ public class LiveLinkTests : IDisposable
                 Bus["position"] = new JArray(route[step].X, 0, route[step].Z);
                 Bus["vars"]!["kmcounter_m"] = 30 * (step + 1);
                 Save();
-                Assert.True(await WaitFor(() => map.Positions.Count == step + 1), $"no position after {30 * (step + 1)} m");
+                Assert.True(await WaitForAsync(() => map.Positions.Count == step + 1), $"no position after {30 * (step + 1)} m");
             }
 
             var (latitude, longitude) = (double.Parse(map.Positions[0]["lat"]), double.Parse(map.Positions[0]["lon"]));
@@ -270,7 +215,7 @@ public class LiveLinkTests : IDisposable
             Bus["vars"]!["kmcounter_m"] = 180;
             Bus["position"] = new JArray(32.31182, 0, 270.2805);
             Save();
-            Assert.True(await WaitFor(() => map.Positions.Count == 1), "the pass stopped without the map server");
+            Assert.True(await WaitForAsync(() => map.Positions.Count == 1), "the pass stopped without the map server");
             await CloseMenuAsync(menu);
         });
         map.Dispose();
@@ -290,7 +235,7 @@ public class LiveLinkTests : IDisposable
         using var server = StartServer();
         File.WriteAllText(Path.Combine(Omsi, "Pražská severojižní valnerel_version.txt"), "0.9.0");
         SignInAsync(server).GetAwaiter().GetResult();
-        RunLoop(async () =>
+        RunOnUi(async () =>
         {
             using var form = new UpdateForm();
             form.Show();
@@ -299,13 +244,13 @@ public class LiveLinkTests : IDisposable
             var installed = Field<Label>(form, "lblInstalled");
             var status = Field<Label>(form, "lblStatus");
             var download = Field<UI.ModernButton>(form, "btnDownload");
-            Assert.True(await WaitFor(() => versions.Items.Count == 2));
+            Assert.True(await WaitForAsync(() => versions.Items.Count == 2));
             Assert.Equal(["Pražská severojižní valnerel", "Iveco Urbanway 18 Mild Hybrid"], products.Items.Cast<object>().Select(item => item.ToString()));
             Assert.Equal("Nainstalovaná verze: 0.9.0", installed.Text);
 
             versions.SelectedIndex = 0;
             download.PerformClick();
-            Assert.True(await WaitFor(() => status.Text.StartsWith("Staženo: ")), status.Text);
+            Assert.True(await WaitForAsync(() => status.Text.StartsWith("Staženo: ")), status.Text);
             var published = (Updater.ProductVersion)versions.Items[0];
             byte[] file = File.ReadAllBytes(status.Text.Substring("Staženo: ".Length));
             using (var sha256 = SHA256.Create())
@@ -318,12 +263,12 @@ public class LiveLinkTests : IDisposable
             var refusal = AnswerMessageBox();
             download.PerformClick();
             Assert.Equal("Server vrátil neočekávanou odpověď (status: Forbidden)", await refusal);
-            Assert.True(await WaitFor(() => status.Text == "K této verzi nemáte práva."));
+            Assert.True(await WaitForAsync(() => status.Text == "K této verzi nemáte práva."));
             Assert.False(File.Exists(Path.Combine(AppPaths.DataDirectory, "Downloads", "valnerel_1.1.0.zip")));
 
             server.GrantProduct("ridic", "valnerel");
             download.PerformClick();
-            Assert.True(await WaitFor(() => status.Text.EndsWith("valnerel_1.1.0.zip")), status.Text);
+            Assert.True(await WaitForAsync(() => status.Text.EndsWith("valnerel_1.1.0.zip")), status.Text);
             Assert.Equal("Nainstalovaná verze: 1.1.0", installed.Text);
         });
     }
@@ -332,12 +277,12 @@ public class LiveLinkTests : IDisposable
     public void Update_form_without_the_server_says_the_products_could_not_be_loaded()
     {
         Environment.SetEnvironmentVariable("RALMETO_SERVER", $"http://127.0.0.1:{ClosedPort()}/");
-        RunLoop(async () =>
+        RunOnUi(async () =>
         {
             using var form = new UpdateForm();
             form.Show();
             var status = Field<Label>(form, "lblStatus");
-            Assert.True(await WaitFor(() => status.Text == "Seznam produktů se nepodařilo načíst ze serveru."), status.Text);
+            Assert.True(await WaitForAsync(() => status.Text == "Seznam produktů se nepodařilo načíst ze serveru."), status.Text);
             Assert.Empty(Field<ComboBox>(form, "cmbProducts").Items);
         });
     }
@@ -349,7 +294,7 @@ public class LiveLinkTests : IDisposable
         await SignInAsync(server);
         var link = new WebsocketHandler(ServerDefs.Resolve(ServerDefs.wsUrl));
         Task running = link.startWs();
-        Assert.True(await WaitFor(() => server.LiveLinkUsers.Count == 1));
+        Assert.True(await WaitForAsync(() => server.LiveLinkUsers.Count == 1));
 
         var sent = new List<bool>();
         for (int i = 0; i < 21; i++)
@@ -358,7 +303,7 @@ public class LiveLinkTests : IDisposable
             sent.Add(await link.SendMessage(new Dictionary<object, object> { ["type"] = "mapaPidUpdate", ["data"] = i }));
 
         Assert.Equal([.. Enumerable.Repeat(true, 20), false, true, false], sent);
-        Assert.True(await WaitFor(() => server.LiveLinkMessages.Count == 21));
+        Assert.True(await WaitForAsync(() => server.LiveLinkMessages.Count == 21));
         await link.stopWs();
         await running;
     }

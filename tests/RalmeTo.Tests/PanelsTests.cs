@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using RalmeTo.Mapy;
 using RalmeTo.Services;
@@ -16,37 +15,6 @@ namespace RalmeTo.Tests;
 /// </summary>
 public class PanelsTests : IDisposable
 {
-    private static Control ui = null!;
-
-    /// <summary>
-    /// Runs before any test. The tests run in the test host's domain ("appDomain": "denied"), whose
-    /// base folder is the host's, while the launcher reads its own files (karta.png, sipka.png, the
-    /// map routes) beside itself. And Mono's WinForms posts every UI continuation (an await in a
-    /// form) to the thread that made the first control of the process, so that thread has to keep
-    /// its message loop for the whole run: it is made here, and the menus of these tests live on it.
-    /// </summary>
-    [ModuleInitializer]
-    internal static void PrepareLauncherHost()
-    {
-        string directory = Path.GetDirectoryName(typeof(PanelsTests).Assembly.Location)!;
-        var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .GetValue(AppDomain.CurrentDomain)!;
-        setup.ApplicationBase = directory;
-        AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", directory + Path.DirectorySeparatorChar);
-
-        using var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            ui = new Control();
-            ui.CreateControl();
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-    }
-
     private readonly string folder = Path.Combine(Path.GetTempPath(), "ralmeto-panels-" + Guid.NewGuid().ToString("N"));
     private readonly JsonNode state = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "panels", "state.json")))!;
     private readonly UdpClient lan = new(new IPEndPoint(IPAddress.Loopback, 0));
@@ -108,13 +76,6 @@ public class PanelsTests : IDisposable
         File.SetLastWriteTimeUtc(StatePath, DateTime.UtcNow.AddSeconds(1));
     }
 
-    private static void WaitFor(Func<bool> condition, string what, int seconds = 15)
-    {
-        for (int i = 0; i < seconds * 20 && !condition(); i++)
-            Thread.Sleep(50);
-        Assert.True(condition(), "timed out waiting for " + what);
-    }
-
     /// <summary>The next picture of that LAN panel: (width, height, dots).</summary>
     private (int Width, int Height, byte[] Dots) Receive(byte panel)
     {
@@ -129,47 +90,13 @@ public class PanelsTests : IDisposable
 
     private static byte[] Rows(byte[] matrix, int first, int count) => matrix.Skip(first * 170).Take(count * 170).ToArray();
 
-    /// <summary>The main menu on the UI thread, as the launcher shows it after sign-in.</summary>
-    private sealed class Menu : IDisposable
+    /// <summary>Waits for a form of that type (a message box: MessageBoxForm) and gives it.</summary>
+    private static Form Opened(string typeName)
     {
-        private readonly MainMenuForm form;
-
-        public Menu()
-        {
-            using var shown = new ManualResetEventSlim();
-            form = (MainMenuForm)ui.Invoke(new Func<MainMenuForm>(() =>
-            {
-                var menu = new MainMenuForm();
-                menu.Shown += (_, _) => shown.Set();
-                menu.Show();
-                return menu;
-            }));
-            Assert.True(shown.Wait(TimeSpan.FromSeconds(20)), "the menu did not open");
-        }
-
-        public T Field<T>(string name) =>
-            (T)typeof(MainMenuForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
-
-        public T OnUi<T>(Func<T> read) => (T)form.Invoke(read);
-
-        public void Click(string handler) =>
-            form.BeginInvoke(new Action(() => typeof(MainMenuForm).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!
-                .Invoke(form, [null, EventArgs.Empty])));
-
-        /// <summary>Waits for a form of that type (a message box: MessageBoxForm) and gives it.</summary>
-        public static Form Opened(string typeName)
-        {
-            Form? opened = null;
-            WaitFor(() => (opened = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == typeName && form.Visible)) is not null,
-                typeName);
-            return opened!;
-        }
-
-        public void Dispose()
-        {
-            form.BeginInvoke(new Action(form.Close));
-            WaitFor(() => form.IsDisposed, "the menu to close", 20);
-        }
+        Form? opened = null;
+        WaitFor(() => (opened = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == typeName && form.Visible)) is not null,
+            typeName);
+        return opened!;
     }
 
     [Fact]
@@ -274,15 +201,16 @@ public class PanelsTests : IDisposable
     /// <summary>Clicks "Profil řidiče", fills the dialog, saves, and gives the message the menu shows.</summary>
     private static string FillDriverCard(Menu menu, string photo, string firstName, string lastName, string number)
     {
-        menu.Click("btnDriverProfile_Click");
-        var dialog = (DriverCardDialog)Menu.Opened(nameof(DriverCardDialog));
+        menu.Form.BeginInvoke(new Action(() => typeof(MainMenuForm).GetMethod("btnDriverProfile_Click", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(menu.Form, [null, EventArgs.Empty])));
+        var dialog = (DriverCardDialog)Opened(nameof(DriverCardDialog));
         dialog.Invoke(new Action(() =>
         {
             (dialog.PhotoPath, dialog.FirstName, dialog.LastName, dialog.PersonalNumber) = (photo, firstName, lastName, number);
             dialog.DialogResult = DialogResult.OK;
         }));
-        Form box = Menu.Opened("MessageBoxForm");
-        string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!;
+        Form box = Opened("MessageBoxForm");
+        string text = Field<string>(box, "msgbox_text");
         box.Invoke(new Action(() => box.DialogResult = DialogResult.OK));
         return text;
     }
@@ -312,13 +240,8 @@ public class PanelsTests : IDisposable
             string web = Read(WebTracePath);
             Assert.Contains(Position(100, 200), web);
             Assert.Contains("setCombinedRoute({\"auto\":[[50.1329", web);
-            Assert.Equal("Mapa: v autobusu", menu.OnUi(() => menu.Field<Control>("lblMapStatus").Text));
-            string page = menu.OnUi(() =>
-            {
-                var view = (Microsoft.Web.WebView2.WinForms.WebView2)typeof(mapa).GetField("webView", BindingFlags.Instance | BindingFlags.NonPublic)!
-                    .GetValue(menu.Field<mapa>("inBusMap"))!;
-                return view.CoreWebView2.DocumentText;
-            });
+            Assert.Equal("Mapa: v autobusu", OnUi(() => menu.Field<Control>("lblMapStatus").Text));
+            string page = OnUi(() => Field<Microsoft.Web.WebView2.WinForms.WebView2>(menu.Field<mapa>("inBusMap"), "webView").CoreWebView2.DocumentText);
             Assert.Contains("Leaflet 1.9.4", page);
             Assert.DoesNotContain("unpkg.com", page);
 
@@ -451,32 +374,21 @@ public class PanelsTests : IDisposable
         File.WriteAllText(Path.Combine(routes, "99992.json"), $"{{\"features\":[{Feature(1, "14.1", "50.1")},{{\"properties\":{{}}}}]}}");
         try
         {
-            Exception? failure = null;
-            var thread = new Thread(() =>
+            OnUi(() =>
             {
-                try
-                {
-                    using var map = new mapa(new Form1());
-                    CombinedRouteData Load(string key) =>
-                        (CombinedRouteData)typeof(mapa).GetMethod("LoadOrGetRoute", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(map, [key])!;
+                using var map = new mapa(new Form1());
+                CombinedRouteData Load(string key) =>
+                    (CombinedRouteData)typeof(mapa).GetMethod("LoadOrGetRoute", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(map, [key])!;
 
-                    var route = Load("99991");
-                    Assert.Equal(new[] { new[] { 50.1, 14.1 }, new[] { 50.2, 14.2 }, new[] { 50.3, 14.3 } }, route.auto);
-                    Assert.Empty(route.manual);
-                    Assert.Empty(Load("99992").auto);
-                    Assert.Empty(Load("99993").auto);
-                    File.WriteAllText(Path.Combine(routes, "99993.json"), $"{{\"features\":[{Feature(1, "14.1", "50.1")}]}}");
-                    Assert.Empty(Load("99993").auto);
-                }
-                catch (Exception exception)
-                {
-                    failure = exception;
-                }
+                var route = Load("99991");
+                Assert.Equal(new[] { new[] { 50.1, 14.1 }, new[] { 50.2, 14.2 }, new[] { 50.3, 14.3 } }, route.auto);
+                Assert.Empty(route.manual);
+                Assert.Empty(Load("99992").auto);
+                Assert.Empty(Load("99993").auto);
+                File.WriteAllText(Path.Combine(routes, "99993.json"), $"{{\"features\":[{Feature(1, "14.1", "50.1")}]}}");
+                Assert.Empty(Load("99993").auto);
+                return true;
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            Assert.Null(failure);
         }
         finally
         {

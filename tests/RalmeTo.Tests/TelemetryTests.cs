@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
@@ -22,17 +21,7 @@ public class TelemetryTests : IDisposable
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("OMSIHOOK_STATE", StatePath);
         Environment.SetEnvironmentVariable("OMSIHOOK_TRACE", TracePath);
-        // The menu's own pieces only: no companions, panels, map window or radio.
-        LauncherSettingsStore.Save(new LauncherSettings
-        {
-            PerfLabEnabled = false,
-            SmartPreferenceEnabled = false,
-            BoardingBalancerEnabled = false,
-            CitelnaPrahaEnabled = false,
-            ExternalPanelsEnabled = false,
-            InBusMapEnabled = false,
-            RadioEnabled = false
-        });
+        LauncherSettingsStore.Save(MenuOnlySettings());
     }
 
     public void Dispose()
@@ -119,13 +108,6 @@ public class TelemetryTests : IDisposable
     private int WritesTo(int idCode, string? trace = null) =>
         Regex.Matches(trace ?? Trace(), $@"^SetVariable \S+ \S+ \(idCode {idCode}\) ", RegexOptions.Multiline).Count;
 
-    private static void WaitFor(Func<bool> condition, string what, int seconds = 10)
-    {
-        for (int i = 0; i < seconds * 20 && !condition(); i++)
-            Thread.Sleep(50);
-        Assert.True(condition(), "timed out waiting for " + what);
-    }
-
     /// <summary>What the pass writes for Bus(): the schedule, tile, position, clock and stop distances.</summary>
     private static readonly (string Name, object Value)[] AuxiliaryWrites =
     [
@@ -135,79 +117,24 @@ public class TelemetryTests : IDisposable
         ("vzdalenostzast", 120), ("vzdalenostzast1", 250)
     ];
 
-    /// <summary>The main menu, shown on the tests' UI thread as the launcher shows it after sign-in.</summary>
-    private sealed class Menu : IDisposable
-    {
-        private readonly MainMenuForm form;
-        private readonly ManualResetEventSlim closed = new();
-
-        public Menu()
-        {
-            using var shown = new ManualResetEventSlim();
-            form = UiThread.Invoke(() =>
-            {
-                var menu = new MainMenuForm();
-                menu.Shown += (_, _) => shown.Set();
-                menu.FormClosed += (_, _) => closed.Set();
-                menu.Show();
-                return menu;
-            });
-            Assert.True(shown.Wait(TimeSpan.FromSeconds(20)), "the menu did not open");
-        }
-
-        public bool Attached => form.IsOmsiAttached;
-
-        public OmsiHookHandler Handler =>
-            (OmsiHookHandler)typeof(MainMenuForm).GetField("omsiHandler", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
-
-        /// <summary>Closes the menu and gives how long that took.</summary>
-        public TimeSpan Close()
-        {
-            var closing = Stopwatch.StartNew();
-            UiThread.Invoke(() =>
-            {
-                form.Close();
-                return true;
-            });
-            Assert.True(closed.Wait(TimeSpan.FromSeconds(20)), "the menu did not close");
-            return closing.Elapsed;
-        }
-
-        /// <summary>A menu a failed test left open is closed without hiding that failure.</summary>
-        public void Dispose()
-        {
-            if (!closed.IsSet)
-            {
-                UiThread.Invoke(() =>
-                {
-                    form.Close();
-                    return true;
-                });
-                closed.Wait(TimeSpan.FromSeconds(20));
-            }
-        }
-    }
-
     /// <summary>Signs in through the login window with an account the sign-in stand-in knows as subscribed.</summary>
     private static void SignIn(LauncherServer server)
     {
         server.RegisterSubscribedAccount("alice", "heslo1", "ridic");
-        Environment.SetEnvironmentVariable("RALMETO_SERVER", server.BaseAddress.ToString());
         using var succeeded = new ManualResetEventSlim();
-        var login = UiThread.Invoke(() =>
+        var login = OnUi(() =>
         {
             var form = new LoginForm(false, null);
-            T Field<T>(string name) => (T)typeof(LoginForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
             form.LoginSucceeded += (_, _) => succeeded.Set();
             form.Show();
-            Field<TextBox>("txtUsername").Text = "alice";
-            Field<TextBox>("txtPassword").Text = "heslo1";
-            Field<CheckBox>("stay_logged").Checked = false;
-            Field<ModernButton>("btnLogin").PerformClick();
+            Field<TextBox>(form, "txtUsername").Text = "alice";
+            Field<TextBox>(form, "txtPassword").Text = "heslo1";
+            Field<CheckBox>(form, "stay_logged").Checked = false;
+            Field<ModernButton>(form, "btnLogin").PerformClick();
             return form;
         });
         Assert.True(succeeded.Wait(TimeSpan.FromSeconds(20)), "the sign-in did not succeed");
-        UiThread.Invoke(() =>
+        OnUi(() =>
         {
             login.Dispose();
             return true;
@@ -218,17 +145,17 @@ public class TelemetryTests : IDisposable
     [Fact]
     public void Pass_writes_the_bus_variables_from_OMSI_only_when_they_change_and_keeps_the_driver_card_shown()
     {
-        using var server = new LauncherServer().Start();
+        using var server = StartServer();
         SignIn(server);
         using var menu = new Menu();
         Thread.Sleep(1500);
-        Assert.False(menu.Attached);
+        Assert.False(menu.Form.IsOmsiAttached);
         Assert.Equal("", Trace());
 
         Save(0, Bus(1001));
         WaitFor(() => AuxiliaryWrites.All(write => Writes(1001, write.Name, write.Value) == 1) && Writes(1001, "ridser", 1) == 1,
             "the auxiliary variables and ridser");
-        Assert.True(menu.Attached);
+        Assert.True(menu.Form.IsOmsiAttached);
         Assert.Equal(1, Writes(1001, "kartavis", 1));
         Thread.Sleep(2500);
         Assert.All(AuxiliaryWrites, write => Assert.Equal(1, Writes(1001, write.Name, write.Value)));
@@ -291,16 +218,16 @@ public class TelemetryTests : IDisposable
         WaitFor(() => Writes(1001, "IBIS_korekta_numeru_przystanku", -4) == 1 && Writes(1001, "trip", 7) == 1, "the terminal stop guard");
 
         File.Delete(StatePath);
-        WaitFor(() => !menu.Attached, "OMSI to end");
+        WaitFor(() => !menu.Form.IsOmsiAttached, "OMSI to end");
         int written = WritesTo(1001);
         Thread.Sleep(2000);
         Assert.Equal(written, WritesTo(1001));
 
         Save(0, Terminal());
         WaitFor(() => Writes(1001, "trip", 7) == 2, "the pass after OMSI started again");
-        Assert.True(menu.Attached);
+        Assert.True(menu.Form.IsOmsiAttached);
 
-        var handler = menu.Handler;
+        var handler = menu.Field<OmsiHookHandler>("omsiHandler");
         Assert.InRange(menu.Close(), TimeSpan.Zero, TimeSpan.FromSeconds(5));
         Assert.Equal(1, Writes(1001, "IBIS_korekta_numeru_przystanku", 2));
         Assert.Equal(1, Writes(1001, "kartavis", 0));
@@ -312,11 +239,11 @@ public class TelemetryTests : IDisposable
     public void Bus_swapped_or_gone_during_a_pass_stops_its_writes_before_they_reach_any_bus()
     {
         Save(0, Bus(1001), Bus(2002));
-        var menu = UiThread.Invoke(() => new MainMenuForm());
-        var handler = (OmsiHookHandler)typeof(MainMenuForm).GetField("omsiHandler", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(menu)!;
+        var menu = OnUi(() => new MainMenuForm());
+        var handler = Field<OmsiHookHandler>(menu, "omsiHandler");
         void Call(string method, params object[] arguments) =>
             typeof(MainMenuForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(menu, arguments);
-        int Generation() => (int)typeof(MainMenuForm).GetField("playerVehicleGeneration", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(menu)!;
+        int Generation() => Field<int>(menu, "playerVehicleGeneration");
         void Write(OmsiHook.OmsiRoadVehicleInst bus, float value) => Call("SetVehicleVariableIfChanged", bus, "trip", value, Generation());
         try
         {
@@ -344,7 +271,7 @@ public class TelemetryTests : IDisposable
         finally
         {
             handler.Dispose();
-            UiThread.Invoke(() =>
+            OnUi(() =>
             {
                 menu.Dispose();
                 return true;

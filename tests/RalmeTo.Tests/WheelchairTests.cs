@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using OmsiHook;
@@ -26,16 +25,7 @@ public class WheelchairTests : IDisposable
         File.Delete(LogPath);
         Environment.SetEnvironmentVariable("OMSIHOOK_STATE", StatePath);
         Environment.SetEnvironmentVariable("OMSIHOOK_TRACE", TracePath);
-        LauncherSettingsStore.Save(new LauncherSettings
-        {
-            PerfLabEnabled = false,
-            SmartPreferenceEnabled = false,
-            BoardingBalancerEnabled = false,
-            CitelnaPrahaEnabled = false,
-            ExternalPanelsEnabled = false,
-            InBusMapEnabled = false,
-            RadioEnabled = false
-        });
+        LauncherSettingsStore.Save(MenuOnlySettings());
     }
 
     public void Dispose()
@@ -82,13 +72,6 @@ public class WheelchairTests : IDisposable
 
     private static string Log() => File.Exists(LogPath) ? File.ReadAllText(LogPath) : "";
 
-    private static void WaitFor(Func<bool> condition, string what, int seconds = 15)
-    {
-        for (int i = 0; i < seconds * 20 && !condition(); i++)
-            Thread.Sleep(50);
-        Assert.True(condition(), "timed out waiting for " + what);
-    }
-
     /// <summary>The lines of the text that match the patterns appear in this order.</summary>
     private static void InOrder(string text, params string[] patterns)
     {
@@ -101,47 +84,16 @@ public class WheelchairTests : IDisposable
         }
     }
 
-    /// <summary>The main menu on its own UI thread, as the launcher shows it after sign-in.</summary>
-    private sealed class Menu : IDisposable
+    /// <summary>The main menu with its wheelchair controller's state.</summary>
+    private sealed class WheelchairMenu : Menu
     {
-        private readonly Thread thread;
-        private MainMenuForm? form;
-
-        public Menu()
-        {
-            using var shown = new ManualResetEventSlim();
-            thread = new Thread(() =>
-            {
-                form = new MainMenuForm();
-                form.Shown += (_, _) => shown.Set();
-                Application.Run(form);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(shown.Wait(TimeSpan.FromSeconds(20)), "the menu did not open");
-        }
-
-        public WheelchairBoardingSnapshot Wheelchair =>
-            ((WheelchairBoardingController)typeof(MainMenuForm).GetField("wheelchairBoardingController", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .GetValue(form)!).GetSnapshot();
-
-        public void Close()
-        {
-            form!.BeginInvoke(new Action(form.Close));
-            Assert.True(thread.Join(TimeSpan.FromSeconds(20)), "the menu did not close");
-        }
-
-        public void Dispose()
-        {
-            if (thread.IsAlive)
-                Close();
-        }
+        public WheelchairBoardingSnapshot Wheelchair => Field<WheelchairBoardingController>("wheelchairBoardingController").GetSnapshot();
     }
 
     [Fact]
     public void A_rider_is_prepared_at_the_next_stop_boards_over_the_ramp_and_leaves_at_its_stop()
     {
-        using var menu = new Menu();
+        using var menu = new WheelchairMenu();
         Drive(1, atStop: false);
         WaitFor(() => menu.Wheelchair.State == WheelchairBoardingState.Waiting, "the rider to be prepared");
         Assert.True(File.Exists(PlanPath));
@@ -187,7 +139,7 @@ public class WheelchairTests : IDisposable
     [Fact]
     public void A_door_closing_during_boarding_cancels_it_and_the_rider_boards_when_it_opens_again()
     {
-        using var menu = new Menu();
+        using var menu = new WheelchairMenu();
         Drive(1, atStop: false);
         WaitFor(() => menu.Wheelchair.State == WheelchairBoardingState.Waiting, "the rider to be prepared");
         Drive(1, atStop: true, rampOut: true, doorsOpen: true);
@@ -207,7 +159,7 @@ public class WheelchairTests : IDisposable
     public void A_bus_without_a_wheelchair_ramp_gets_no_rider()
     {
         Bus["fileName"] = @"Vehicles\Citaro\Citaro.bus";
-        using var menu = new Menu();
+        using var menu = new WheelchairMenu();
         Drive(1, atStop: false);
         WaitFor(() => Trace().Contains("(idCode 1001) trip = 7"), "the telemetry pass");
         Thread.Sleep(2500);
@@ -226,7 +178,7 @@ public class WheelchairTests : IDisposable
             { "idCode": 9100, "hbIndex": 1, "fileName": "Humans\\aXYZ\\valnerel_vozickar.hum", "bus": 0, "seat": 0, "aiMode": 3,
               "preTargetStation": "{{token}}" }
             """));
-        using var menu = new Menu();
+        using var menu = new WheelchairMenu();
         Drive(2, atStop: false);
         WaitFor(() => menu.Wheelchair.State == WheelchairBoardingState.ExitRequested, "the rider to be adopted");
         InOrder(Log(), "adoption result=(Adopted|Found) rider=9100", "adopted rider=9100 exit=2 'Cerna'", "completed RequestExit");
@@ -243,7 +195,7 @@ public class WheelchairTests : IDisposable
     [Fact]
     public void Closing_the_menu_during_boarding_restores_the_cabin_and_cancels_the_boarding_in_OMSI()
     {
-        using var menu = new Menu();
+        using var menu = new WheelchairMenu();
         Drive(1, atStop: false);
         WaitFor(() => menu.Wheelchair.State == WheelchairBoardingState.Waiting, "the rider to be prepared");
         Drive(1, atStop: true, rampOut: true, doorsOpen: true);
@@ -260,7 +212,7 @@ public class WheelchairTests : IDisposable
     public void Without_an_ordinary_rider_model_the_preparation_is_rolled_back_and_the_cabin_restored()
     {
         File.Delete(Path.Combine(Omsi, "Humans", "Passenger", "man1.hum"));
-        using var menu = new Menu();
+        using var menu = new WheelchairMenu();
         Drive(1, atStop: false);
         WaitFor(() => Log().Contains("preparation failed"), "the failed preparation");
         Assert.Equal(WheelchairBoardingState.Idle, menu.Wheelchair.State);

@@ -1,10 +1,7 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using RalmeTo.UI;
-using RalmeToServer;
 
 namespace RalmeTo.Tests;
 
@@ -20,48 +17,6 @@ public class WindowTests
     {
         Directory.CreateDirectory(Temp);
         UserSession.session_path = Path.Combine(Temp, "session.json");
-        // The launcher finds its files (e.g. the in-bus map's icon) beside the program: here the tests' folder.
-        var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .GetValue(AppDomain.CurrentDomain)!;
-        setup.ApplicationBase = Path.GetDirectoryName(typeof(WindowTests).Assembly.Location);
-    }
-
-    private static LauncherServer StartServer()
-    {
-        var server = new LauncherServer().Start();
-        Environment.SetEnvironmentVariable("RALMETO_SERVER", server.BaseAddress.ToString());
-        return server;
-    }
-
-    private static T Field<T>(object owner, string name) =>
-        (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
-
-    /// <summary>Runs the body on the test run's UI thread and waits until it ends.</summary>
-    private static void OnUi(Func<Task> body, int seconds = 30) =>
-        Assert.True(UiThread.Invoke(body).Wait(TimeSpan.FromSeconds(seconds)), "the test on the UI thread did not end");
-
-    private static async Task<bool> WaitFor(Func<bool> condition, int seconds = 10)
-    {
-        for (var waited = 0; waited < seconds * 1000; waited += 50)
-        {
-            if (condition())
-                return true;
-            await Task.Delay(50);
-        }
-
-        return condition();
-    }
-
-    /// <summary>Waits for a message box, answers it and gives its text.</summary>
-    private static async Task<string> AnswerMessageBox(DialogResult answer = DialogResult.OK)
-    {
-        Form? box = null;
-        Assert.True(await WaitFor(() =>
-            (box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "MessageBoxForm")) is not null));
-        var text = Field<string>(box!, "msgbox_text");
-        box!.DialogResult = answer;
-        await WaitFor(() => !box.Visible);
-        return text;
     }
 
     private static async Task<string> SignIn(LoginForm form, string username, string password)
@@ -71,15 +26,6 @@ public class WindowTests
         var message = AnswerMessageBox();
         Field<ModernButton>(form, "btnLogin").PerformClick();
         return await message;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     [Theory]
@@ -93,12 +39,12 @@ public class WindowTests
         using var server = StartServer();
         server.RegisterSubscribedAccount("bob", "heslo2");
         if (!serverRuns)
-            Environment.SetEnvironmentVariable("RALMETO_SERVER", $"http://127.0.0.1:{FreePort()}/");
+            Environment.SetEnvironmentVariable("RALMETO_SERVER", $"http://127.0.0.1:{ClosedPort()}/");
         if (username == "x")
             username = new string('x', 129);
         var succeeded = false;
 
-        OnUi(async () =>
+        RunOnUi(async () =>
         {
             using var form = new LoginForm(true, null);
             form.LoginSucceeded += (_, _) => succeeded = true;
@@ -106,7 +52,7 @@ public class WindowTests
             Assert.Equal(expected, await SignIn(form, username, password));
             // Only a request that went out clears the password.
             var sent = username.Length is > 0 and <= 128;
-            Assert.Equal(sent, await WaitFor(() => Field<TextBox>(form, "txtPassword").Text.Length == 0, sent ? 10 : 1));
+            Assert.Equal(sent, await WaitForAsync(() => Field<TextBox>(form, "txtPassword").Text.Length == 0, sent ? 10 : 1));
             Assert.Equal("verze " + typeof(LoginForm).Assembly.GetName().Version, Field<Label>(form, "label1").Text);
         });
 
@@ -122,7 +68,7 @@ public class WindowTests
         server.RegisterSubscribedAccount("alice", "heslo1", "ridic");
         var restored = 0;
 
-        OnUi(async () =>
+        RunOnUi(async () =>
         {
             using (var first = new LoginForm(true, null))
             {
@@ -131,7 +77,7 @@ public class WindowTests
                 Field<TextBox>(first, "txtUsername").Text = "alice";
                 Field<TextBox>(first, "txtPassword").Text = "heslo1";
                 Field<ModernButton>(first, "btnLogin").PerformClick();
-                Assert.True(await WaitFor(() => restored == -1));
+                Assert.True(await WaitForAsync(() => restored == -1));
             }
 
             Assert.True(File.Exists(UserSession.session_path));
@@ -140,7 +86,7 @@ public class WindowTests
             {
                 second.LoginSucceeded += (_, _) => restored = 1;
                 second.Show();
-                Assert.True(await WaitFor(() => restored == 1));
+                Assert.True(await WaitForAsync(() => restored == 1));
                 Assert.Equal("alice", UserSession.LoggedInUsername);
                 Assert.Equal(["ridic"], UserSession.UserRole);
             }
@@ -152,8 +98,8 @@ public class WindowTests
             {
                 third.LoginSucceeded += (_, _) => restored = 2;
                 third.Show();
-                Assert.True(await WaitFor(() => !File.Exists(UserSession.session_path)));
-                Assert.True(await WaitFor(() => Field<ModernButton>(third, "btnLogin").Enabled));
+                Assert.True(await WaitForAsync(() => !File.Exists(UserSession.session_path)));
+                Assert.True(await WaitForAsync(() => Field<ModernButton>(third, "btnLogin").Enabled));
             }
 
         });
@@ -173,7 +119,7 @@ public class WindowTests
         Environment.SetEnvironmentVariable("OMSIHOOK_STATE", state);
         var closing = new Stopwatch();
 
-        OnUi(async () =>
+        RunOnUi(async () =>
         {
             var ended = false;
             using var context = new LauncherApplicationContext();
@@ -183,7 +129,7 @@ public class WindowTests
             Field<TextBox>(login, "txtPassword").Text = "heslo1";
             Field<CheckBox>(login, "stay_logged").Checked = false;
             Field<ModernButton>(login, "btnLogin").PerformClick();
-            Assert.True(await WaitFor(() => context.MainForm is MainMenuForm { Visible: true }), "the menu did not open");
+            Assert.True(await WaitForAsync(() => context.MainForm is MainMenuForm { Visible: true }), "the menu did not open");
             var menu = (MainMenuForm)context.MainForm!;
             Assert.True(login.IsDisposed);
             Assert.Equal("alice", Field<Label>(menu, "txtLoggedInUser").Text);
@@ -192,14 +138,14 @@ public class WindowTests
             Assert.Equal(("OMSI: čeká", "Čekám na OMSI"), (omsi.Text, hero.Text));
 
             File.WriteAllText(state, """{ "playerVehicle": 0, "roadVehicles": [ { "idCode": 1001 } ] }""");
-            Assert.True(await WaitFor(() => omsi.Text == "OMSI: připojeno", 15), "OMSI did not attach: " + omsi.Text);
+            Assert.True(await WaitForAsync(() => omsi.Text == "OMSI: připojeno", 15), "OMSI did not attach: " + omsi.Text);
             Assert.Equal("Připraveno", hero.Text);
             File.Delete(state);
-            Assert.True(await WaitFor(() => omsi.Text == "OMSI: čeká", 15), "OMSI did not go: " + omsi.Text);
+            Assert.True(await WaitForAsync(() => omsi.Text == "OMSI: čeká", 15), "OMSI did not go: " + omsi.Text);
 
             closing.Start();
             menu.Close();
-            Assert.True(await WaitFor(() => ended), "the launcher did not end");
+            Assert.True(await WaitForAsync(() => ended), "the launcher did not end");
             closing.Stop();
             Assert.True(menu.IsDisposed);
         });
@@ -216,7 +162,7 @@ public class WindowTests
         Environment.SetEnvironmentVariable("OMSIHOOK_STATE", Path.Combine(Temp, "absent.json"));
         var question = "";
 
-        OnUi(async () =>
+        RunOnUi(async () =>
         {
             using var menu = new MainMenuForm();
             var closed = false;
@@ -226,7 +172,7 @@ public class WindowTests
             typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!
                 .Invoke(Field<Label>(menu, "txtLoggedInUser"), [EventArgs.Empty]);
             question = await answer;
-            Assert.True(await WaitFor(() => closed));
+            Assert.True(await WaitForAsync(() => closed));
         });
 
         Assert.StartsWith("Odhlásit uživatele alice?", question);
@@ -241,7 +187,7 @@ public class WindowTests
         var exitCode = -1;
         var message = "";
 
-        OnUi(async () =>
+        RunOnUi(async () =>
         {
             var answer = AnswerMessageBox();
             var main = typeof(MainMenuForm).Assembly.GetType("RalmeTo.Program")!

@@ -262,9 +262,14 @@ namespace RalmeTo.Mapy
                 Debug.WriteLine("[DIAG] WebView je nyní plně připraveno. Spouštím timery.");
 
                 // A position update every 100 ms; Timers.Timer can overlap ticks if a GpsLoop runs
-                // longer than that.
+                // longer than that. A tick that fails (OMSI gone, a variable the bus lacks) is
+                // dropped; left to the timer thread it would end the whole launcher.
                 gpsTimer = new System.Timers.Timer(100);
-                gpsTimer.Elapsed += async (s, e) => await GpsLoop();
+                gpsTimer.Elapsed += async (s, e) =>
+                {
+                    try { await GpsLoop(); }
+                    catch (Exception ex) { Debug.WriteLine($"[DIAG] GpsLoop: {ex.Message}"); }
+                };
                 gpsTimer.Start();
 
                 // Capture and upload start after 1 s, then run every 40 ms (about 25 fps) on
