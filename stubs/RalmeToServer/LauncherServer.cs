@@ -120,8 +120,8 @@ public sealed class ServerExchange
     /// <summary>Set by a handler that goes on using <see cref="Stream"/> after it returns.</summary>
     public bool KeepsConnection { get; set; }
 
-    /// <summary>The body's form fields (application/x-www-form-urlencoded), else the query's.</summary>
-    public Dictionary<string, string> Form => Body.Length > 0 ? ParseFields(Encoding.UTF8.GetString(Body)) : Query;
+    /// <summary>The body's form fields (application/x-www-form-urlencoded).</summary>
+    public Dictionary<string, string> Form => ParseFields(Encoding.UTF8.GetString(Body));
 
     public string? Header(string name) => Headers.TryGetValue(name, out var value) ? value : null;
 
@@ -134,8 +134,7 @@ public sealed class ServerExchange
                    $"Content-Length: {body.Length}\r\nConnection: close\r\n\r\n";
         var headBytes = Encoding.ASCII.GetBytes(head);
         await Stream.WriteAsync(headBytes, 0, headBytes.Length);
-        if (Method != "HEAD")
-            await Stream.WriteAsync(body, 0, body.Length);
+        await Stream.WriteAsync(body, 0, body.Length);
         await Stream.FlushAsync();
     }
 

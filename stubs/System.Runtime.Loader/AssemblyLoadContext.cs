@@ -40,7 +40,6 @@ public class AssemblyLoadContext
     public sealed class ContextualReflectionScope : IDisposable
     {
         private readonly AssemblyLoadContext context;
-        private bool disposed;
 
         internal ContextualReflectionScope(AssemblyLoadContext context)
         {
@@ -48,13 +47,7 @@ public class AssemblyLoadContext
             AppDomain.CurrentDomain.AssemblyResolve += Resolve;
         }
 
-        public void Dispose()
-        {
-            if (disposed)
-                return;
-            disposed = true;
-            AppDomain.CurrentDomain.AssemblyResolve -= Resolve;
-        }
+        public void Dispose() => AppDomain.CurrentDomain.AssemblyResolve -= Resolve;
 
         private Assembly? Resolve(object? sender, ResolveEventArgs args) =>
             context.Load(new AssemblyName(args.Name));

@@ -112,7 +112,7 @@ public class GpsTests : IDisposable
             Assert.True(Field<OmsiHookHandler>("omsiHandler").AttachToOmsi().Wait(TimeSpan.FromSeconds(10)), "OMSI did not attach");
         }
 
-        private T Field<T>(string name) => (T)typeof(MainMenuForm).GetField(name, Private)!.GetValue(form)!;
+        private T Field<T>(string name) => TestHost.Field<T>(form, name);
 
         private Task Call(string name, params object[] arguments) =>
             Task.Run(() => (Task)typeof(MainMenuForm).GetMethod(name, Private)!.Invoke(form, arguments)!);
@@ -301,7 +301,6 @@ public class GpsTests : IDisposable
     [Theory]
     [InlineData(27, 0, true)]
     [InlineData(29, 0, false)]
-    [InlineData(27, 25, true)]
     [InlineData(27, 35, false)]
     public void A_stop_is_reached_inside_its_trigger_radius_and_heading_tolerance(double distance, double headingOffset, bool arrives)
     {

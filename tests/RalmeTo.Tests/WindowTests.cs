@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
+using RalmeTo.Services;
 using RalmeTo.UI;
 
 namespace RalmeTo.Tests;
@@ -214,18 +215,18 @@ public class WindowTests
     }
 
     [Fact]
-    public void Session_rules_save_and_load_the_kept_sign_in_and_age_role_claims()
+    public void Stop_editing_needs_a_fresh_dispatcher_sign_in_not_a_restored_session()
     {
         UserSession.EstablishAuthenticatedSession("token1", "alice", ["dispecer"], persist: true);
-        Assert.True(UserSession.AreRoleClaimsFresh(TimeSpan.FromMinutes(15)));
+        Assert.True(GpsServiceAccess.CanCurrentUserEditGpsStops());
         UserSession.Clear(false);
-        Assert.False(UserSession.AreRoleClaimsFresh(TimeSpan.FromMinutes(15)));
+        Assert.False(GpsServiceAccess.CanCurrentUserEditGpsStops());
 
         Assert.True(UserSession.LoadSession());
         Assert.Equal(("token1", "alice", true), (UserSession.Token, UserSession.LoggedInUsername, UserSession.stay_logged_in));
         UserSession.ActivateValidatedRestoredSession();
         Assert.True(UserSession.IsUserLoggedIn);
-        Assert.False(UserSession.AreRoleClaimsFresh(TimeSpan.FromMinutes(15)));
+        Assert.False(GpsServiceAccess.CanCurrentUserEditGpsStops());
 
         UserSession.EstablishAuthenticatedSession("token2", "alice", null, persist: false);
         Assert.False(File.Exists(UserSession.session_path));

@@ -2,15 +2,6 @@ namespace RalmeTo
 {
     partial class MainMenuForm
     {
-        private System.ComponentModel.IContainer components = null;
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-                components?.Dispose();
-            base.Dispose(disposing);
-        }
-
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MainMenuForm));

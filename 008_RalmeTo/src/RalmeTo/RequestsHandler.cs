@@ -38,16 +38,8 @@ namespace Ralmeto
         }
 
 
-        public async Task<RestResponse> SendLoginAsync(Dictionary<string, string> credentials, CancellationToken cancellationToken)
-        {
-            var request = new RestRequest("login/", Method.Post);
-            foreach (var kvp in credentials)
-            {
-                request.AddParameter(kvp.Key, kvp.Value, ParameterType.GetOrPost);
-            }
-
-            return await client.ExecuteAsync(request, cancellationToken);
-        }
+        public Task<RestResponse> SendLoginAsync(Dictionary<string, string> credentials, CancellationToken cancellationToken) =>
+            getRestData("login/", Method.Post, credentials, null, cancellationToken);
 
         public async Task<RestResponse> getRestData(string path, Method method = Method.Get, Dictionary<string, string>? formData = null,Dictionary<string, string>? headers = null, CancellationToken cancellationToken = default)
         {

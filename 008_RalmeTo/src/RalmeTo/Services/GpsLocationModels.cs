@@ -19,19 +19,9 @@ internal readonly record struct GpsObservation(
     double SpeedKph,
     DateTimeOffset CapturedAt);
 
-/// <summary>
-/// How a reloaded route resumes a terminal phase the bus script persisted: an arrival already played
-/// resumes the last stop as arrived; a final stop already reached is the older departure state that is
-/// put back to the arrival state.
-/// </summary>
 internal readonly record struct GpsTerminalResumePlan(
-    bool ArrivalAlreadyPlayed,
-    bool FinalStopAlreadyReached)
-{
-    internal bool ShouldResumeAsArrived => ArrivalAlreadyPlayed;
-
-    internal bool NormalizeLegacyDepartureState => FinalStopAlreadyReached;
-}
+    bool ShouldResumeAsArrived,
+    bool NormalizeLegacyDepartureState);
 
 internal readonly record struct GpsVehicleCapture(
     int VehicleGeneration,

@@ -15,14 +15,14 @@ internal static class GpsTerminalResumePolicy
         return persistedTerminalState switch
         {
             1 => new GpsTerminalResumePlan(
-                ArrivalAlreadyPlayed: true,
-                FinalStopAlreadyReached: false),
+                ShouldResumeAsArrived: true,
+                NormalizeLegacyDepartureState: false),
             2 => new GpsTerminalResumePlan(
-                ArrivalAlreadyPlayed: true,
-                FinalStopAlreadyReached: true),
+                ShouldResumeAsArrived: true,
+                NormalizeLegacyDepartureState: true),
             _ => new GpsTerminalResumePlan(
-                ArrivalAlreadyPlayed: false,
-                FinalStopAlreadyReached: false)
+                ShouldResumeAsArrived: false,
+                NormalizeLegacyDepartureState: false)
         };
     }
 }

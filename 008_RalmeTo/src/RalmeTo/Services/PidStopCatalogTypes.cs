@@ -3,7 +3,7 @@ using System.Text;
 
 namespace RalmeTo.Services;
 
-// Nothing loads or shows the stop catalog yet; these carry only what its snapshot and results read.
+// Nothing in the launcher loads or shows the stop catalog; these carry only what its snapshot and results read.
 internal sealed record PidStopCatalogEntry(IReadOnlyList<PidStopLineInfo> Lines, string SearchKey);
 
 internal enum PidStopCatalogSource
