@@ -1,7 +1,7 @@
 // Stand-in for the launcher's own servers (the placeholder *.example hosts), which cannot be had
 // here. A small HTTP/1.1 server on a loopback TcpListener: each connection carries one request,
 // which goes to the handler mapped to the longest matching path prefix. A handler answers with
-// RespondAsync, or keeps the connection's stream (e.g. for a WebSocket upgrade).
+// RespondAsync, or goes on using the connection's stream until it returns (a WebSocket upgrade).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -65,7 +65,6 @@ public sealed partial class LauncherServer : IDisposable
 
     private async Task ServeAsync(TcpClient client)
     {
-        var keepOpen = false;
         try
         {
             var stream = client.GetStream();
@@ -81,7 +80,6 @@ public sealed partial class LauncherServer : IDisposable
                 await exchange.RespondAsync(404, new { detail = "Not found." });
             else
                 await routes[route](exchange);
-            keepOpen = exchange.KeepsConnection;
         }
         catch (Exception exception)
         {
@@ -89,8 +87,7 @@ public sealed partial class LauncherServer : IDisposable
         }
         finally
         {
-            if (!keepOpen)
-                client.Close();
+            client.Close();
         }
     }
 }
@@ -116,9 +113,6 @@ public sealed class ServerExchange
     /// <summary>Header names are case-insensitive.</summary>
     public Dictionary<string, string> Headers { get; }
     public byte[] Body { get; }
-
-    /// <summary>Set by a handler that goes on using <see cref="Stream"/> after it returns.</summary>
-    public bool KeepsConnection { get; set; }
 
     /// <summary>The body's form fields (application/x-www-form-urlencoded).</summary>
     public Dictionary<string, string> Form => ParseFields(Encoding.UTF8.GetString(Body));

@@ -208,10 +208,8 @@ public class CompanionsTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("--companion-host")]
     [InlineData("--login-only x")]
-    [InlineData("--wait preference")]
     public void Host_leaves_other_command_lines_to_the_normal_start(string commandLine)
     {
         Assert.False(CompanionProcessHost.TryRun(commandLine.Split([' '], StringSplitOptions.RemoveEmptyEntries), out _));

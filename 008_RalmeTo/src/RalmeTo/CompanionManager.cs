@@ -33,13 +33,8 @@ internal sealed class CompanionManager : IAsyncDisposable
     private bool disposed;
 
     public CompanionManager()
-        : this(AppContext.BaseDirectory)
     {
-    }
-
-    internal CompanionManager(string launcherDirectory)
-    {
-        this.launcherDirectory = launcherDirectory;
+        launcherDirectory = AppContext.BaseDirectory;
         var launcher = Path.Combine(launcherDirectory, "Ralmeto.exe");
         modules =
         [

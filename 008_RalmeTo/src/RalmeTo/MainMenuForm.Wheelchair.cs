@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using RalmeTo.Services;
 
 namespace RalmeTo;
@@ -30,7 +29,7 @@ public partial class MainMenuForm
         var deployment = WheelchairAssetDeploymentService.TryApplyWhenOmsiStopped(
             AppPaths.LoadOmsiPath,
             AppContext.BaseDirectory,
-            () => Process.GetProcessesByName("Omsi").Length > 0);
+            NativePluginDeploymentService.IsOmsiRunning);
         WheelchairLifecycleTrace.Write($"asset deployment result={deployment}");
         wheelchairSafetyWatcherTimer.Tick += WheelchairSafetyWatcherTick;
         wheelchairSafetyWatcherTimer.Start();
