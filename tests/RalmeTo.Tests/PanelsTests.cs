@@ -339,6 +339,13 @@ public class PanelsTests : IDisposable
                 Assert.True(catalog.Measure(font, letter.ToString(), 1) > 0, $"font {font} has no '{letter}'");
             Assert.True(catalog.TryGetGlyph(font, new System.Text.Rune('A'), out var glyph));
             Assert.Equal(font < 3 ? 10 : 19, glyph.Height);
+            // An accented letter shows its mark: its glyph is not its base letter's.
+            foreach (char letter in "ÁČĎÉĚÍŇÓŘŠŤÚŮÝŽáčďéěíňóřšťúůýžÄÖÜäöü")
+            {
+                catalog.TryGetGlyph(font, new System.Text.Rune(letter), out var accented);
+                catalog.TryGetGlyph(font, new System.Text.Rune(letter.ToString().Normalize(System.Text.NormalizationForm.FormD)[0]), out var plain);
+                Assert.False(accented.Width == plain.Width && accented.Pixels.SequenceEqual(plain.Pixels), $"font {font} draws '{letter}' as its base letter");
+            }
         }
 
         Assert.Equal(0, catalog.Measure(3, "€", 2));
