@@ -82,7 +82,8 @@ public class CompanionsTests
         {
             SmartPreferenceEnabled = true,
             PerfLabEnabled = true,
-            BoardingBalancerEnabled = false,
+            BoardingBalancerEnabled = true,
+            BoardingRearPercent = 30,
             CitelnaPrahaEnabled = false,
             ReflectionManagerEnabled = false
         };
@@ -97,19 +98,27 @@ public class CompanionsTests
                 return condition();
             }, what, 20);
             string Pill(string name) => Field<StatusPill>(menu, name).Text;
+            string CommandLine(int processId) => File.ReadAllText($"/proc/{processId}/cmdline").Replace('\0', ' ');
             var manager = Field<CompanionManager>(menu, "companionManager");
 
             menu.Show();
-            Pump(() => Pill("lblPreferenceStatus") == "Preference semaforů: běží" && Pill("lblPerfLabStatus") == "PerfLab: běží", "modules started");
-            Assert.Equal(["BoardBalancer: vypnuto", "Čitelná Praha: vypnuto", "Dveřní kamery: vypnuto"],
-                new[] { Pill("lblBalancerStatus"), Pill("lblCitelnaPrahaStatus"), Pill("lblReflectionStatus") });
+            Pump(() => Pill("lblPreferenceStatus") == "Preference semaforů: běží" && Pill("lblPerfLabStatus") == "PerfLab: běží" &&
+                Pill("lblBalancerStatus") == "BoardBalancer: běží", "modules started");
+            Assert.Equal(["Čitelná Praha: vypnuto", "Dveřní kamery: vypnuto"], new[] { Pill("lblCitelnaPrahaStatus"), Pill("lblReflectionStatus") });
             var preference = manager.GetStatus("preference").ProcessId!.Value;
             var perfLab = manager.GetStatus("perflab").ProcessId!.Value;
+            var balancer = manager.GetStatus("balancer").ProcessId!.Value;
             Assert.True(Runs(preference) && Runs(perfLab));
+            Assert.Contains("--companion-host balancer -- --rear-ratio 30 ", CommandLine(balancer));
 
+            // A saved rear share restarts the balancer with it.
             settings.PerfLabEnabled = false;
+            settings.BoardingRearPercent = 70;
             LauncherSettingsStore.Save(settings);
             Pump(() => !Runs(perfLab) && Pill("lblPerfLabStatus") == "PerfLab: vypnuto", "PerfLab ended");
+            Pump(() => manager.GetStatus("balancer").ProcessId is { } restarted && restarted != balancer, "balancer restarted");
+            Assert.Contains("--companion-host balancer -- --rear-ratio 70 ", CommandLine(manager.GetStatus("balancer").ProcessId!.Value));
+            Assert.False(Runs(balancer));
             Assert.True(Runs(preference));
 
             Process.GetProcessById(preference).Kill();

@@ -39,7 +39,8 @@ internal sealed class CompanionManager : IAsyncDisposable
         modules =
         [
             new("preference", settings => settings.SmartPreferenceEnabled, _ => (launcher, "--companion-host preference")),
-            new("balancer", settings => settings.BoardingBalancerEnabled, _ => (launcher, "--companion-host balancer")),
+            new("balancer", settings => settings.BoardingBalancerEnabled,
+                settings => (launcher, "--companion-host balancer -- --rear-ratio " + settings.BoardingRearPercent)),
             // --wait: the launcher runs before OMSI; --control-stdin: closing its input ends it
             // the way that gives the bus its own textures back.
             new("citelnapraha", settings => settings.CitelnaPrahaEnabled,
@@ -96,7 +97,7 @@ internal sealed class CompanionManager : IAsyncDisposable
                 module.Wanted = wanted;
                 module.Generation++;
                 module.State = wanted is null ? CompanionModuleState.Off : CompanionModuleState.Restarting;
-                // A changed command line (the PerfLab profile) ends the running child first.
+                // A changed command line (the PerfLab profile, the balancer's rear share) ends the running child first.
                 if (module.Process is { } process)
                 {
                     module.Process = null;
