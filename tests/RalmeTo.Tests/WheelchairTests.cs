@@ -193,6 +193,20 @@ public class WheelchairTests : IDisposable
     }
 
     [Fact]
+    public void After_a_restart_a_saved_plan_whose_rider_is_gone_is_retired_and_the_next_stop_gets_a_new_rider()
+    {
+        Assert.True(new WheelchairRidePlanStore(PlanPath).TrySave(new WheelchairRidePlanData(9100, 1001, new OmsiScheduleKey(1, 3, 5, 1, 7),
+            new GpsHofRouteIdentity(17701), 1, 2, 2, "Cerna", DateTimeOffset.UtcNow)));
+        using var menu = new WheelchairMenu();
+        Drive(1, atStop: false);
+        WaitFor(() => menu.Wheelchair.State == WheelchairBoardingState.Waiting, "a new rider to be prepared");
+        InOrder(Log(), "adoption result=(None|NotFound) rider=0", "orphan plan rider=9100 removed=True", "orphan recovered",
+            @"prepared rider=\d+ mode=Composite stop=501");
+        Assert.True(new WheelchairRidePlanStore(PlanPath).TryLoad(out var stored));
+        Assert.NotEqual(9100u, stored.HumanIdCode);
+    }
+
+    [Fact]
     public void Closing_the_menu_during_boarding_restores_the_cabin_and_cancels_the_boarding_in_OMSI()
     {
         using var menu = new WheelchairMenu();

@@ -445,6 +445,17 @@ namespace RalmeTo
                         snapshot = wheelchairBoardingController.GetSnapshot();
                         break;
                     case WheelchairAdoptionScanResult.None:
+                        // A saved plan of this bus whose rider was not found is retired as a
+                        // vanished rider's is; the scan runs again after that.
+                        if (omsiHandler.TryLoadWheelchairRidePlan(out var savedPlan) && savedPlan.VehicleIdCode == vehicle.IDCode)
+                        {
+                            orphanRecovery = new WheelchairOrphanRecoveryRequest(
+                                vehicleGeneration,
+                                currentHookGeneration,
+                                vehicle.IDCode,
+                                key);
+                            return null;
+                        }
                         passengerAlreadyWaiting = omsiHandler.HasReusableWheelchairAtStop(
                             vehicle,
                             vehicle.AI_Scheduled_NextBusstopIDCode);

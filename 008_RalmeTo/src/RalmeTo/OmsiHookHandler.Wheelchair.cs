@@ -892,7 +892,7 @@ public partial class OmsiHookHandler
     /// <summary>The call may have reached the plugin, but its answer was lost.</summary>
     private static bool IsWriteActionOutcomeAmbiguous(Exception exception) => exception is TimeoutException or OperationCanceledException;
 
-    private bool TryLoadWheelchairRidePlan(out WheelchairRidePlanData plan) => wheelchairRidePlanStore.TryLoad(out plan);
+    internal bool TryLoadWheelchairRidePlan(out WheelchairRidePlanData plan) => wheelchairRidePlanStore.TryLoad(out plan);
 
     private static bool WheelchairRecordedOwnerMatches(in WheelchairRidePlanData plan, (uint HumanIdCode, uint VehicleIdCode) owner) =>
         plan.HumanIdCode == owner.HumanIdCode && plan.VehicleIdCode == owner.VehicleIdCode;
