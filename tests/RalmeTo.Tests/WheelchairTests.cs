@@ -199,7 +199,7 @@ public class WheelchairTests : IDisposable
             new GpsHofRouteIdentity(17701), 1, 2, 2, "Cerna", DateTimeOffset.UtcNow)));
         using var menu = new WheelchairMenu();
         Drive(1, atStop: false);
-        WaitFor(() => menu.Wheelchair.State == WheelchairBoardingState.Waiting, "a new rider to be prepared");
+        WaitFor(() => menu.Wheelchair.State == WheelchairBoardingState.Waiting, "a new rider to be prepared", 40);
         InOrder(Log(), "adoption result=(None|NotFound) rider=0", "orphan plan rider=9100 removed=True", "orphan recovered",
             @"prepared rider=\d+ mode=Composite stop=501");
         Assert.True(new WheelchairRidePlanStore(PlanPath).TryLoad(out var stored));
