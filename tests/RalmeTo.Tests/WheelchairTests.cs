@@ -195,7 +195,7 @@ public class WheelchairTests : IDisposable
     [Fact]
     public void After_a_restart_a_saved_plan_whose_rider_is_gone_is_retired_and_the_next_stop_gets_a_new_rider()
     {
-        Assert.True(new WheelchairRidePlanStore(PlanPath).TrySave(new WheelchairRidePlanData(9100, 1001, new OmsiScheduleKey(1, 3, 5, 1, 7),
+        Assert.True(new WheelchairRidePlanStore(PlanPath).TrySave(new WheelchairRidePlanData(9100, 1002, new OmsiScheduleKey(1, 3, 5, 1, 7),
             new GpsHofRouteIdentity(17701), 1, 2, 2, "Cerna", DateTimeOffset.UtcNow)));
         using var menu = new WheelchairMenu();
         Drive(1, atStop: false);

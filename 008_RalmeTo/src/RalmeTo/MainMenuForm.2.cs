@@ -445,9 +445,9 @@ namespace RalmeTo
                         snapshot = wheelchairBoardingController.GetSnapshot();
                         break;
                     case WheelchairAdoptionScanResult.None:
-                        // A saved plan of this bus whose rider was not found is retired as a
-                        // vanished rider's is; the scan runs again after that.
-                        if (omsiHandler.TryLoadWheelchairRidePlan(out var savedPlan) && savedPlan.VehicleIdCode == vehicle.IDCode)
+                        // A saved plan, of whatever bus, goes to the orphan recovery, which retires
+                        // it when its rider no longer exists; the scan runs again after that.
+                        if (omsiHandler.TryLoadWheelchairRidePlan(out _))
                         {
                             orphanRecovery = new WheelchairOrphanRecoveryRequest(
                                 vehicleGeneration,

@@ -365,13 +365,13 @@ public partial class OmsiHookHandler
 
     /// <summary>
     /// After the tracked rider vanished (OMSI refilled its stops, e.g. when the time was changed):
-    /// a stored plan of this bus whose rider no longer exists is dropped, with the rider's chair and
-    /// the exit guard. True when nothing of such a rider is left.
+    /// a stored plan whose rider no longer exists, whatever bus it names, is dropped, with the rider's
+    /// chair and the exit guard. True when nothing of such a rider is left.
     /// </summary>
     internal Task<bool> RecoverOrphanedWheelchairCompositeAsync(uint vehicleIdCode, CancellationToken cancellationToken) => RunWheelchairCallAsync(async () =>
     {
         var load = wheelchairRidePlanStore.TryLoad(out var plan);
-        if (load.Result != WheelchairRidePlanLookupResult.Found || plan.VehicleIdCode != vehicleIdCode)
+        if (load.Result != WheelchairRidePlanLookupResult.Found)
             return load.Result != WheelchairRidePlanLookupResult.Invalid;
         if (!wheelchairOrphanScanBackoff.TryBegin(new WheelchairGlobalScanKey(Volatile.Read(ref activeVehicleGeneration), vehicleIdCode, plan.PairNonce)) ||
             TryFindHumanByExactIdentity(plan.HumanIdCode, -1, string.Empty, out _, out _, MaximumWheelchairTokenRecoveryHumans))
