@@ -81,9 +81,9 @@ public static class HofParser
             }
             if (inList)
             {
-                // The raw line is split, not the trimmed one, so a leading tab still leaves the
-                // code in column 0.
-                var parts = line.Split('\t');  // split on real TAB characters
+                // Only leading whitespace is removed before splitting, so a leading tab still
+                // leaves the code in column 0 and trailing empty columns are kept.
+                var parts = line.TrimStart().Split('\t');  // split on real TAB characters
 												if (parts.Length < 7)                            // we expect 7 columns
                     continue;
                 var code = parts[0].Trim();

@@ -75,6 +75,9 @@ public class BusTopUpdaterTests
 
         Assert.Equal(["A"], info.Keys);
         Assert.Equal(("First", "P", "ZZ1"), (info["a"].Name, info["a"].Zone, info["a"].Flags));
+        // An indented row keeps its code in the first column.
+        var indented = HofParser.GetStopInfo(WriteHof("[addbusstop_list]\r\n\tC\tx\tIndented\tP\t0\t0\t\r\n[end]\r\n"));
+        Assert.Equal(("Indented", "P", "0"), (indented["C"].Name, indented["C"].Zone, indented["C"].Flags));
     }
 
     [Fact]
