@@ -54,7 +54,8 @@ public class O3DParseTests
     public void Map_tile_spline_entries_follow_the_tile_version(int version, params string[] values)
     {
         string tile = Lines(new[] { "[version]", version.ToString(), "[spline_h]" }.Concat(values)
-            .Concat(new[] { "[spline_terrain_align_2]", "2", "[spline]" }).Concat(values.Where(v => v != "0.2")).ToArray());
+            .Concat(new[] { "[spline_terrain_align_2]", "2", "[spline]" }).Concat(values.Where(v => v != "0.2"))
+            .Concat(new[] { "[splineAbschnitt]" }).Concat(values.Where(v => v != "0.2")).ToArray());
         var map = Read<OmsiMapTile>(tile);
 
         var splineH = map.splines![0];
@@ -62,6 +63,7 @@ public class O3DParseTests
         Assert.Equal((10.5f, 0.2f, 1f, version >= 14), (splineH.pos.X, splineH.deltaHeight, splineH.cantEnd, splineH.mirror));
         Assert.Equal(2, splineH.splineTerrainAlign!.alignTerrain);
         Assert.Equal((0f, 0.5f), (map.splines[1].deltaHeight, map.splines[1].cantStart));
+        Assert.IsType<SplineAbschnittCommand>(map.splines[2]);
         Assert.Equal(tile, Write(map));
     }
 

@@ -121,10 +121,14 @@ namespace O3DParse.Ini
 			}
 
 			// The header follows useDeltaHeight rather than the runtime type, since that flag also
-			// decides whether deltaHeight is written.
+			// decides whether deltaHeight is written; section entries keep their own header.
 			if (spline.useDeltaHeight)
 			{
 				writer.WriteLine("[spline_h]");
+			}
+			else if (spline is SplineAbschnittCommand)
+			{
+				writer.WriteLine("[splineAbschnitt]");
 			}
 			else
 			{
