@@ -68,6 +68,11 @@ internal static class OmsiStateEventContract
 
         int firstSequence = BinaryPrimitives.ReadInt32LittleEndian(sharedBytes[..4]);
         uint headerProcessId = BinaryPrimitives.ReadUInt32LittleEndian(sharedBytes.Slice(4, 4));
+        // Copies the bytes into the struct's field layout, so that layout must fit in SnapshotSize
+        // bytes.
+        System.Threading.Interlocked.MemoryBarrier();
+        OmsiStateEventSnapshot copied = MemoryMarshal.Read<OmsiStateEventSnapshot>(sharedBytes.Slice(SnapshotOffset, SnapshotSize));
+        System.Threading.Interlocked.MemoryBarrier();
         int secondSequence = BinaryPrimitives.ReadInt32LittleEndian(sharedBytes.Slice(0, 4));
         // The sequence must be nonzero and even; an odd value marks a write in progress.
         if (firstSequence == 0 || (firstSequence & 1) != 0 || firstSequence != secondSequence || headerProcessId != expectedProcessId)
@@ -75,9 +80,7 @@ internal static class OmsiStateEventContract
             return false;
         }
 
-        // Copies the bytes into the struct's field layout, so that layout must fit in SnapshotSize
-        // bytes.
-        snapshot = MemoryMarshal.Read<OmsiStateEventSnapshot>(sharedBytes.Slice(SnapshotOffset, SnapshotSize));
+        snapshot = copied;
         return IsValidSnapshot(in snapshot, expectedProcessId, nowTickMs);
     }
 }
