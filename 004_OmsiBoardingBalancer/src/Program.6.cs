@@ -245,10 +245,9 @@ internal static partial class Program
 
             public bool FrontWriteAccessIsCurrent()
             {
-                // Returns false when there is no rear section, even though
-                // RearTargetHandleIsCurrent would pass.
-                return hasRearSection
-                    && FrontMemoryIsCurrent()
+                // With no rear section, RearTargetHandleIsCurrent passes and only the front check
+                // decides.
+                return FrontMemoryIsCurrent()
                     && RearTargetHandleIsCurrent();
             }
         }
