@@ -11,6 +11,8 @@ internal static partial class Program
     {
         public static bool operator ==(ScheduledPassengerRouteKey left, ScheduledPassengerRouteKey right) => left.Equals(right);
 
+        public static bool operator !=(ScheduledPassengerRouteKey left, ScheduledPassengerRouteKey right) => !left.Equals(right);
+
         public override int GetHashCode()
         {
             // Multiply-and-add over all five fields, wrapping silently under the default unchecked
