@@ -30,8 +30,8 @@ public class ExcelDataLoader
 
     /// <summary>
     /// Finds the row whose first column equals the given trip number and stores its line,
-    /// direction, break and fifth column; on any failure the properties keep their previous values
-    /// and the error is only written to the console.
+    /// direction, break and fifth column; on any failure the properties keep their previous values,
+    /// the error is written to the console and the exception is passed on to the caller.
     /// </summary>
     public async Task NactiDataZTabulky(int linka, int poradi, int spoj, int den)
 {
@@ -71,7 +71,7 @@ public class ExcelDataLoader
                 }
             }
 
-            // Thrown inside the try, so a missing trip is reported on the console rather than to
+            // Thrown inside the try, so a missing trip is reported on the console and then to
             // the caller.
             throw new Exception($"Spoj {spoj} nebyl nalezen v tabulce {fileName}.");
         }
@@ -79,6 +79,7 @@ public class ExcelDataLoader
     catch (Exception ex)
     {
         Console.WriteLine($"Chyba při načítání dat z tabulky: {ex.Message}");
+        throw;
     }
 }
 
