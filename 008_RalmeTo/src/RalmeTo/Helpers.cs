@@ -85,6 +85,7 @@ namespace Ralmeto
         OmsiHookHandler OmsiHandler;
         System.Windows.Forms.Timer sendUpdate = new System.Windows.Forms.Timer();
         Random rnd = new Random();
+        bool errorBoxOpen = false;
         public MessagesFromOmsiSender(WebsocketHandler wsh, OmsiHookHandler omsiHandler) {
             Wsh = wsh;
             Wsh.MessageReceived += messageReceiver;
@@ -126,9 +127,20 @@ namespace Ralmeto
             }
             catch (Exception E)
             {
-                // A MessageBox here blocks the UI thread, and more ticks can queue behind it while
-                // it is open.
-                System.Windows.Forms.MessageBox.Show("Chyba při odesílání zastávky: " + E.Message);
+                // A MessageBox here pumps messages, so the timer keeps ticking while it is open;
+                // only one box is shown at a time.
+                if (!errorBoxOpen)
+                {
+                    errorBoxOpen = true;
+                    try
+                    {
+                        System.Windows.Forms.MessageBox.Show("Chyba při odesílání zastávky: " + E.Message);
+                    }
+                    finally
+                    {
+                        errorBoxOpen = false;
+                    }
+                }
                 return new Dictionary<string, string>();
             }
         }
