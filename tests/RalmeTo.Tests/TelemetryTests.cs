@@ -111,7 +111,7 @@ public class TelemetryTests : IDisposable
     /// <summary>What the pass writes for Bus(): the schedule, tile, position, clock and stop distances.</summary>
     private static readonly (string Name, object Value)[] AuxiliaryWrites =
     [
-        ("trip", 7), ("linkajr", 3), ("poradijr", 5), ("tile", 3), ("jasp", 2.7f), ("xtile", 46), ("ytile", 46),
+        ("trip", 7), ("linkajr", 3), ("poradijr", 5), ("tile", 46), ("jasp", 2.7f), ("xtile", 46), ("ytile", 46),
         ("navx", 2), ("navy", 1), ("linka", 177), ("kamerar", 0.5f), ("rotace", (float)(90 * Math.PI / 180) * -57.30f),
         ("act_pos_based_on_time", 29730), ("casodj", 29800), ("hodiny", 8), ("minuty", 15), ("sekundy", 30),
         ("vzdalenostzast", 120), ("vzdalenostzast1", 250)

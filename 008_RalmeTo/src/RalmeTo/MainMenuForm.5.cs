@@ -430,7 +430,7 @@ namespace RalmeTo
                     SetVehicleVariableIfChanged(inst, "trip", trip, vehicleGeneration);
                     SetVehicleVariableIfChanged(inst, "linkajr", aktualni_linka, vehicleGeneration);
                     SetVehicleVariableIfChanged(inst, "poradijr", aktualni_porad, vehicleGeneration);
-                    SetVehicleVariableIfChanged(inst, "tile", aktualni_linka, vehicleGeneration);
+                    SetVehicleVariableIfChanged(inst, "tile", mapa, vehicleGeneration);
                     // Equals |brightness - 1| * 5.4: a brightness of 0.5 gives 2.7, and 1 gives 0.
                     SetVehicleVariableIfChanged(inst, "jasp",
                                                        Math.Abs(files - 1f) * 4f * 135f / 100f,
