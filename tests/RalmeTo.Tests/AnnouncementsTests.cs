@@ -206,6 +206,7 @@ public class AnnouncementsTests : IDisposable
         WaitFor(() => Trace().Contains("vyhlaseno = 1"), "the stop marked as announced");
         // Departure: the next stop.
         Assert.Equal([20, 50], Step(() => (Vars["st_aktiv"], Vars["IBIS_busstop"], Strings["act_busstop"]) = (0, 2, "Kbely <B>")));
+        WaitFor(() => Count(Trace(), "vyhlaseno = 1") == 2, "the next stop marked as announced");
         // Arrival at a stop the HOF has its own recording of: only that plays.
         Assert.Equal([80], Step(() => Vars["st_aktiv"] = 1));
         Assert.Equal([20, 60], Step(() => (Vars["st_aktiv"], Vars["IBIS_busstop"], Vars["zbyva"], Strings["act_busstop"]) = (0, 3, 1, "Letňany")));

@@ -544,6 +544,7 @@ namespace RalmeTo
                             {
                                 await PlayAndWaitAsync(prisnew);
                                 await PlayAndWaitAsync(path1);
+                                announcementTriggered = true;
                             }
                             if (rok2 == 2024)
                             {
@@ -551,6 +552,7 @@ namespace RalmeTo
                                 {
                                     await PlayAndWaitAsync(prisnew);
                                     await PlayAndWaitAsync(path1);
+                                    announcementTriggered = true;
                                 }
                             }
 
