@@ -30,21 +30,24 @@ namespace RalmeTo
 
 
         /// <summary>
-        /// On any exception this calls itself again with no delay. It returns only once attach
-        /// succeeds, and each failed attempt nests another call.
+        /// On any exception this waits briefly and tries again. It returns only once attach
+        /// succeeds.
         /// </summary>
         public async Task AttachToOmsi()
         {
-            try
+            while (true)
             {
-                await omsi.AttachToOMSI(true);
+                try
+                {
+                    await omsi.AttachToOMSI(true);
+                    return;
 
+                }
+                catch (Exception ex)
+                {
 
-            }
-            catch (Exception ex)
-            {
-
-                await AttachToOmsi();
+                    await Task.Delay(1000);
+                }
             }
 
         }
@@ -163,13 +166,19 @@ namespace RalmeTo
             catch (Exception ex)
             {
                 // Shows the tile's object count to help check objektid. If tileID itself is
-                // invalid, this lookup throws again and the exception leaves the method.
-                OmsiMapKachel tile = omsi.Globals.Map.Kacheln[tileID];
-                OmsiComplMapObjInst[] objekty = tile.Objects;
+                // invalid, no count is shown.
+                try
+                {
+                    OmsiMapKachel tile = omsi.Globals.Map.Kacheln[tileID];
+                    OmsiComplMapObjInst[] objekty = tile.Objects;
 
-                int pocet = objekty.Length;
+                    int pocet = objekty.Length;
 
-                MessageBox.Show($"Count: {pocet}");
+                    MessageBox.Show($"Count: {pocet}");
+                }
+                catch (Exception)
+                {
+                }
                
 
 
