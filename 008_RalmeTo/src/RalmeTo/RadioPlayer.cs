@@ -69,6 +69,18 @@ namespace RalmeTo
             float nextVolume = Math.Clamp(volume, 0f, 1f);
 
             await transitionGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            if (disposed)
+            {
+                // The gate may already be disposed once DisposeAsync has let go of it.
+                try
+                {
+                    transitionGate.Release();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+                ObjectDisposedException.ThrowIf(disposed, this);
+            }
             try
             {
                 bool channelChanged = nextChannel != currentChannel;
