@@ -114,7 +114,7 @@ internal sealed class AutonomousExternalPanelRenderer
 
             var viaLine = GetViaPage(state, nowUtc);
             DrawFitted(pixels, viaLine, 32, 32, 96, 10, TenPixelFonts, 1);
-            if (state.SideLine2Invert ^ state.GlobalInvert)
+            if (state.SideLine2Invert ^ state.SideInvert ^ state.GlobalInvert)
             {
                 InvertRect(pixels, 32, 32, 96, 10);
             }
