@@ -93,6 +93,8 @@ namespace Ralmeto
                 dialogThread.Start();
                 // --- konec bloku ---
 
+                try
+                {
                 using (var client = new HttpClient())
                 {
 
@@ -166,6 +168,16 @@ namespace Ralmeto
                         Application.Exit();
                         return;
                     }
+                }
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine("Aktualizace se nezdařila: " + ex.Message);
+                    MessageBox.Show(
+                        "Stažení nebo instalace aktualizace se nezdařila: " + ex.Message,
+                        "Aktualizace",
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Error);
                 }
 
 
