@@ -473,7 +473,8 @@ internal static class InstallerEngine
 
                 var target = item.Target;
                 var destination = Path.GetFullPath(Path.Combine(fullOmsi, target));
-                if (!destination.StartsWith(fullOmsi + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                if (!destination.StartsWith(fullOmsi.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                        + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     failures++;
                     continue;
