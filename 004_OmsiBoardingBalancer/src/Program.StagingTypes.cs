@@ -6,7 +6,7 @@ namespace OmsiBoardingBalancer;
 
 internal static partial class Program
 {
-#if false // Repeat of the compiler-made members of ScheduledPassengerRouteKey (Program.7.cs), left out of the build.
+#if false // Repeat of the compiler-made members of ScheduledPassengerRouteKey (Program.EpisodeKeys.cs), left out of the build.
     private readonly partial struct ScheduledPassengerRouteKey : IEquatable<ScheduledPassengerRouteKey>
     {
         public static bool operator ==(ScheduledPassengerRouteKey left, ScheduledPassengerRouteKey right) => left.Equals(right);

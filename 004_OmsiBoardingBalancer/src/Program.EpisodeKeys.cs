@@ -7,7 +7,7 @@ internal static partial class Program
 {
     private sealed partial record HumanCandidate
     {
-#if false // Repeats positional members of HumanCandidate (Program.6.cs) and would drop their constructor values.
+#if false // Repeats positional members of HumanCandidate (Program.CandidateTypes.cs) and would drop their constructor values.
         public int MyBusIndex { get; init; }
         public uint MyBusCode { get; init; }
         public int Station { get; init; }
