@@ -21,7 +21,7 @@ internal static partial class Program
             SignalAspect Aspect,
             string TargetKey);
 
-#if false // Repeat of GroupTimeCandidate (Program.6.cs), left out of the build.
+#if false // Repeat of GroupTimeCandidate (Program.AmpelPhases.cs), left out of the build.
         private readonly partial struct GroupTimeCandidate : IEquatable<GroupTimeCandidate>
         {
             public override bool Equals(object? obj)
@@ -257,7 +257,7 @@ internal static partial class Program
         public double ClosestBoxDistance { get; set; } = double.NaN;
     }
 
-#if false // Other version of PreferenceBox (Program.8.cs), left out of the build.
+#if false // Other version of PreferenceBox (Program.BoxTypes.cs), left out of the build.
     /// <summary>
     /// Record equality compares the HashSet members by reference, not by their contents.
     /// </summary>

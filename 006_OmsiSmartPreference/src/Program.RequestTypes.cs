@@ -5,7 +5,7 @@ namespace OmsiSmartPreference;
 
 internal static partial class Program
 {
-#if false // Repeat of BoxSignalRules (Program.8.cs), left out of the build.
+#if false // Repeat of BoxSignalRules (Program.BoxTypes.cs), left out of the build.
     /// <summary>
     /// Holds a separate green list and red list for each of the three movements.
     /// </summary>
