@@ -5,8 +5,9 @@ namespace RalmeTo
 {
     /// <summary>
     /// State of the GPS stop automation and the terminal trip change. The GPS route of the bus's
-    /// line and route drives the stops (.3 ProcessGpsDuringCapture, .4); at the terminus the next
-    /// trip is staged from the timetable, committed at the departure (.5) and released once OMSI's
+    /// line and route drives the stops (.GpsCapture ProcessGpsDuringCapture, .GpsRoute); at the
+    /// terminus the next trip is staged from the timetable, committed at the departure
+    /// (.VehicleCapture) and released once OMSI's
     /// schedule runs the new trip.
     /// </summary>
     public partial class MainMenuForm : BaseForm

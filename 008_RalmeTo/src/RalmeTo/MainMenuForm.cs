@@ -17,7 +17,7 @@ namespace RalmeTo
 {
     public partial class MainMenuForm : BaseForm
     {
-#if false // MainMenuForm.6's MapPositionSnapshot (int tiles) is the one used.
+#if false // MainMenuForm.OwnedVariables's MapPositionSnapshot (int tiles) is the one used.
         /// <summary>
         /// Holds only plain values, so the send below never has to read the vehicle again.
         /// </summary>
