@@ -1,126 +1,156 @@
 using DiscordRPC;
-using DiscordRPC.Logging;
+using System;
+using System.Globalization;
 using System.Text;
 
 namespace RalmeTo
 {
-    /// <summary>
-    /// Holds one RPC client opened in the constructor. Call Dispose to release it.
-    /// </summary>
     public class DiscordRichPresenceHandler
     {
         private DiscordRpcClient client;
-
-        // Metoda pro odstranění diakritiky z textu
+         
+        /// <summary>
+        /// Form D splits e.g. "č" into "c" plus a combining mark, which is then dropped. Null or
+        /// empty input is returned unchanged.
+        /// </summary>
         public static string RemoveDiacritics(string text)
         {
-            // Null and empty strings are returned unchanged.
             if (string.IsNullOrEmpty(text))
                 return text;
 
-            // Normalizace textu pro rozdělení na základní znaky a diakritiku
-            string normalizedText = text.Normalize(NormalizationForm.FormD);
-            StringBuilder result = new StringBuilder();
+            // Normalizujeme na Form D (rozloží písmena + znaky diakritiky)
+            string normalized = text.Normalize(NormalizationForm.FormD);
 
-            // FormD splits, for example, "ž" into "z" plus a combining caron. Dropping nonspacing
-            // marks turns "Žižkov" into "Zizkov".
-            foreach (char c in normalizedText)
+            StringBuilder sb = new StringBuilder();
+
+            foreach (char c in normalized)
             {
-                // Odstranění znaků diakritiky
-                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                // Získáme kategorii znaku
+                UnicodeCategory category = CharUnicodeInfo.GetUnicodeCategory(c);
+
+                // Pokud NENÍ kategorie NonSpacingMark (diakritika), přidáme znak
+                if (category != UnicodeCategory.NonSpacingMark)
                 {
-                    result.Append(c);
+                    sb.Append(c);
                 }
             }
 
-            return result.ToString().Normalize(NormalizationForm.FormC);
+            // Vrací text bez diakritiky v normalizované podobě
+            return sb.ToString().Normalize(NormalizationForm.FormC);
         }
 
-        // Konstruktor pro inicializaci Discord Rich Presence
+        /// <summary>
+        /// Connects on construction. Only warnings and errors reach the console log.
+        /// </summary>
         public DiscordRichPresenceHandler()
         {
-            // Inicializace klienta pro Discord
-            client = new DiscordRpcClient("DISCORD_APPLICATION_ID");
-
-            // Nastavení logger pro ladění
-            client.Logger = new ConsoleLogger() { Level = DiscordRPC.Logging.LogLevel.Warning };
+            // Create a new Discord RPC client with your App ID from the Discord Developer Portal
+            client = new DiscordRpcClient("YOUR_DISCORD_APP_ID");
+            client.Logger = new DiscordRPC.Logging.ConsoleLogger { Level = DiscordRPC.Logging.LogLevel.Warning };
 
             // Subscribe to events
             client.OnReady += (sender, e) =>
             {
             };
 
-            // The handlers do nothing, so errors surface only through the logger at Warning level
-            // and above.
             client.OnError += (sender, e) =>
             {
             };
 
+            // Connect to Discord
             client.Initialize();
+            
         }
 
-        // Aktualizace Rich Presence s informacemi
-        public void UpdatePresence(string linka, string poradi, string zastavka, string zpozdeni,string evc)
+        /// <summary>
+        /// Builds a fresh presence each call. The large image depends on evc.
+        /// </summary>
+        public void UpdatePresence(string linka, string poradi, string zastavka,string zpozdeni ,string evc)
         {
-            // Vytvoření presence objektu
-            var presence = new RichPresence()
+            
+            RichPresence presence = new RichPresence()
             {
-                Details = "Linka " + linka + "/" + poradi,
-                State = $"Poloha {zastavka} ({zpozdeni})",
-                Assets = new Assets()
+
+
+                Details = $"Linka {linka}/{poradi}",
+                State = $"Poloha {zastavka} ({ zpozdeni})",
+                Assets = new DiscordRPC.Assets
                 {
-                    LargeImageKey = "default_icon", // Výchozí obrázek
-                    LargeImageText = evc,
-                    SmallImageText = "RalmeTo",
+                    //liveries
+                    LargeImageKey = "default_icon", // key uploaded in the Developer Portal
+                    LargeImageText = evc,     // text when hovering over large image
+                    SmallImageText = "RalmeTo" // text when hovering over small image
+                },
+
+
+                Buttons = new DiscordRPC.Button[]
+                {
+                    new DiscordRPC.Button { Label = "Download mapy", Url = "https://downloads.example/map" },
+                    new DiscordRPC.Button { Label = "Discord Server", Url = "https://community.example/invite" }
                 }
             };
 
-            // Nastavení tlačítka pro odkazy
-            presence.Buttons = new DiscordRPC.Button[]
-            {
-            new DiscordRPC.Button()
-            {
-                Label = "Download mapy",
-                Url = "https://maps.example/download"
-            },
-            new DiscordRPC.Button()
-            {
-                Label = "Discord Server",
-                Url = "https://community.example/invite"
-            }
-            };
+
+            // Applies only when evc parses as an integer, and bounds are exclusive: 5501–5649
+            // bus_icon, 2301–2320 solarisold, 2321–2349 solaris, 4501–4507 cross. The ranges do
+            // not overlap, so at most one key applies; otherwise default_icon stays.
+            if (int.TryParse(evc, out int value))
+{
 
 
-            // Převod EVC na číslo vozidla
-            if (int.TryParse(evc, out int evcNumber))
-            {
-                // Kontrola rozsahu čísel autobusů
-                if (evcNumber > 5500 && evcNumber < 5650)
+                if (value > 5500 && value < 5650)
                 {
-                    presence.Assets.LargeImageKey = "bus_icon"; // Autobus
+
+                    presence.Assets.LargeImageKey = "bus_icon";
+
                 }
             }
 
-            if (int.TryParse(evc, out int tram))
+            if (int.TryParse(evc, out int value2))
             {
-                if (tram > 2300 && tram < 2321)
+
+
+                if (value2 > 2300 && value2 < 2321)
                 {
-                    presence.Assets.LargeImageKey = "solarisold"; // Tramvaj
+
+                    presence.Assets.LargeImageKey = "solarisold";
+
                 }
             }
 
-            if (int.TryParse(evc, out int tram2))
+            if (int.TryParse(evc, out int value3))
             {
-                if (tram2 > 2320 && tram2 < 2350)
+
+
+                if (value3 > 2320 && value3 < 2350)
                 {
-                    presence.Assets.LargeImageKey = "solaris"; // Tramvaj
+
+                    presence.Assets.LargeImageKey = "solaris";
+
                 }
             }
 
+            if (int.TryParse(evc, out int value4))
+            {
+
+
+                if (value4 > 4500 && value4 < 4508)
+                {
+
+                    presence.Assets.LargeImageKey = "cross";
+
+                }
+            }
+
+
+            // Replaces the whole previous presence.
             client.SetPresence(presence);
+          
         }
 
-        // Uvolnění klienta při ukončení
+        /// <summary>
+        /// Call when done so the client closes its connection to Discord.
+        /// </summary>
         public void Dispose()
         {
             client.Dispose();
