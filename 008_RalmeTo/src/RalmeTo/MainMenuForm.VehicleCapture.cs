@@ -207,16 +207,16 @@ namespace RalmeTo
                             .Replace('ì', 'ě');
                     }
 
-                    string den = inst.GetStringVariable("number");
+                    string vehicleNumber = inst.GetStringVariable("number");
                     string linka = inst.GetVariable("kmenovalinka").ToString();
                     float poradijrfloat = inst.GetVariable("mpc_poradi");
                     string poradijr = poradijrfloat.ToString();
 
                     string jkzOdchylka = inst.GetStringVariable("JKZ_Odchylka");
 
-                    int mapa = inst.Kachel;
+                    int tile = inst.Kachel;
 
-                    float files = inst.Brightness;
+                    float brightness = inst.Brightness;
                     float am_volum = inst.GetVariable("f1");
                     int xpos = inst.MyKachelPnt.x - 2000;
                     int ypos = inst.MyKachelPnt.y - 10000;
@@ -397,7 +397,7 @@ namespace RalmeTo
 
                     // Presence is refreshed when the signature changes, or after 15 seconds
                     // otherwise. A line that does not parse as an integer above 1 sends nothing.
-                    string discordSignature = $"{linka}|{poradijr}|{jkzDs}|{jkzOdchylka}|{den}";
+                    string discordSignature = $"{linka}|{poradijr}|{jkzDs}|{jkzOdchylka}|{vehicleNumber}";
                     if (discordRPC != null &&
                         int.TryParse(linka, out int linkaDiscordValue) &&
                         linkaDiscordValue > 1)
@@ -410,19 +410,19 @@ namespace RalmeTo
                                 poradijr,
                                 jkzDs ?? string.Empty,
                                 jkzOdchylka ?? string.Empty,
-                                den ?? string.Empty,
+                                vehicleNumber ?? string.Empty,
                                 discordSignature);
                         }
                     }
 
-                    if (mapa == 46)
+                    if (tile == 46)
                     {
                         omsiHandler.nactiobjekt(46, 194, velocity);
                         omsiHandler.nactiobjekt(46, 201, velocity);
                     }
-                    if (mapa == 308)
+                    if (tile == 308)
                         omsiHandler.nactiobjekt(308, 399, velocity);
-                    if (mapa == 305)
+                    if (tile == 305)
                         omsiHandler.nactiobjekt(305, 586, velocity);
 
                     // ===== Vehicle writes =====
@@ -430,10 +430,10 @@ namespace RalmeTo
                     SetVehicleVariableIfChanged(inst, "trip", trip, vehicleGeneration);
                     SetVehicleVariableIfChanged(inst, "linkajr", aktualni_linka, vehicleGeneration);
                     SetVehicleVariableIfChanged(inst, "poradijr", aktualni_porad, vehicleGeneration);
-                    SetVehicleVariableIfChanged(inst, "tile", mapa, vehicleGeneration);
+                    SetVehicleVariableIfChanged(inst, "tile", tile, vehicleGeneration);
                     // Equals |brightness - 1| * 5.4: a brightness of 0.5 gives 2.7, and 1 gives 0.
                     SetVehicleVariableIfChanged(inst, "jasp",
-                                                       Math.Abs(files - 1f) * 4f * 135f / 100f,
+                                                       Math.Abs(brightness - 1f) * 4f * 135f / 100f,
                                                        vehicleGeneration);
 
                     SetVehicleVariableIfChanged(inst, "xtile", xpos, vehicleGeneration);
@@ -602,7 +602,7 @@ namespace RalmeTo
                         // is set and the trip number is positive.
                         terminalStageRequest = terminalTransitionController.TryBeginStage(
                             vehicleGeneration,
-                            den ?? string.Empty,
+                            vehicleNumber ?? string.Empty,
                             accountedTripForTransition,
                             currentTerminalCycle,
                             stageCycle,
@@ -648,7 +648,7 @@ namespace RalmeTo
 
                             excelRouteRequest = new ExcelRouteRequest(
                                 vehicleGeneration,
-                                den ?? string.Empty,
+                                vehicleNumber ?? string.Empty,
                                 kmlinka,
                                 corridor,
                                 predposledniZast,
