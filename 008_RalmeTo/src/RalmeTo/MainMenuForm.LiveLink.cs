@@ -14,7 +14,7 @@ public partial class MainMenuForm : BaseForm
     private int kmcounter;
     private string casy = string.Empty;
     private readonly Dictionary<int, string> casy1 = new();
-    private int gej;
+    private int stopTimeRecorded;
 
     /// <summary>
     /// Opens the live link; it runs until the server closes it or the connection fails, after which

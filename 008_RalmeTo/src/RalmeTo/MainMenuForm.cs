@@ -46,35 +46,35 @@ namespace RalmeTo
 
         private MapPositionSnapshot CaptureMapPosition(OmsiRoadVehicleInst vehicleInstance)
         {
-            // The latch gej makes each stop time be recorded only once: it is set after a
-            // recording and cleared only when a stop becomes active with more than one stop
-            // remaining.
+            // The stopTimeRecorded latch makes each stop time be recorded only once: it is set
+            // after a recording and cleared only when a stop becomes active with more than one
+            // stop remaining.
             float activeStop = vehicleInstance.GetVariable("st_aktiv");
             float currentStop = vehicleInstance.GetVariable("IBIS_busstop");
             float remainingStops = vehicleInstance.GetVariable("zbyva");
 
             // Records the stop's time once its stop flag drops, but only while the route is
             // running (stops remaining and a stop index above zero).
-            if (activeStop == 0 && gej == 0 && remainingStops > 0 && currentStop > 0)
+            if (activeStop == 0 && stopTimeRecorded == 0 && remainingStops > 0 && currentStop > 0)
             {
                 RecordStopTime((int)currentStop);
-                gej = 1;
+                stopTimeRecorded = 1;
             }
             else if (activeStop == 1 && remainingStops == 1)
             {
                 RecordStopTime((int)currentStop + 1);
-                gej = 1;
+                stopTimeRecorded = 1;
             }
 
             if (activeStop == 1 && remainingStops > 1)
             {
-                gej = 0;
+                stopTimeRecorded = 0;
             }
             else if (activeStop == 0 && currentStop == 0)
             {
                 casy1.Clear();
                 casy = string.Empty;
-                gej = 0;
+                stopTimeRecorded = 0;
             }
 
             // The string is rebuilt from the dictionary on every call, in ascending stop order.
@@ -244,10 +244,10 @@ namespace RalmeTo
                 sequenceGateHeld = true;
                 string omsiPath = LoadOmsiPathFromConfig();
                 string JKZpriznak = vehicleInstance.GetStringVariable("JKZ_priznak");
-                string chur1 = !string.IsNullOrWhiteSpace(terminalStop)
+                string currentStopRaw = !string.IsNullOrWhiteSpace(terminalStop)
                     ? terminalStop
                     : vehicleInstance.GetStringVariable("act_busstop");
-                string chur2 = forceTerminal
+                string nextStopRaw = forceTerminal
                     ? string.Empty
                     : vehicleInstance.GetStringVariable("act_busstopnext");
                 char[] stopDelimiters = { '<', '_' };
@@ -255,19 +255,19 @@ namespace RalmeTo
                 // Cuts the name at the first '<' or '_' and drops one space before it. "Muzeum
                 // <A>" becomes "Muzeum", which is used as the audio file name. A null name becomes
                 // empty.
-                string zastavka1 = chur1;
-                if (chur1 != null)
+                string zastavka1 = currentStopRaw;
+                if (currentStopRaw != null)
                 {
-                    int stopDelimiter = chur1.IndexOfAny(stopDelimiters);
+                    int stopDelimiter = currentStopRaw.IndexOfAny(stopDelimiters);
                     if (stopDelimiter != -1)
                     {
                         int stopEnd = stopDelimiter;
-                        if (stopEnd > 0 && chur1[stopEnd - 1] == ' ')
+                        if (stopEnd > 0 && currentStopRaw[stopEnd - 1] == ' ')
                         {
                             stopEnd--;
                         }
 
-                        zastavka1 = chur1.Substring(0, stopEnd);
+                        zastavka1 = currentStopRaw.Substring(0, stopEnd);
                     }
                 }
                 else
@@ -275,19 +275,19 @@ namespace RalmeTo
                     zastavka1 = string.Empty;
                 }
 
-                string zastavka2 = chur2;
-                if (chur2 != null)
+                string zastavka2 = nextStopRaw;
+                if (nextStopRaw != null)
                 {
-                    int stopDelimiter = chur2.IndexOfAny(stopDelimiters);
+                    int stopDelimiter = nextStopRaw.IndexOfAny(stopDelimiters);
                     if (stopDelimiter != -1)
                     {
                         int stopEnd = stopDelimiter;
-                        if (stopEnd > 0 && chur2[stopEnd - 1] == ' ')
+                        if (stopEnd > 0 && nextStopRaw[stopEnd - 1] == ' ')
                         {
                             stopEnd--;
                         }
 
-                        zastavka2 = chur2.Substring(0, stopEnd);
+                        zastavka2 = nextStopRaw.Substring(0, stopEnd);
                     }
                 }
                 else
@@ -320,7 +320,7 @@ namespace RalmeTo
                 string NZU = Path.Combine(omsiPath, "Vehicles\\Announcements\\pst\\vondracek\\H102.wav");
                 string uvodnivyhlaseni = Path.Combine(omsiPath, "Vehicles\\Announcements\\pst\\vondracek\\H0.wav");
 
-                string h25 = Path.Combine(omsiPath, $"Vehicles\\Announcements\\pst\\{slozka}\\H195.wav");
+                string h195 = Path.Combine(omsiPath, $"Vehicles\\Announcements\\pst\\{slozka}\\H195.wav");
                 string h144 = Path.Combine(omsiPath, $"Vehicles\\Announcements\\pst\\{slozka}\\H144.wav");
                 string h145 = Path.Combine(omsiPath, $"Vehicles\\Announcements\\pst\\{slozka}\\H145.wav");
                 string h196 = Path.Combine(omsiPath, $"Vehicles\\Announcements\\pst\\{slozka}\\H196.wav");
@@ -370,8 +370,8 @@ namespace RalmeTo
                 string nativePath1 = AnnouncementPathResolver.ResolvePreferredNativeAnnouncement(
                     omsiPath,
                     hofAnnouncementFolder,
-                    chur1,
-                    chur2,
+                    currentStopRaw,
+                    nextStopRaw,
                     zastavka1,
                     zastavka2,
                     File.Exists(path1),
