@@ -116,10 +116,9 @@ namespace RalmeTo
 
             OmsiComplMapObjInst kolejH0045LOko782 = tileobjekt.Objects[432];
 
-            var valuex = Convert.ToSingle(kolejH0045LOko782.Position.x);
 
 
-            return Convert.ToSingle(valuex);
+            return kolejH0045LOko782.Position.x;
         }
         public float? vozy(int tileID)
         {
@@ -129,10 +128,9 @@ namespace RalmeTo
 
 
 
-            var valuez = Convert.ToSingle(kolejH0045LOko782.Position.z);
 
 
-            return Convert.ToSingle(valuez);
+            return kolejH0045LOko782.Position.z;
 
         }
 
@@ -149,14 +147,14 @@ namespace RalmeTo
                 OmsiMapKachel tile = omsi.Globals.Map.Kacheln[tileID];
                 OmsiComplMapObjInst objekt = tile.Objects[objektid];
                 objekt.SetVariable("rychlost", rychlost);
-                var valuey = Convert.ToSingle(objekt.GetVariable("rychlost"));
+                var valuey = objekt.GetVariable("rychlost");
                 
                 if (objekt is not null)
                 {
 
 
                     tile = null;
-                    return Convert.ToSingle(valuey);
+                    return valuey;
                   
                 }
 
@@ -192,45 +190,33 @@ namespace RalmeTo
         {
 
             // Each time reader returns one game clock field as a float.
-            var value = Convert.ToSingle(omsi.Globals.Time.Hour);
-
-            return Convert.ToSingle(value);
+            return Convert.ToSingle(omsi.Globals.Time.Hour);
         }
 
         public float? den(int tileID)
         {
 
-            var value = Convert.ToSingle(omsi.Globals.Time.Day);
-
-            return Convert.ToSingle(value);
+            return Convert.ToSingle(omsi.Globals.Time.Day);
         }
         public float? mesic(int tileID)
         {
 
-            var value = Convert.ToSingle(omsi.Globals.Time.Month);
-
-            return Convert.ToSingle(value);
+            return Convert.ToSingle(omsi.Globals.Time.Month);
         }
         public float? rok(int tileID)
         {
 
-            var value = Convert.ToSingle(omsi.Globals.Time.Year);
-
-            return Convert.ToSingle(value);
+            return Convert.ToSingle(omsi.Globals.Time.Year);
         }
         public float? minuty(int tileID)
         {
 
-            var value = Convert.ToSingle(omsi.Globals.Time.Minute);
-
-            return Convert.ToSingle(value);
+            return Convert.ToSingle(omsi.Globals.Time.Minute);
         }
         public float? sekundy(int tileID)
         {
 
-            var value = Convert.ToSingle(omsi.Globals.Time.Second);
-
-            return Convert.ToSingle(value);
+            return Convert.ToSingle(omsi.Globals.Time.Second);
         }
     }
 
