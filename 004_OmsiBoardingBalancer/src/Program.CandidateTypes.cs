@@ -254,17 +254,17 @@ internal static partial class Program
 
         private sealed class FreshReplacementSkipDecisions
         {
-            public StagedPassengerOwnership value2 = default!;
+            public StagedPassengerOwnership stagedSession = default!;
             public FrontWriteAccessResolver access = default!;
 
             public bool VisibleStagingIsCurrent(HumanDecision decision)
             {
                 // Returns true when the candidate has no staging entry, or when its door target is
-                // committed. As a side effect, the lookup result is stored in value2.
+                // committed. As a side effect, the lookup result is stored in stagedSession.
                 return !access.context.runtime.stagedPassengers.TryGetValue(
                         decision.Candidate.Address,
-                        out value2)
-                    || value2.DoorTargetCommitted;
+                        out stagedSession)
+                    || stagedSession.DoorTargetCommitted;
             }
         }
 

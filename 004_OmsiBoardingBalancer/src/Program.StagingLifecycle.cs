@@ -739,11 +739,11 @@ internal static partial class Program
                 latestTarget,
                 session.StageTarget,
                 0.02f);
-            var finalBindingHasRewestAssignment = HasAuthoritativeBusBinding(current);
+            var finalBindingIsAuthoritative = HasAuthoritativeBusBinding(current);
             // An authoritative bus binding makes the restored mode PassengerExiting; without one,
             // the snapshot's extended mode returns.
             var finalModeEx = latestModeEx == OmsiHumanAIModeEX.PassengerExiting
-                              || finalBindingHasRewestAssignment
+                              || finalBindingIsAuthoritative
                 ? OmsiHumanAIModeEX.PassengerExiting
                 : snapshot.AiModeEx;
             // The snapshot base mode is reused only when the snapshot extended mode is restored

@@ -20,11 +20,11 @@ internal static partial class Program
             // alike.
             const int factor = -1521134295;
             // The default comparer hashes a null string to zero rather than throwing.
-            int hash = EqualityComparer<string>.Default.GetHashCode(ji);
-            hash = hash * factor + EqualityComparer<uint>.Default.GetHashCode(jj);
-            hash = hash * factor + EqualityComparer<int>.Default.GetHashCode(jk);
-            hash = hash * factor + EqualityComparer<int>.Default.GetHashCode(jl);
-            hash = hash * factor + EqualityComparer<uint>.Default.GetHashCode(jm);
+            int hash = EqualityComparer<string>.Default.GetHashCode(MapName);
+            hash = hash * factor + EqualityComparer<uint>.Default.GetHashCode(VehicleIdCode);
+            hash = hash * factor + EqualityComparer<int>.Default.GetHashCode(TripIndex);
+            hash = hash * factor + EqualityComparer<int>.Default.GetHashCode(TripStopIndex);
+            hash = hash * factor + EqualityComparer<uint>.Default.GetHashCode(StationCode);
             return hash;
         }
 
@@ -35,11 +35,11 @@ internal static partial class Program
 
         public bool Equals(ScheduledPassengerRouteKey other)
         {
-            return EqualityComparer<string>.Default.Equals(ji, other.ji)
-                && jj == other.jj
-                && jk == other.jk
-                && jl == other.jl
-                && jm == other.jm;
+            return EqualityComparer<string>.Default.Equals(MapName, other.MapName)
+                && VehicleIdCode == other.VehicleIdCode
+                && TripIndex == other.TripIndex
+                && TripStopIndex == other.TripStopIndex
+                && StationCode == other.StationCode;
         }
 
         public void Deconstruct(
