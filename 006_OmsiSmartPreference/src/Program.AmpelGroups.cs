@@ -410,14 +410,14 @@ internal static partial class Program
             if (memory == null || ampelAddress == 0)
                 return false;
 
-            var oldActPhase = ReadMemoryValue(memory, ampelAddress + 8, float.NaN);
+            var oldActPhase = ReadMemoryValue(memory, ampelAddress + AmpelActPhaseOffset, float.NaN);
             var oldBlocking = ReadMemoryValue(memory, ampelAddress + AmpelBlockingPhaseOffset, (byte)0);
             // The snapshot is kept only once per address, for the same reason as the group
             // snapshot.
             if (!nightAmpelStates.ContainsKey(ampelAddress))
                 nightAmpelStates[ampelAddress] = new AmpelNightState(oldActPhase, oldBlocking);
 
-            WriteMemoryValue(memory, ampelAddress + 8, -1f);
+            WriteMemoryValue(memory, ampelAddress + AmpelActPhaseOffset, -1f);
             WriteMemoryValue(memory, ampelAddress + AmpelBlockingPhaseOffset, (byte)0);
             WriteMemoryValue(memory, ampelAddress + AmpelRequestOffset, 0f);
             WriteMemoryValue(memory, ampelAddress + AmpelRequestFrameOffset, 0u);
@@ -669,7 +669,7 @@ internal static partial class Program
             {
                 if (TryFindMemoryForAddress(pair.Key, out var memory))
                 {
-                    WriteMemoryValue(memory, pair.Key + 8, pair.Value.ActPhase);
+                    WriteMemoryValue(memory, pair.Key + AmpelActPhaseOffset, pair.Value.ActPhase);
                     WriteMemoryValue(memory, pair.Key + AmpelBlockingPhaseOffset, pair.Value.BlockingPhase);
                 }
             }

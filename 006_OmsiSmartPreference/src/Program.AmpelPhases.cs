@@ -700,7 +700,7 @@ internal static partial class Program
                 SignalAspect.RedYellow => 3,
                 SignalAspect.Yellow => 9,
                 SignalAspect.Red => 0,
-                SignalAspect.Off => AmpelBlockingPhaseOffset,
+                SignalAspect.Off => 12,
                 _ => 12
             };
 

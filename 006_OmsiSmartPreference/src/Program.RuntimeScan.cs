@@ -254,13 +254,13 @@ internal static partial class Program
                         continue;
                     }
 
-                    D3DVector localPointer = SafeRead(() => obj.position, default(D3DVector));
+                    D3DVector localPosition = SafeRead(() => obj.position, default(D3DVector));
                     // World position is tile index times tile size plus local offset. Tile X 2
                     // with a 300 m tile and local x 15 gives 615. Height is taken as is.
                     var position = new WorldPoint(
-                        ((double)tile.X * currentTileSize) + localPointer.x,
-                        localPointer.y,
-                        ((double)tile.Z * currentTileSize) + localPointer.z);
+                        ((double)tile.X * currentTileSize) + localPosition.x,
+                        localPosition.y,
+                        ((double)tile.Z * currentTileSize) + localPosition.z);
                     D3DMatrix rotationMatrix = SafeRead(() => obj.rotationM, default(D3DMatrix));
                     // The facing comes from the x and z of the rotation matrix's first row. If
                     // that yields no usable vector, the state matrix is tried next, and then the
@@ -438,12 +438,12 @@ internal static partial class Program
                         continue;
                     }
 
-                    D3DVector localPointer = ReadMemoryValue<D3DVector>(memory, address + 4);
+                    D3DVector localPosition = ReadMemoryValue<D3DVector>(memory, address + VehiclePositionOffset);
                     OmsiPoint tile = ReadMemoryValue<OmsiPoint>(memory, address + VehicleTileOffset);
                     var position = new WorldPoint(
-                        (tile.x * (double)tileSize) + localPointer.x,
-                        localPointer.y,
-                        (tile.y * (double)tileSize) + localPointer.z);
+                        (tile.x * (double)tileSize) + localPosition.x,
+                        localPosition.y,
+                        (tile.y * (double)tileSize) + localPosition.z);
                     if (!position.IsFinite)
                     {
                         continue;
@@ -456,11 +456,11 @@ internal static partial class Program
                             ReadMemoryValue<float>(memory, address + VehicleGroundspeedOffset),
                             ReadMemoryValue<float>(memory, address + VehicleTachoOffset))
                         : 0f;
-                    string key2 = "veh:" + address.ToString("X8", CultureInfo.InvariantCulture) + ":" + idCode.ToString(CultureInfo.InvariantCulture);
+                    string snapshotKey = "veh:" + address.ToString("X8", CultureInfo.InvariantCulture) + ":" + idCode.ToString(CultureInfo.InvariantCulture);
                     snapshots[key] = new RawVehicleSnapshot(
                         address,
                         idCode,
-                        key2,
+                        snapshotKey,
                         position,
                         speedKmh,
                         source);

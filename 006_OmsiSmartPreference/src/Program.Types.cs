@@ -92,8 +92,8 @@ internal static partial class Program
         public bool FlashTest { get; private set; }
         public bool DryRun { get; private set; }
         public bool Debug { get; private set; }
-        public int TickMs { get; private set; } = 500;
-        public int RebuildMs { get; private set; } = 30000;
+        public int TickMs { get; private set; } = DefaultTickMs;
+        public int RebuildMs { get; private set; } = DefaultRebuildMs;
         public string? BoxModelFilter { get; private set; }
         public List<string> DelayVars { get; } = new() { "schedule_delay", "delay", "verspaetung", "zpozdeni", "AI_Scheduled_Delay" };
         /// <summary>

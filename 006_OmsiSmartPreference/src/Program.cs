@@ -139,7 +139,7 @@ internal static partial class Program
                 if (now >= nextRender)
                 {
                     runtime.Render(now, false);
-                    nextRender = now + 2000;
+                    nextRender = now + DefaultRenderMs;
                 }
 
                 // Flash test paces itself with the fixed tick interval. Normal mode lets the
@@ -441,19 +441,19 @@ internal static partial class Program
     private static BoxSignalRules BuildSignalRules(OmsiComplMapObjInst obj)
     {
         IReadOnlyList<string> crossingPrefixes = ResolveCrossingSpecPrefixes(obj);
-        IReadOnlyList<string> turnLeft = MergeSignalSpecs(
+        IReadOnlyList<string> straightGreen = MergeSignalSpecs(
             ReadCrossingGroupSpecs(obj, crossingPrefixes, ["primo_skupina", "skupina_primo", "group_primo", "primo_group"]),
             ReadSignalSpecList(obj, ["signal_group_primo", "signal_groups_primo", "green_signal_primo", "green_primo", "semafor_primo", "semafory_primo", "zelena_primo", "sg_primo"]));
-        IReadOnlyList<string> turnLeftCanOnlyFlash = MergeSignalSpecs(
+        IReadOnlyList<string> leftGreen = MergeSignalSpecs(
             ReadCrossingGroupSpecs(obj, crossingPrefixes, ["levo_skupina", "skupina_levo", "group_levo", "levo_group"]),
             ReadSignalSpecList(obj, ["signal_group_levo", "signal_groups_levo", "green_signal_levo", "green_levo", "semafor_levo", "semafory_levo", "zelena_levo", "sg_levo"]));
-        IReadOnlyList<string> turnRight = MergeSignalSpecs(
+        IReadOnlyList<string> rightGreen = MergeSignalSpecs(
             ReadCrossingGroupSpecs(obj, crossingPrefixes, ["pravo_skupina", "skupina_pravo", "group_pravo", "pravo_group"]),
             ReadSignalSpecList(obj, ["signal_group_pravo", "signal_groups_pravo", "green_signal_pravo", "green_pravo", "semafor_pravo", "semafory_pravo", "zelena_pravo", "sg_pravo"]));
-        IReadOnlyList<string> requiredRed = ReadSignalSpecList(obj, ["red_signal_primo", "red_signals_primo", "conflict_groups_primo", "conflict_primo", "cervena_primo", "red_primo"]);
-        IReadOnlyList<string> requiredRedLeft = ReadSignalSpecList(obj, ["red_signal_levo", "red_signals_levo", "conflict_groups_levo", "conflict_levo", "cervena_levo", "red_levo"]);
-        IReadOnlyList<string> requiredRedRight = ReadSignalSpecList(obj, ["red_signal_pravo", "red_signals_pravo", "conflict_groups_pravo", "conflict_pravo", "cervena_pravo", "red_pravo"]);
-        return new BoxSignalRules(turnLeft, turnLeftCanOnlyFlash, turnRight, requiredRed, requiredRedLeft, requiredRedRight);
+        IReadOnlyList<string> straightRed = ReadSignalSpecList(obj, ["red_signal_primo", "red_signals_primo", "conflict_groups_primo", "conflict_primo", "cervena_primo", "red_primo"]);
+        IReadOnlyList<string> leftRed = ReadSignalSpecList(obj, ["red_signal_levo", "red_signals_levo", "conflict_groups_levo", "conflict_levo", "cervena_levo", "red_levo"]);
+        IReadOnlyList<string> rightRed = ReadSignalSpecList(obj, ["red_signal_pravo", "red_signals_pravo", "conflict_groups_pravo", "conflict_pravo", "cervena_pravo", "red_pravo"]);
+        return new BoxSignalRules(straightGreen, leftGreen, rightGreen, straightRed, leftRed, rightRed);
     }
 
     private static IReadOnlyList<string> ReadCrossingGroupSpecs(OmsiComplMapObjInst obj, IReadOnlyList<string> crossingPrefixes, IReadOnlyList<string> variableNames)
