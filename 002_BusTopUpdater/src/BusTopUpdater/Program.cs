@@ -64,10 +64,10 @@ internal class Program
                 continue;
             }
 
-            var linka = omsiVehicle.GetVariable("mpc_linka").ToString() ?? "0";
-            var trasa = omsiVehicle.GetVariable("mpc_trasa1").ToString() ?? "0";
+            var linka = omsiVehicle.GetVariable("mpc_linka").ToString();
+            var trasa = omsiVehicle.GetVariable("mpc_trasa1").ToString();
             var line_name = omsiVehicle.GetStringVariable("IBIS_lcd_line");
-            var linka_neco = omsiVehicle.GetVariable("mpc_linka");
+            var cisloLinky = omsiVehicle.GetVariable("mpc_linka");
             // st_aktiv is shifted up by one before it is written as state_info.
             float omsiStateInfo = omsiVehicle.GetVariable("st_aktiv") + 1;
             int remaining = int.TryParse(omsiVehicle.GetVariable("zbyva").ToString(), out int val) ? val : 0;
@@ -77,12 +77,12 @@ internal class Program
             // the rebuilt lines are thrown away.
             bool updateNeeded =
                 lastInfoState != omsiStateInfo ||
-                lastLinka != linka_neco ||
+                lastLinka != cisloLinky ||
                 lastTrasa != trasa ||
                 lastMinute != currentMinute;
 
             lastInfoState = (int)omsiStateInfo;
-            lastLinka = (int)linka_neco;
+            lastLinka = (int)cisloLinky;
             lastTrasa = trasa;
             lastMinute = currentMinute;
 
@@ -125,7 +125,6 @@ internal class Program
 
                 var sanitizeTag = new Regex(@"[ _]?[<]([A-Z])[>]");
                 var tagRx = new Regex(@"<([A-Z])>");
-                var sanitizeRx = new Regex(@"[ _]?[<]([A-Z])[>]");
                 var zoneRx = new Regex(@"_kz(?=<|$)", RegexOptions.IgnoreCase);
 
                 // ➊ názvy
@@ -152,7 +151,7 @@ internal class Program
                         // the untagged values.
                         char on = m.Success ? m.Groups[1].Value[0] : '\0';
 
-                        string noTag = sanitizeRx.Replace(baseName, "");
+                        string noTag = sanitizeTag.Replace(baseName, "");
                         bool hasUnderscore = noTag.Contains('_');
 
                         // An underscore left after removing _kz and the tag moves the value into a
@@ -174,8 +173,8 @@ internal class Program
 
                 // ➌ typy
                 var bodyLines3 = detailed
-                  .Select((_, i) =>
-                        $"{i}={(i == detailed.Count - 1 ? 2 : _.Flags.Equals("ZZ", StringComparison.OrdinalIgnoreCase) ? 4 : _.Flags.Equals("ZZ1", StringComparison.OrdinalIgnoreCase) ? 5 : _.Flags.Equals("1", StringComparison.OrdinalIgnoreCase) ? 1 : 0)}")
+                  .Select((s, i) =>
+                        $"{i}={(i == detailed.Count - 1 ? 2 : s.Flags.Equals("ZZ", StringComparison.OrdinalIgnoreCase) ? 4 : s.Flags.Equals("ZZ1", StringComparison.OrdinalIgnoreCase) ? 5 : s.Flags.Equals("1", StringComparison.OrdinalIgnoreCase) ? 1 : 0)}")
                   .ToList();
                 UpdateConfigSection(lines, "[type]", bodyLines3);
 
