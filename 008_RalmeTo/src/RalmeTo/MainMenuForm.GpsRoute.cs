@@ -320,12 +320,12 @@ namespace RalmeTo
             announcementStateLatch.MarkCurrentStateHandled(vehicle.GetVariable("st_aktiv"));
             announcementLatchVehicleGeneration = vehicleGeneration;
 
-            int mappedCurrentHofStop;
+            int currentHofStop;
             try
             {
                 // If the variable read throws, the route stays loaded with no resume point.
                 // gpsDesiredStopIndex stays -1, so no stop refresh is queued.
-                mappedCurrentHofStop = (int)MathF.Round(vehicle.GetVariable("IBIS_busstop"));
+                currentHofStop = (int)MathF.Round(vehicle.GetVariable("IBIS_busstop"));
             }
             catch
             {
@@ -333,7 +333,7 @@ namespace RalmeTo
             }
 
             if (!gpsHofRouteAvailable
-                || !gpsHofStopMap.TryHofToGps(mappedCurrentHofStop, out var resumedIndex)
+                || !gpsHofStopMap.TryHofToGps(currentHofStop, out var resumedIndex)
                 || resumedIndex < 0
                 || resumedIndex >= updatedRoute.Stops.Count)
             {

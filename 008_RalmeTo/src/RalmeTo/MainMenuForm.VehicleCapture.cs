@@ -637,22 +637,22 @@ namespace RalmeTo
                         inst.GetVariable("nastavc");
                         inst.GetVariable("dalsispoj");
 
-                        // Only an exact 1 requests a route. The stop value passed is the tour
+                        // Only an exact 1 requests a route. The trip passed is the tour
                         // entry plus one.
                         if (setLinka == 1f)
                         {
-                            int predposledniZast = inst.AI_Scheduled_TourEntry + 1;
-                            int corridor = (int)inst.GetVariable("mpc_poradi");
+                            int spoj = inst.AI_Scheduled_TourEntry + 1;
+                            int poradi = (int)inst.GetVariable("mpc_poradi");
                             int kmlinka = (int)inst.GetVariable("kmenovalinka");
-                            int kday = (int)inst.GetVariable("jkz_den");
+                            int den = (int)inst.GetVariable("jkz_den");
 
                             excelRouteRequest = new ExcelRouteRequest(
                                 vehicleGeneration,
                                 vehicleNumber ?? string.Empty,
                                 kmlinka,
-                                corridor,
-                                predposledniZast,
-                                kday);
+                                poradi,
+                                spoj,
+                                den);
                         }
 
                         if (UserSession.IsUserLoggedIn && loginActive == 1f)

@@ -252,13 +252,13 @@ namespace RalmeTo
             // This is the fallback stop detection, applied only at the target's exit stop. It
             // needs linear speed at most 0.2, turn speed at most 0.1 and remaining distance at
             // most 5, and non-finite readings never count as stopped.
-            var physicallyStoppered =
+            var physicallyStopped =
                 scheduleAtExitStop &&
                 float.IsFinite(linearSpeed) && MathF.Abs(linearSpeed) <= 0.2f &&
                 float.IsFinite(angularSpeed) && MathF.Abs(angularSpeed) <= 0.1f &&
                 float.IsFinite(remainingDistance) && MathF.Abs(remainingDistance) <= 5f;
             // Any one of the four signals counts as being at the stop.
-            var atStop = nativeAtStation || gpsStationingActive || scriptAtStation || physicallyStoppered;
+            var atStop = nativeAtStation || gpsStationingActive || scriptAtStation || physicallyStopped;
             // Hook-derived fields are zeroed or defaulted when the clones are not current, so
             // Evaluate never sees rider, door or ramp values from a stale target.
             var observation = new WheelchairTelemetryObservation(
@@ -289,7 +289,7 @@ namespace RalmeTo
                 WheelchairLifecycleTrace.Write(
                     $"alighting gate stop={observation.RouteStopIndex} target={target.ExitRouteStopIndex} " +
                     $"nativeAt={nativeAtStation} gpsAt={gpsStationingActive} scriptAt={scriptAtStation} " +
-                    $"physicalAt={physicallyStoppered} speed={linearSpeed:R} turn={angularSpeed:R} " +
+                    $"physicalAt={physicallyStopped} speed={linearSpeed:R} turn={angularSpeed:R} " +
                     $"distance={remainingDistance:R} doors={driverDoorRaw:R}/{doorRaw:R} ramp={rampRaw:R}");
             }
 
