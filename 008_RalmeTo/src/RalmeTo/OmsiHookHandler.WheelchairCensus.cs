@@ -892,17 +892,17 @@ namespace RalmeTo
             Boolean retireRider = true,
             String restoreRiderPreTargetStation = "")
         {
-            Boolean prepareCancellationConfirmed = prepareLease is not null && prepareLease.IsOwned;
-            if (prepareCancellationConfirmed)
+            Boolean prepareStillOwned = prepareLease is not null && prepareLease.IsOwned;
+            if (prepareStillOwned)
             {
                 // After this assignment, true means an owned prepare could not be cancelled or
                 // confirmed inactive. Rollback then stops before retiring anyone, because the
                 // native service may still hold the chair.
-                prepareCancellationConfirmed = !await TryCancelOwnedWheelchairCompositePrepareWithRetriesAsync(prepareLease!)
+                prepareStillOwned = !await TryCancelOwnedWheelchairCompositePrepareWithRetriesAsync(prepareLease!)
                     .ConfigureAwait(false);
             }
 
-            if (prepareCancellationConfirmed)
+            if (prepareStillOwned)
             {
                 return false;
             }
